@@ -1,0 +1,74 @@
+using System;
+using System.Drawing;
+
+namespace ZensaTra.Ticker.Effects
+{
+    public class FadeOutUpTicker : OutTickerFX
+    {
+        public static String NAME = "Fade Out - Up";
+
+        private Bitmap _bmpFade;
+
+        private Int32 _gradientSize = 1;
+
+        public override int StepCount
+        {
+            get
+            {
+                return _gradientSize;
+            }
+        }
+
+        public override string Name
+        {
+            get
+            {
+                return NAME;
+            }
+        }
+
+        public FadeOutUpTicker(TickerText text) : base(text)
+        {
+            Init();
+        }
+
+        public override Bitmap GetNextStep()
+        {
+            _currentPos.Y -= StepLength();
+            if (_currentPos.Y < -_gradientSize)
+            {
+                return null;
+            }
+            var bmp = new Bitmap(_text.Resolution.Width, _text.Resolution.Height);
+            using (var graSrc = Graphics.FromImage(bmp))
+            {
+                graSrc.DrawImageUnscaled(_text.TextBitmap, _text.CentralPosition);
+                graSrc.DrawImageUnscaled(_bmpFade, _currentPos);
+            }
+            return bmp;
+        }
+
+        public override void Init()
+        {
+            InitFadeBrush();
+            _currentPos = new Point(0, _text.Resolution.Height);
+        }
+
+        private void InitFadeBrush()
+        {
+            _gradientSize = System.Math.Max(256, _text.Resolution.Height);
+            var bmp = new Bitmap(_text.Resolution.Width, _text.Resolution.Height + _gradientSize);
+            using (var graSrc = Graphics.FromImage(bmp))
+            {
+                var gradientBrush = new System.Drawing.Drawing2D.LinearGradientBrush(
+                    new Rectangle(0, 0, bmp.Width, _gradientSize),
+                    Color.FromArgb(0, 0, 0, 0),
+                    Color.FromArgb(255, 0, 0, 0),
+                    System.Drawing.Drawing2D.LinearGradientMode.Vertical);
+                graSrc.FillRectangle(Brushes.Black, new Rectangle(0, _gradientSize, _text.Resolution.Width, bmp.Height));
+                graSrc.FillRectangle(gradientBrush, new Rectangle(0, 0                     , bmp.Width, _gradientSize));
+            }
+            _bmpFade = bmp;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Drawing;
+
+namespace ZensaTra.Ticker.render
+{
+    public class TextPart
+    {
+        public Bitmap StaticBitmap { get; set; }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+using System.Globalization;
+using System.Net;
+using System.Windows;
+using System.Windows.Data;
+
+namespace ZensaTra.GuiComponents.Converter
+{
+    public class UriConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            String stringValue = value as string;
+            if(stringValue != null && targetType == typeof(Uri))
+            {
+                return new Uri("http://" + stringValue + "/");
+            }
+            IPAddress ipValue = value as IPAddress;
+            if(ipValue != null && targetType == typeof(Uri))
+            {
+                return new Uri("http://" + ipValue.ToString() + "/");
+            }
+            // Other input types or target types yield UnsetValue.
+            return DependencyProperty.UnsetValue;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
