@@ -23,7 +23,8 @@ namespace ZensaTra.Patch
         RED16,
         GREEN16,
         BLUE16,
-        AMBER16
+        AMBER16,
+        BGR
     }
 
     /// <summary>
@@ -57,6 +58,7 @@ namespace ZensaTra.Patch
                 case LEDType.AMBER16:
                     return 2;
                 case LEDType.RGB:
+                case LEDType.BGR:
                     return 3;
                 case LEDType.RGBW:
                     return 4;

@@ -29,7 +29,7 @@ namespace ZensaTra.DPB
         /// <summary>
         /// The type of LED controlled by this device
         /// </summary>
-        public LEDTypes LedType { get; set; }
+        public DPB.LEDTypes LedType { get; set; }
         /// <summary>
         /// The number of LEDs controlled by this device
         /// </summary>
@@ -124,7 +124,7 @@ namespace ZensaTra.DPB
             Version = DPBHelper.GetUShort(data[offset], data[offset + 1]);
 
             // A value with no named LEDTypes member is kept as its plain number, not rejected.
-            LedType = (LEDTypes)DPBHelper.GetUShort(data[offset + 2], data[offset + 3]);
+            LedType = (DPB.LEDTypes)DPBHelper.GetUShort(data[offset + 2], data[offset + 3]);
             NumberOfLeds = DPBHelper.GetUShort(data[offset + 4], data[offset + 5]);
             // The numeric value of LedType counts as channels per LED, e.g. 10 LEDs with a LedType
             // value of 3 give 30 channels. This is only computed here, so setting NumberOfLeds or

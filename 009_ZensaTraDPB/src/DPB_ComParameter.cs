@@ -154,7 +154,7 @@ namespace ZensaTra.DPB
 			// Byte offsets here mirror those read by the byte array constructor.
 			byte[] Result = new byte[COMPARAMETER_STRUCT_LENGTH];
 			// insert Version
-			Result[0] = 0; Result[1] = (byte)COMPARAMETER_VERSION;
+			DPBHelper.InsertUShort(Result,0,COMPARAMETER_VERSION);
 			// insert ReplyBufferSize
 			DPBHelper.InsertUShort(Result,2,ReplyBufferSize);
 			// insert Port and Baudrate
@@ -165,8 +165,7 @@ namespace ZensaTra.DPB
 			DPBHelper.InsertUShort(Result,10,TxToRx);
 			DPBHelper.InsertUShort(Result,12,RxToIdle);
 			// insert LedOutputDelay (2 byte)
-			Result[14] = 0;
-			Result[15] = 0;
+			DPBHelper.InsertUShort(Result,14,LedOutputDelay);
 			// insert Timeout
 			DPBHelper.InsertUShort(Result,16,Timeout);
 			return Result;
