@@ -94,10 +94,10 @@ namespace ZensaTra.Network.ArtNet
                     {
                         if (l.Universe == uni)
                         {
-                            // Only listeners whose whole slice lies strictly inside the received
-                            // channel count are updated; with 512 channels, start 500 and count 12
-                            // is skipped.
-                            if (l.StartChannel + l.ChannelCount < chanCount)
+                            // Only listeners whose whole slice lies inside the received channel
+                            // count are updated; with 512 channels, start 500 and count 12 ends on
+                            // the last channel and is updated.
+                            if (l.StartChannel + l.ChannelCount <= chanCount)
                             {
                                 byte[] chans = new byte[l.ChannelCount];
                                 // DMX data starts at offset 18, so channel n is at 18 + n.

@@ -168,9 +168,8 @@ namespace ZensaTra.Network.ArtNet
             }
             try
             {
-                // Uses the global broadcast address, not the interface broadcast endpoint that
-                // BroadcastArtDMX uses.
-                _udpSender.Send(_pollCache, _pollCache.Length, ArtNetConstants.IPENDPOINT_BROADCAST);
+                // Goes to the owner's broadcast endpoint, like BroadcastArtDMX.
+                _udpSender.Send(_pollCache, _pollCache.Length, _anet.BroadcastEndpoint);
             }
             catch
             {
@@ -195,7 +194,7 @@ namespace ZensaTra.Network.ArtNet
             }
             try
             {
-                _udpSender.Send(_syncCache, _syncCache.Length, ArtNetConstants.IPENDPOINT_BROADCAST);
+                _udpSender.Send(_syncCache, _syncCache.Length, _anet.BroadcastEndpoint);
             }
             catch
             {
