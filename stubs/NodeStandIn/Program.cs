@@ -8,7 +8,8 @@ namespace NodeStandIn
     public static class Program
     {
         private const string USAGE =
-            "NodeStandIn [--ip 127.0.0.2] [--universes 0,1]\n" +
+            "NodeStandIn [--ip 127.0.0.2] [--universes 0,1] [--devices RGB,RGBW,RGB-old]\n" +
+            "  --devices: the DPB devices on port 0 by LED type; -old: firmware without colour management\n" +
             "commands on standard input:\n" +
             "  dmx <ip> <universe> <value> [<value> ...]   send one ArtDmx to <ip>:6454\n" +
             "  quit";
@@ -17,18 +18,22 @@ namespace NodeStandIn
         {
             IPAddress ip = IPAddress.Parse("127.0.0.2");
             int[] universes = { 0, 1 };
+            string[] devices = { "RGB", "RGBW", "RGB-old" };
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
                 {
                     case "--ip": ip = IPAddress.Parse(args[i + 1]); break;
                     case "--universes": universes = args[i + 1].Split(',').Select(int.Parse).ToArray(); break;
+                    case "--devices": devices = args[i + 1].Split(','); break;
                     default: Console.WriteLine(USAGE); return 1;
                 }
             }
             using (ArtNetNodeStandIn artNet = new ArtNetNodeStandIn(ip, universes))
+            using (S3NetNodeStandIn s3Net = new S3NetNodeStandIn(ip, devices))
             {
                 Console.WriteLine($"node stand-in on {ip}: Art-Net port {ArtNetNodeStandIn.PORT}, universes {string.Join(",", universes)}");
+                Console.WriteLine($"S3Net port {ZensaTra.Network.RenteTia.RenteTia.UDP_PORT}, DPB devices on port {S3NetNodeStandIn.DPB_PORT}: {string.Join(",", devices)}");
                 string line;
                 while ((line = Console.ReadLine()) != "quit")
                 {

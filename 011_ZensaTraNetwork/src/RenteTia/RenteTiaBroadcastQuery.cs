@@ -4,6 +4,7 @@ using System.Net;
 using System.Threading;
 using System.Timers;
 using ZensaTra.Network.RenteTia.Packets;
+using static ZensaTra.Network.RenteTia.RenteTia;
 
 namespace ZensaTra.Network.RenteTia
 {
@@ -178,7 +179,6 @@ namespace ZensaTra.Network.RenteTia
                 }
                 else
                 {
-                    _state = ConnectionState.Error;
                     Error("Unexpected Reply in state=" + _state.ToString());
                     return;
                 }
@@ -221,7 +221,6 @@ namespace ZensaTra.Network.RenteTia
                 }
                 else
                 {
-                    _state = ConnectionState.Error;
                     Error("Unexpected Reply in state=" + _state.ToString());
                     return;
                 }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using ZensaTra.Network.RenteTia.Packets;
+using static ZensaTra.Network.RenteTia.RenteTia;
 
 namespace ZensaTra.Network.RenteTia
 {

@@ -27,8 +27,8 @@ namespace ZensaTra.Network.RenteTia
         private Thread _thRcv;
         private AutoResetEvent _arePacketReceived;
         /// <summary>
-        /// Written only by the receiver thread and read by the caller after the wait; holds
-        /// whichever reply list arrived last, node or port.
+        /// Cleared by the caller before each request, written by the receiver thread and read by
+        /// the caller after the wait; holds whichever reply list arrived last, node or port.
         /// </summary>
         private object _lastReceivedSettings;
         public IPAddress RemoteIP
@@ -88,6 +88,7 @@ namespace ZensaTra.Network.RenteTia
 
             var pktSend = new S3NetPacket(OpCodes.NodeParameters, data);
 
+            _lastReceivedSettings = null;
             int retryCtr = 0;
             do
             {
@@ -96,8 +97,8 @@ namespace ZensaTra.Network.RenteTia
                 _arePacketReceived.Reset();
                 _udpClient.Send(pktSend.PacketBytes, pktSend.PacketBytes.Length, _remoteIPE);
             } while (!_arePacketReceived.WaitOne(RECEIVE_TIMEOUT) && (++retryCtr) < MAX_RETRIES);
-            // On timeout this returns whatever list was stored last, which may be null or a reply
-            // to an earlier request; a port reply stored there yields null through the cast.
+            // On timeout this returns null; a port reply stored there yields null through the
+            // cast.
             return _lastReceivedSettings as IList<NodeSettingResponse>;
               
         }
@@ -111,6 +112,7 @@ namespace ZensaTra.Network.RenteTia
             // A packet with no payload asks the node for all of its parameters.
             var pktSend = new S3NetPacket(OpCodes.NodeParameters);
 
+            _lastReceivedSettings = null;
             int retryCtr = 0;
             do
             {
@@ -147,6 +149,7 @@ namespace ZensaTra.Network.RenteTia
             }
             var pktSend = new S3NetPacket(OpCodes.NodeParameters, data);
 
+            _lastReceivedSettings = null;
             int retryCtr = 0;
             do
             {
@@ -174,6 +177,7 @@ namespace ZensaTra.Network.RenteTia
 
             var pktSend = new S3NetPacket(OpCodes.PortParameters, data);
 
+            _lastReceivedSettings = null;
             int retryCtr = 0;
             do
             {
@@ -203,6 +207,7 @@ namespace ZensaTra.Network.RenteTia
             }
             var pktSend = new S3NetPacket(OpCodes.PortParameters, data);
 
+            _lastReceivedSettings = null;
             int retryCtr = 0;
             do
             {

@@ -182,7 +182,6 @@ namespace ZensaTra.Network.RenteTia
                 }
                 else
                 {
-                    _state = ConnectionState.Error;
                     Error("Unexpected Reply in state=" + _state.ToString());
                 }
             }
@@ -228,7 +227,6 @@ namespace ZensaTra.Network.RenteTia
                 }
                 else
                 {
-                    _state = ConnectionState.Error;
                     Error("Unexpected Reply in state=" + _state.ToString());
                 }
             }

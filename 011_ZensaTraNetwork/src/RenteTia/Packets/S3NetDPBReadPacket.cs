@@ -4,7 +4,7 @@ namespace ZensaTra.Network.RenteTia.Packets
 	/// Fields follow the 24-byte base header at offsets 24 to 39; HEADER_SIZE counts only these 16
 	/// bytes.
 	/// </summary>
-	public class S3NetS3DPBReadPacket : S3NetPacket
+	public class S3NetDPBReadPacket : S3NetPacket
 	{
 		const int HEADER_SIZE = 16;
 		public uint Port {
@@ -39,7 +39,7 @@ namespace ZensaTra.Network.RenteTia.Packets
 				FillUintIntoByteArray (value, this._pktData, 36);
 			}
 		}
-		public S3NetS3DPBReadPacket(uint port, uint device, uint command, uint timeout)
+		public S3NetDPBReadPacket(uint port, uint device, uint command, uint timeout)
 			: base(OpCodes.S3DPBRead, HEADER_SIZE)
 		{
 			this.Port = port;
@@ -47,7 +47,7 @@ namespace ZensaTra.Network.RenteTia.Packets
 			this.DPBCommand = command;
 			this.Timeout = timeout;
 		}
-		public S3NetS3DPBReadPacket(byte[] data)
+		public S3NetDPBReadPacket(byte[] data)
 			: base(data)
 		{ }
 	}

@@ -1,11 +1,12 @@
 using System;
+using static ZensaTra.Network.RenteTia.RenteTia;
 
 namespace ZensaTra.Network.RenteTia.Packets
 {
 	/// <summary>
 	/// Fields sit at offsets 24 to 39 after the base header; there is no payload.
 	/// </summary>
-	public class S3NetS3DPBWriteReplyPacket : S3NetPacket
+	public class S3NetDPBWriteReplyPacket : S3NetPacket
 	{
 		const int HEADER_SIZE = 16;
 		public uint Port {
@@ -53,7 +54,7 @@ namespace ZensaTra.Network.RenteTia.Packets
 				return ReadUintFromByteArray (this._pktData, 36);
 			}
 		}
-		public S3NetS3DPBWriteReplyPacket(uint port, uint device, uint command, ErrorCodes error)
+		public S3NetDPBWriteReplyPacket(uint port, uint device, uint command, ErrorCodes error)
 			: base(OpCodes.S3DPBWrite | OpCodes.ReplyFlag, HEADER_SIZE)
 		{
 			this.Port = port;
@@ -61,7 +62,7 @@ namespace ZensaTra.Network.RenteTia.Packets
 			this.DPBCommand = command;
 			this.ErrorCode = error;
 		}
-		public S3NetS3DPBWriteReplyPacket(byte[] pkt)
+		public S3NetDPBWriteReplyPacket(byte[] pkt)
 			: base(pkt)
 		{ }
 	}

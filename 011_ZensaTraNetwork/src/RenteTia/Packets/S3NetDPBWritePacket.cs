@@ -6,7 +6,7 @@ namespace ZensaTra.Network.RenteTia.Packets
 	/// The 20 bytes of fields start at offset 24, after the base header; payload starts at offset
 	/// 44.
 	/// </summary>
-	public class S3NetS3DPBWritePacket : S3NetPacket
+	public class S3NetDPBWritePacket : S3NetPacket
 	{
 		const int HEADER_SIZE = 20;
 		public uint Port {
@@ -69,7 +69,7 @@ namespace ZensaTra.Network.RenteTia.Packets
 				Array.Copy ((Array)value, 0, this._pktData, 24 + HEADER_SIZE, value.Length);
 			}
 		}
-		public S3NetS3DPBWritePacket(uint port, uint device, uint command, uint timeout, byte[] data)
+		public S3NetDPBWritePacket(uint port, uint device, uint command, uint timeout, byte[] data = null)
 			: base(OpCodes.S3DPBWrite, ((data == null) ? 0 : data.Length) + HEADER_SIZE)
 		{
 			this.Port = port;
@@ -78,7 +78,7 @@ namespace ZensaTra.Network.RenteTia.Packets
 			this.Timeout = timeout;
 			this.Data = data;
 		}
-		public S3NetS3DPBWritePacket(byte[] pkt)
+		public S3NetDPBWritePacket(byte[] pkt)
 			: base(pkt)
 		{ }
 	}

@@ -1,17 +1,16 @@
 using System;
-using ZensaTra.Network.RenteTia;
+using static ZensaTra.Network.RenteTia.RenteTia;
 
 namespace ZensaTra.Network.RenteTia.Packets
 {
 	/// <summary>
-	/// Fragmented write: a 24-byte field block follows the 24-byte base header, and payload starts
-	/// at offset 48.
+	/// S3DPB packet reply wrapper.
+	/// Contains S3DPB data to be send back to a client.
 	/// </summary>
-	public class S3NetS3DPBWriteExPacket : S3NetPacket
+	public class S3NetDPBReadReplyPacket : S3NetPacket
 	{
 		/// <summary>
-		/// Used both as the base header size and as the size of this packet's own fields, so both
-		/// offsets below depend on it.
+		/// Fields after the 24-byte base header also take 24 bytes, so payload begins at offset 48.
 		/// </summary>
 		const int HEADER_SIZE = 24;
 		public uint Port {
@@ -32,18 +31,32 @@ namespace ZensaTra.Network.RenteTia.Packets
 		}
 		public uint DPBCommand {
 			get {
-				return ReadUintFromByteArray (this._pktData, HEADER_SIZE + 8);
+				// The getter keeps only the low 16 bits of the stored command, while the setter
+				// writes all 32.
+				return (ushort)ReadUintFromByteArray (this._pktData, HEADER_SIZE + 8);
 			}
 			set {
 				FillUintIntoByteArray (value, this._pktData, HEADER_SIZE + 8);
 			}
 		}
-		public uint Timeout {
+		/// <summary>
+		/// Raw codes not in ErrorCodes map to Undefined; use ErrorCodeRAW to see the actual value.
+		/// </summary>
+		public ErrorCodes ErrorCode {
 			get {
-				return ReadUintFromByteArray (this._pktData, HEADER_SIZE + 12);
+				uint rawCode = ReadUintFromByteArray (this._pktData, HEADER_SIZE + 12);
+				if (Enum.IsDefined (typeof(ErrorCodes), rawCode)) {
+					return (ErrorCodes)rawCode;
+				}
+				return ErrorCodes.Undefined;
 			}
 			set {
-				FillUintIntoByteArray (value, this._pktData, HEADER_SIZE + 12);
+				FillUintIntoByteArray ((uint)value, this._pktData, HEADER_SIZE + 12);
+			}
+		}
+		public uint ErrorCodeRAW {
+			get {
+				return ReadUintFromByteArray (this._pktData, HEADER_SIZE + 12);
 			}
 		}
 		public ushort NumFragments {
@@ -72,7 +85,6 @@ namespace ZensaTra.Network.RenteTia.Packets
 		}
 		public byte[] Data{
 			get {
-				// Payload size is taken from the buffer length, not from the Length field.
 				int length = this._pktData.Length - HEADER_SIZE - HEADER_SIZE;
 				if (length <= 0) {
 					return null;
@@ -81,30 +93,26 @@ namespace ZensaTra.Network.RenteTia.Packets
 				Array.Copy (this._pktData, HEADER_SIZE + HEADER_SIZE, res, 0, length);
 				return res;
 			}
+			// Unlike the write packets, a null value is not handled here.
 			set {
-				// A null payload only clears Length; no bytes are copied.
-				if (value == null) {
-					Length = 0;
-					return;
-				}
 				Length = (uint)value.Length;
 				Array.Copy ((Array)value, 0, this._pktData, HEADER_SIZE + HEADER_SIZE, value.Length);
 			}
 		}
-		public S3NetS3DPBWriteExPacket(uint port, uint device, uint command, ushort fragmentIndex, ushort totalFragments, uint timeout, byte[] data)
-			: base(OpCodes.S3DPBWriteEx, ((data == null) ? 0 : data.Length) + HEADER_SIZE)
+		/// <summary>
+		/// data must not be null, since its length sizes the packet before the constructor body
+		/// runs.
+		/// </summary>
+		public S3NetDPBReadReplyPacket(uint port, uint device, uint command, ErrorCodes error, byte[] data)
+			: base(OpCodes.S3DPBRead | OpCodes.ReplyFlag, data.Length + HEADER_SIZE)
 		{
 			this.Port = port;
 			this.Device = device;
 			this.DPBCommand = command;
-			this.Timeout = timeout;
-			this.FragmentIndex = fragmentIndex;
-			// Fields can be set in any order because each writes its own fixed offset; Data goes
-			// last as it also sets Length.
-			this.NumFragments = totalFragments;
+			this.ErrorCode = error;
 			this.Data = data;
 		}
-		public S3NetS3DPBWriteExPacket(byte[] pkt)
+		public S3NetDPBReadReplyPacket(byte[] pkt)
 			: base(pkt)
 		{ }
 	}

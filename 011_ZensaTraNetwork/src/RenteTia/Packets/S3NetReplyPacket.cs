@@ -1,0 +1,35 @@
+using System;
+using static ZensaTra.Network.RenteTia.RenteTia;
+
+namespace ZensaTra.Network.RenteTia.Packets
+{
+    /// <summary>
+    /// A reply whose payload starts with its result code (4 bytes); data may follow, such as the
+    /// firmware check's progress in the last byte.
+    /// </summary>
+    public class S3NetReplyPacket : S3NetPacket
+    {
+        public ErrorCodes ErrorCode
+        {
+            get
+            {
+                uint rawCode = ErrorCodeRAW;
+                return Enum.IsDefined(typeof(ErrorCodes), rawCode) ? (ErrorCodes)rawCode : ErrorCodes.Undefined;
+            }
+        }
+
+        public uint ErrorCodeRAW
+        {
+            get { return _pktData.Length >= HEADER_LENGTH + 4 ? ReadUintFromByteArray(_pktData, HEADER_LENGTH) : (uint)ErrorCodes.Undefined; }
+        }
+
+        public S3NetReplyPacket(OpCodes opCode, ErrorCodes error, params byte[] data)
+            : base(opCode, 4 + data.Length)
+        {
+            FillUintIntoByteArray((uint)error, _pktData, HEADER_LENGTH);
+            data.CopyTo(_pktData, HEADER_LENGTH + 4);
+        }
+
+        public S3NetReplyPacket(byte[] pkt) : base(pkt) { }
+    }
+}

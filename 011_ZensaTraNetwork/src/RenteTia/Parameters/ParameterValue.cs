@@ -1,0 +1,64 @@
+using System;
+using System.Text;
+
+namespace ZensaTra.Network.RenteTia.Parameters
+{
+    /// <summary>
+    /// Node and port parameter values on the wire. The top nibble of a parameter ID gives the
+    /// value's type (<see cref="ParameterTypes"/>); numbers are little-endian.
+    /// A parameter entry is its ID (2 bytes), the value's length (2 bytes, 0 when asking for a
+    /// value) and the value. Requests and replies carry a 2-byte entry count first.
+    /// </summary>
+    internal static class ParameterValue
+    {
+        /// <summary>The value as its type boxes it: byte, ushort, uint, float, byte[16], string, NodeFirmwareVersion.</summary>
+        internal static object FromBytes(ushort id, byte[] data, int pos, int length)
+        {
+            switch ((ParameterTypes)(id & 0xF000))
+            {
+                case ParameterTypes.Uint8: return data[pos];
+                case ParameterTypes.Uint16: return BitConverter.ToUInt16(data, pos);
+                case ParameterTypes.Uint32: return BitConverter.ToUInt32(data, pos);
+                case ParameterTypes.ADC: return (float)BitConverter.ToUInt16(data, pos);
+                case ParameterTypes.UUID:
+                    byte[] uuid = new byte[16];
+                    Array.Copy(data, pos, uuid, 0, Math.Min(16, length));
+                    return uuid;
+                case ParameterTypes.String: return Encoding.ASCII.GetString(data, pos, length).TrimEnd('\0');
+                case ParameterTypes.Version: return new NodeFirmwareVersion(data[pos], data[pos + 1], data[pos + 2]);
+                default:
+                    byte[] raw = new byte[length];
+                    Array.Copy(data, pos, raw, 0, length);
+                    return raw;
+            }
+        }
+
+        internal static byte[] ToBytes(ushort id, object value)
+        {
+            if (value == null) return new byte[0];
+            switch ((ParameterTypes)(id & 0xF000))
+            {
+                case ParameterTypes.Uint8: return new[] { Convert.ToByte(value) };
+                case ParameterTypes.Uint16: return BitConverter.GetBytes(Convert.ToUInt16(value));
+                case ParameterTypes.Uint32: return BitConverter.GetBytes(Convert.ToUInt32(value));
+                case ParameterTypes.ADC: return BitConverter.GetBytes((ushort)Math.Round(Convert.ToSingle(value)));
+                case ParameterTypes.String: return Encoding.ASCII.GetBytes((string)value);
+                case ParameterTypes.Version:
+                    NodeFirmwareVersion v = (NodeFirmwareVersion)value;
+                    return new[] { v.Major, v.Minor, v.Revision };
+                default: return (byte[])value;
+            }
+        }
+
+        /// <summary>Writes the ID, the value's length and the value.</summary>
+        internal static byte[] Entry(ushort id, object value, int prefixLength)
+        {
+            byte[] bytes = ToBytes(id, value);
+            byte[] entry = new byte[prefixLength + 4 + bytes.Length];
+            BitConverter.GetBytes(id).CopyTo(entry, prefixLength);
+            BitConverter.GetBytes((ushort)bytes.Length).CopyTo(entry, prefixLength + 2);
+            bytes.CopyTo(entry, prefixLength + 4);
+            return entry;
+        }
+    }
+}
