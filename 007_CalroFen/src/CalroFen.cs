@@ -35,10 +35,24 @@ namespace CalroFen
                 // connection, so replies are not delivered twice.
                 if(_netHelper == null)
                 {
-                    _netHelper = new S3NetworkHelper(value);
+                    _netHelper = new S3NetworkHelper(value) { BroadcastEndpoint = _broadcastEndpoint };
                     _netHelper.S3NodeReplied += S3NodeRepliedHandler;
                 }
                 _netHelper.NetworkInterface = value;
+            }
+        }
+
+        private IPEndPoint _broadcastEndpoint;
+        /// <summary>
+        /// Where node discovery is broadcast; the S3Net broadcast unless set.
+        /// </summary>
+        public IPEndPoint BroadcastEndpoint
+        {
+            get => _netHelper?.BroadcastEndpoint ?? _broadcastEndpoint;
+            set
+            {
+                _broadcastEndpoint = value;
+                if (_netHelper != null) _netHelper.BroadcastEndpoint = value;
             }
         }
 
@@ -106,8 +120,11 @@ namespace CalroFen
         {
             get => _isAutoRefreshing;
 
-            // Setting this only stores the flag. It does not start or stop the refresh thread.
-            set => _isAutoRefreshing = value;
+            set
+            {
+                _isAutoRefreshing = value;
+                if (value) StartAutoRefresh(); else StopAutoRefresh();
+            }
         }
         #endregion
 
@@ -118,8 +135,7 @@ namespace CalroFen
 
         public void DiscoverDevices()
         {
-            // The old value is saved but never put back, so AutoRefresh stays false after this
-            // call.
+            // Auto refresh pauses while the nodes are queried and is put back afterwards.
             bool autoRefreshOld = AutoRefresh;
             AutoRefresh = false;
             Refresh();
@@ -131,7 +147,7 @@ namespace CalroFen
 
             AutoResetEvent _evQuerier = new AutoResetEvent(false);
 
-            foreach (S3Node node in Nodes.Values)
+            foreach (S3Node node in NodesSnapshot())
             {
                 S3DeviceInfoQuerier q = new S3DeviceInfoQuerier(node, NetworkInterface.IP);
                 q.IsLogging = true;
@@ -147,6 +163,7 @@ namespace CalroFen
                 // 10 s.
                 _evQuerier.WaitOne(10 * 1000);
             }
+            AutoRefresh = autoRefreshOld;
         }
 
         /// <summary>
@@ -177,7 +194,7 @@ namespace CalroFen
                     _evQuerier.Set();
                 };
 
-                LogLine(LogLevel.LOG_DEBUG, $"starting query of node {node.IP.ToString()}");
+                LogLine(LogLevel.Trace, $"starting query of node {node.IP.ToString()}");
                 NotifyProgress((double)cnt / total, $"querying node {node.IP.ToString()}");
                     q.Query();
 
@@ -187,7 +204,7 @@ namespace CalroFen
 
                 if(!stop)
                 {
-                    _logger?.AddEntry(LogLevel.LOG_ERROR, $"[S3Network] querier to {node.IP.ToString()} timed out. Closing it");
+                    _logger?.AddEntry(LogLevel.Error, $"[S3Network] querier to {node.IP.ToString()} timed out. Closing it");
                 }
 
                 q.Close();
@@ -203,7 +220,7 @@ namespace CalroFen
         {
             S3Node[] queryNodes = selectedNodes;
             if (selectedNodes == null)
-                queryNodes = Nodes.Values.ToArray();
+                queryNodes = NodesSnapshot();
 
             List<S3DeviceInfoQuerier> querierThreads = new List<S3DeviceInfoQuerier>();
             int y = 0;
@@ -261,7 +278,7 @@ namespace CalroFen
         {
             if (_running && _thRefresh != null)
             {
-                LogLine(LogLevel.LOG_DEBUG, "stopping auto refresh");
+                LogLine(LogLevel.Trace, "stopping auto refresh");
                 _running = false;
                 // Setting the event wakes the thread from its wait so Join does not block for up
                 // to a full interval.
@@ -293,13 +310,13 @@ namespace CalroFen
 
         public void Refresh()
         {
-            LogLine(LogLevel.LOG_DEBUG, "sending node discovery");
+            LogLine(LogLevel.Trace, "sending node discovery");
             _netHelper?.DiscoverNodes();
         }
 
         public void Refresh(IPAddress[] ips)
         {
-            LogLine(LogLevel.LOG_DEBUG, "sending node discovery to individual nodes");
+            LogLine(LogLevel.Trace, "sending node discovery to individual nodes");
             _netHelper?.DiscoverNodes(ips);
         }
 
@@ -323,13 +340,22 @@ namespace CalroFen
             }
         }
 
+        /// <summary>
+        /// The nodes known now; replies add nodes on the network thread, under the lock of Nodes.
+        /// </summary>
+        private S3Node[] NodesSnapshot()
+        {
+            lock (Nodes) return Nodes.Values.ToArray();
+        }
+
         private void S3NodeRepliedHandler(object o, S3NodeRepliedEventArgs eArgs)
         {
             ulong nodeID = eArgs.NodeID;
-            // Replies arrive on the network thread and change Nodes without a lock.
+            // Replies arrive on the network thread and change Nodes under its lock.
+            lock (Nodes)
             if (Nodes.ContainsKey(nodeID))
             {
-                LogLine(LogLevel.LOG_DEBUG, $"updated node {eArgs.IP} from reply");
+                LogLine(LogLevel.Trace, $"updated node {eArgs.IP} from reply");
                 Nodes[nodeID].Refresh(eArgs.IP, eArgs.XML);
             }
             else
@@ -338,12 +364,12 @@ namespace CalroFen
                 // A reply that cannot be parsed is logged and not added.
                 if (node != null)
                 {
-                    LogLine(LogLevel.LOG_DEBUG, "found new node " + node.IP.ToString());
+                    LogLine(LogLevel.Trace, "found new node " + node.IP.ToString());
                     Nodes.Add(node.ID, node);
                     RaiseNewNodeFoundEvent(node);
                 }
                 else
-                    LogLine(LogLevel.LOG_WARNING, "could not create device from node reply!");
+                    LogLine(LogLevel.Warn, "could not create device from node reply!");
             }
         }
 

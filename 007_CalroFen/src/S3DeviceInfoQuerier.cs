@@ -31,7 +31,7 @@ namespace CalroFen
 		private int _maxPortRetries = DEFAULT_MAX_PORT_RETRIES;
 		private int _maxDeviceRetries = DEFAULT_MAX_DEVICE_RETRIES;
 
-		private FragmentedReply[][] _fragmentedReplies;
+		private ReplyAssembly[][] _fragmentedReplies;
 		private byte[][][] _capabilitiesBuffer;
 
 		private uint[] _s3dpbPortNumbers;
@@ -132,14 +132,14 @@ namespace CalroFen
 			// Arrays are indexed by PortNumber, so port numbers must be below PortCount. Ports
 			// that are not DPB, or have no devices, keep a null entry and are always filtered out
 			// before indexing.
-			_fragmentedReplies = new FragmentedReply[node.PortCount][];
+			_fragmentedReplies = new ReplyAssembly[node.PortCount][];
 			int l = 0;
 			uint[] numbers = new uint[node.PortCount];
 			foreach (var port in node.Ports.Where(
 				p => p.PortMode == S3Port.S3PortMode.DPB &&
 				p.DeviceCount > 0))
 			{
-				_fragmentedReplies[port.PortNumber] = new FragmentedReply[port.DeviceCount];
+				_fragmentedReplies[port.PortNumber] = new ReplyAssembly[port.DeviceCount];
 				numbers[l++] = (uint)port.PortNumber;
 			}
 
@@ -162,7 +162,7 @@ namespace CalroFen
 
 		public void Start()
 		{
-			LogLine(LogLevel.Verbose, "Starting StateQuery of " + _node.IP.ToString());
+			LogLine(LogLevel.Trace, "Starting StateQuery of " + _node.IP.ToString());
 			Next();
 		}
 
@@ -179,7 +179,7 @@ namespace CalroFen
 						// This is called before building the queue, so the slots of incomplete
 						// replies are already cleared when the missing devices are asked again.
 						List<uint>[] lists = CleanupAndCountMissingReplies();
-						LogLine(LogLevel.Debug, "Port based capabilities query round " + _portRetries);
+						LogLine(LogLevel.Trace, "Port based capabilities query round " + _portRetries);
 						foreach (var num in _s3dpbPortNumbers)
 						{
 							int pn = (int)num;
@@ -216,7 +216,7 @@ namespace CalroFen
 					{
 						_deviceRetries++;
 						var lists = CleanupAndCountMissingReplies();
-						LogLine(LogLevel.Debug, "Device based capabilities query round " + _deviceRetries);
+						LogLine(LogLevel.Trace, "Device based capabilities query round " + _deviceRetries);
 						foreach (uint num in _s3dpbPortNumbers)
 						{
 							int pn = (int)num;
@@ -237,7 +237,7 @@ namespace CalroFen
 						_capabilitiesBuffer = new byte[_node.PortCount][][];
 						foreach (var port in _node.Ports.Where(
 							p => p.PortMode == S3Port.S3PortMode.DPB &&
-							p.DPBProperties.DevicesFound > 0))
+							p.DeviceCount > 0))
 						{
 							_capabilitiesBuffer[port.PortNumber] = new byte[port.DeviceCount][];
 							for (int j = 0; j < _fragmentedReplies[port.PortNumber].Length; j++)
@@ -279,7 +279,7 @@ namespace CalroFen
 					{
 						_portRetries++;
 						var lists = CleanupAndCountMissingReplies();
-						LogLine(LogLevel.Debug, "Port based binary info query round " + _portRetries);
+						LogLine(LogLevel.Trace, "Port based binary info query round " + _portRetries);
 						foreach (var num in _s3dpbPortNumbers)
 						{
 							int pn = (int)num;
@@ -314,7 +314,7 @@ namespace CalroFen
 					{
 						_deviceRetries++;
 						var lists = CleanupAndCountMissingReplies();
-						LogLine(LogLevel.Debug, "Device based binary info query round " + _deviceRetries);
+						LogLine(LogLevel.Trace, "Device based binary info query round " + _deviceRetries);
 						foreach (uint num in _s3dpbPortNumbers)
 						{
 							int pn = (int)num;
@@ -330,13 +330,13 @@ namespace CalroFen
 					}
 					else
 					{
-						LogLine(LogLevel.Verbose, "finished querying, processing replies");
+						LogLine(LogLevel.Trace, "finished querying, processing replies");
 						CreateDevices();
-						LogLine(LogLevel.Verbose, "created devices, notifying finished");
+						LogLine(LogLevel.Trace, "created devices, notifying finished");
 						// Finished is raised before the connection is closed, so handlers still
 						// run while the connection is open.
 						NotifyFinished();
-						LogLine(LogLevel.Debug, "closed connection");
+						LogLine(LogLevel.Trace, "closed connection");
 						_s3Conn.Close();
 					}
 				}
@@ -359,7 +359,7 @@ namespace CalroFen
 			}
 
 			// fill the lists with the missing device numbers
-			LogLine(LogLevel.Debug, "missing replies:");
+			LogLine(LogLevel.Trace, "missing replies:");
 			foreach (var port in _node.Ports.Where(
 				p => p.PortMode == S3Port.S3PortMode.DPB && p.DeviceCount > 0))
 			{
@@ -369,14 +369,14 @@ namespace CalroFen
 					var fr = _fragmentedReplies[port.PortNumber][device];
 					if (fr == null)
 					{
-						LogLine(LogLevel.Debug, "  " + port.PortNumber + "-" + device + ": null");
+						LogLine(LogLevel.Trace, "  " + port.PortNumber + "-" + device + ": null");
 						missingPerPort[port.PortNumber].Add(device);
 					}
 					else if (!fr.LockCompleted())
 					{
-						LogLine(LogLevel.Debug,"  " + port.PortNumber + "-" + device + ": uncompleted/error");
+						LogLine(LogLevel.Trace,"  " + port.PortNumber + "-" + device + ": uncompleted/error");
 						// An incomplete or failed reply is discarded, so the retry starts a new
-						// FragmentedReply instead of adding fragments to a partial one.
+						// ReplyAssembly instead of adding fragments to a partial one.
 						_fragmentedReplies[port.PortNumber][device] = null;
 						missingPerPort[port.PortNumber].Add(device);
 					}
@@ -410,12 +410,12 @@ namespace CalroFen
 		{
 			_firstAnswer = true;
 			_tTimeout.Start();
-			LogLine(LogLevel.Verbose,"starting " + _currentQuery.ToString());
+			LogLine(LogLevel.Trace,"starting " + _currentQuery.ToString());
 
 			// uint.MaxValue as the device number addresses the whole port. Otherwise only the
 			// single device is asked.
 			S3NetDPBWritePacket testPacket = new S3NetDPBWritePacket(_currentQuery.Port,
-				_currentQuery.QueryType == StateQuery.StateQueryType.Port ? uint.MaxValue : 
+				_currentQuery.QueryType == StateQuery.StateQueryType.QueryPort ? uint.MaxValue : 
 				_currentQuery.Device,
 				_currentQuery.QueryCommand == StateQuery.StateQueryCommand.Capabilites ? 
 				DPB_COMMAND_GET_CAPABILITIES_BIN : DPB_COMMAND_GET_INFO_BINXML,
@@ -457,30 +457,31 @@ namespace CalroFen
 			S3NetDPBReadReplyPacket rd = packet as S3NetDPBReadReplyPacket;
 			if (rd != null)
 			{
-                LogLine(LogLevel.Debug, "rcvd replypacket from device "
+                LogLine(LogLevel.Trace, "rcvd replypacket from device "
 					+ rd.Device + " - fragment " + rd.FragmentIndex + "/"
 					+ rd.NumFragments);
 
 				if ((rd.ErrorCode == RenteTia.ErrorCodes.NoError || 
 					rd.ErrorCode == RenteTia.ErrorCodes.MoreNotSet)
-					&& rd.Device < _fragmentedReplies[_currentQuery.Port].Length)
+					&& rd.Port < _fragmentedReplies.Length && _fragmentedReplies[rd.Port] != null
+					&& rd.Device < _fragmentedReplies[rd.Port].Length)
 				{
 					byte[] data = rd.Data;
 
-					// Fragments are stored by the port of the current query and the device number
-					// in the packet. The length check above keeps a device number outside the
-					// port's range from indexing past the array.
-					if (_fragmentedReplies[_currentQuery.Port][rd.Device] == null)
+					// Fragments are stored by the port and the device number in the packet. The
+					// checks above keep a port or device outside the node's range from indexing
+					// past the arrays.
+					if (_fragmentedReplies[rd.Port][rd.Device] == null)
 					{
-						_fragmentedReplies[_currentQuery.Port][rd.Device] = new FragmentedReply();
+						_fragmentedReplies[rd.Port][rd.Device] = new ReplyAssembly();
 					}
-					_fragmentedReplies[_currentQuery.Port][rd.Device].AddFragment(rd);
+					_fragmentedReplies[rd.Port][rd.Device].AddFragment(rd);
 
                     // MoreNotSet marks the last fragment. A NoError fragment means more will
                     // follow, so the timer keeps running and the same query stays active.
                     if (rd.ErrorCode == RenteTia.ErrorCodes.MoreNotSet)
                     {
-                        LogLine(LogLevel.Debug, " --> received last packet: triggering next query");
+                        LogLine(LogLevel.Trace, " --> received last packet: triggering next query");
                         Next();
                     }
                 }

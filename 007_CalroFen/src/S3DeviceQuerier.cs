@@ -33,7 +33,7 @@ namespace CalroFen
         private const uint DPB_COMMAND_GET_INFO_BINXML = 0x18;
         private const uint DPB_COMMAND_GET_CAPABILITIES_BIN = 0x14;
         //S3Net-Connection
-        private CalroFen.model.S3Node _node;
+        private S3Node _node;
         
 
         //UDP - variables for getting the DPB-Capabilities
@@ -59,7 +59,7 @@ namespace CalroFen
         /// These per-port arrays are indexed by PortNumber. Entries stay null for ports that are
         /// not in DPB mode or have no devices, so any access must check for null first.
         /// </summary>
-        private FragmentedReply[][] _fragmentedReplies;
+        private ReplyAssembly[][] _fragmentedReplies;
         private DPBCapabilities[][] _capabilities;
         private RXState _rxstate = RXState.Idle;
         private AutoResetEvent _areReplyFinished;
@@ -84,7 +84,7 @@ namespace CalroFen
         /// </summary>
         /// <param name="node">S3Node to read DPB capabilities and S3DPBDevices from</param>
         /// <param name="localIP">local IP address to use for communication with S3Node</param>
-        public S3DeviceQuerier(CalroFen.model.S3Node node, IPAddress localIP)
+        public S3DeviceQuerier(S3Node node, IPAddress localIP)
         {
             // The node's port list is copied into _dpbPorts below. Ports added to the node later
             // are never queried.
@@ -102,14 +102,14 @@ namespace CalroFen
 
             // Only DPB-mode ports that have devices are queried. The arrays below are still sized
             // by PortCount so that PortNumber can index them directly.
-            _dpbPorts = node.Ports.Where(p => p.PortMode == CalroFen.model.S3Port.S3PortMode.DPB && p.DeviceCount > 0).ToArray();
-            _fragmentedReplies = new FragmentedReply[node.PortCount][];
+            _dpbPorts = node.Ports.Where(p => p.PortMode == S3Port.S3PortMode.DPB && p.DeviceCount > 0).ToArray();
+            _fragmentedReplies = new ReplyAssembly[node.PortCount][];
             _capabilities = new DPBCapabilities[node.PortCount][];
             _missing = new bool[node.PortCount][];
 
             foreach (var p in _dpbPorts)
             {
-                _fragmentedReplies[p.PortNumber] = new FragmentedReply[p.DeviceCount];
+                _fragmentedReplies[p.PortNumber] = new ReplyAssembly[p.DeviceCount];
                 _capabilities[p.PortNumber] = new DPBCapabilities[p.DeviceCount];
                 _missing[p.PortNumber] = new bool[p.DeviceCount];
                 // Every device starts out missing, so the first binary info round asks all of
@@ -157,7 +157,7 @@ namespace CalroFen
                             // The receive is started before the send, so a fast reply is not
                             // missed.
                             IAsyncResult ar = _capState.Udp.BeginReceive(new AsyncCallback(ReceiveCallback), _capState);
-                            LogLine(LogLevel.Verbose, "Requesting Capabilities " + port.PortNumber.ToString() + "|" + o.ToString() + "-" + (o + numDev).ToString());
+                            LogLine(LogLevel.Trace, "Requesting Capabilities " + port.PortNumber.ToString() + "|" + o.ToString() + "-" + (o + numDev).ToString());
                             _capState.Udp.Send(packet.PacketBytes, packet.PacketBytes.Length, _capState.RemoteIPE);
                             //wait for udpreceive to return
                             bool signaled = _mre.WaitOne(TIMEOUT_CAPABILITIES);
@@ -185,23 +185,23 @@ namespace CalroFen
                                         // ParameterError reply with partial data causes a retry.
                                         if (rep.ErrorCode == RenteTia.ErrorCodes.NoError && rep.Capabilities.Length == numDev)
                                         {
-                                            LogLine(LogLevel.Verbose, "S3NetCapabiltiesReply - received all OK");
+                                            LogLine(LogLevel.Trace, "S3NetCapabiltiesReply - received all OK");
                                             success = true;
                                         }
                                     }
                                     else
                                     {
-                                        LogLine(LogLevel.Warning, "S3NetCapabiltiesReply does not match request.");
+                                        LogLine(LogLevel.Warn, "S3NetCapabiltiesReply does not match request.");
                                     }
                                 }
                                 else
                                 {
-                                    LogLine(LogLevel.Warning, "RX was signaled but reply packet is null.");
+                                    LogLine(LogLevel.Warn, "RX was signaled but reply packet is null.");
                                 }
                             }
                             else
                             {
-                                LogLine(LogLevel.Warning, "Timeout waiting for S3NetS3DPBReadReplyPacket");
+                                LogLine(LogLevel.Warn, "Timeout waiting for S3NetS3DPBReadReplyPacket");
                             }
                         }
                         catch (Exception e)
@@ -231,7 +231,7 @@ namespace CalroFen
                     {
                         if (_missing[port.PortNumber][d])
                         {
-                            LogLine(LogLevel.Verbose, "InfoByDevice - " + port.PortNumber.ToString() + "|" + d.ToString() + " - attempt " + attempts.ToString());
+                            LogLine(LogLevel.Trace, "InfoByDevice - " + port.PortNumber.ToString() + "|" + d.ToString() + " - attempt " + attempts.ToString());
                             // The reset and the state change must come before SendData. The
                             // handler thread can then only see replies meant for this request, and
                             // a signal left over from a previous device is dropped.
@@ -245,7 +245,7 @@ namespace CalroFen
                             bool timeout = !_areReplyFinished.WaitOne(TIMEOUT_BINARY_INFO);
                             if (timeout)
                             {
-                                LogLine(LogLevel.Warning, "InfoByDevice - " + port.PortNumber.ToString() + "|" + d.ToString() + " - timed out after " + TIMEOUT_BINARY_INFO + "ms");
+                                LogLine(LogLevel.Warn, "InfoByDevice - " + port.PortNumber.ToString() + "|" + d.ToString() + " - timed out after " + TIMEOUT_BINARY_INFO + "ms");
                             }
                         }
                     }
@@ -276,20 +276,20 @@ namespace CalroFen
         /// </summary>
         private void CheckReplies()
         {
-            LogLine(LogLevel.Verbose, "checking replies:");
+            LogLine(LogLevel.Trace, "checking replies:");
             foreach (var port in _dpbPorts)
             {
                 for (uint d = 0; d < _fragmentedReplies[port.PortNumber].Length; d++)
                 {
-                    FragmentedReply frag = _fragmentedReplies[port.PortNumber][d];
+                    ReplyAssembly frag = _fragmentedReplies[port.PortNumber][d];
                     if (frag == null)
                     {
-                        LogLine(LogLevel.Verbose, "  " + port.PortNumber.ToString() + "|" + d.ToString() + ": null");
+                        LogLine(LogLevel.Trace, "  " + port.PortNumber.ToString() + "|" + d.ToString() + ": null");
                     }
                     else if (!frag.LockCompleted())
                     {
                         //delete because uncompleted
-                        LogLine(LogLevel.Verbose, "  " + port.PortNumber.ToString() + "|" + d.ToString() + ": uncompleted/error -> dropping");
+                        LogLine(LogLevel.Trace, "  " + port.PortNumber.ToString() + "|" + d.ToString() + ": uncompleted/error -> dropping");
                         frag.Dispose();
                         _fragmentedReplies[port.PortNumber][d] = null;
                     }
@@ -307,7 +307,7 @@ namespace CalroFen
             {
                 for (byte d = 0; d < port.DeviceCount; d++)
                 {
-                    FragmentedReply frag = _fragmentedReplies[port.PortNumber][d];
+                    ReplyAssembly frag = _fragmentedReplies[port.PortNumber][d];
                     // A device is only created when both its capabilities and a completed binary
                     // info reply are present. Any other case is logged and skipped.
                     if (frag != null && frag.LockCompleted() && _capabilities[port.PortNumber][d] != null)
@@ -316,7 +316,7 @@ namespace CalroFen
                         S3DPBDevice dpbdev =  S3DPBDevice.Create(port, d , _capabilities[port.PortNumber][d], _fragmentedReplies[port.PortNumber][d].Reply);
                         if (dpbdev != null)
                         {
-                            LogLine(LogLevel.Verbose, "Created device " + port.PortNumber.ToString() + "|" + d.ToString() + ": " + dpbdev.ProductType);
+                            LogLine(LogLevel.Trace, "Created device " + port.PortNumber.ToString() + "|" + d.ToString() + ": " + dpbdev.ProductType);
                             // add/save dpbdevice
                             if (port.DPBProperties != null)
                             {
@@ -331,12 +331,12 @@ namespace CalroFen
                         }
                         else
                         {
-                            LogLine(LogLevel.Warning, "creating device " + port.PortNumber.ToString() + "|" + d.ToString() + " failed.");
+                            LogLine(LogLevel.Warn, "creating device " + port.PortNumber.ToString() + "|" + d.ToString() + " failed.");
                         }
                     }
                     else
                     {
-                        LogLine(LogLevel.Warning, "could not create device " + port.PortNumber.ToString() + "|" + d.ToString() + " due to missing information");
+                        LogLine(LogLevel.Warn, "could not create device " + port.PortNumber.ToString() + "|" + d.ToString() + " due to missing information");
                     }
                 }
             }
@@ -376,12 +376,12 @@ namespace CalroFen
                     S3NetDPBCapabilitiesReplyPacket cr = (S3NetDPBCapabilitiesReplyPacket)packet;
                     if (cr.ErrorCode == RenteTia.ErrorCodes.NoError)
                     {
-                        LogLine(LogLevel.Verbose, "S3CapabilitiesReply - received full answer");
+                        LogLine(LogLevel.Trace, "S3CapabilitiesReply - received full answer");
                         _lastReply = cr;
                     }
                     else if (cr.ErrorCode == RenteTia.ErrorCodes.ParameterError)
                     {
-                        LogLine(LogLevel.Verbose, "S3CapabilitiesReply - Parameter Error");
+                        LogLine(LogLevel.Trace, "S3CapabilitiesReply - Parameter Error");
                         // A ParameterError reply is kept only when it carries some capabilities.
                         // Otherwise _lastReply stays null and Query logs a null reply.
                         if (cr.Capabilities != null && cr.Capabilities.Length > 0)
@@ -391,7 +391,7 @@ namespace CalroFen
                     }
                     else
                     {
-                        LogLine(LogLevel.Warning, "S3CapabiltiesReply - Error:" + cr.ErrorCodeRAW.ToString());
+                        LogLine(LogLevel.Warn, "S3CapabiltiesReply - Error:" + cr.ErrorCodeRAW.ToString());
                     }
                 }
                 else _lastReply = null; // ignore any other packets
@@ -407,7 +407,7 @@ namespace CalroFen
             // Error state => ignore anything
             if (_rxstate == RXState.Error)
             {
-                LogLine(LogLevel.Verbose, "rx error state - ignoring packet");
+                LogLine(LogLevel.Trace, "rx error state - ignoring packet");
                 return;
             }
             // Write/DPB Command Reply received
@@ -419,12 +419,12 @@ namespace CalroFen
                 {
                     if (p.ErrorCode == RenteTia.ErrorCodes.NoError)
                     {
-                        LogLine(LogLevel.Verbose, "node acked write reply - changing to RXReplies");
+                        LogLine(LogLevel.Trace, "node acked write reply - changing to RXReplies");
                         _rxstate = RXState.RXReplies;
                     }
                     else
                     {
-                        LogLine(LogLevel.Warning, "node replied with error " + p.ErrorCode.ToString());
+                        LogLine(LogLevel.Warn, "node replied with error " + p.ErrorCode.ToString());
                         _rxstate = RXState.Error;
                         // Setting the event wakes Query at once instead of making it wait out the
                         // timeout.
@@ -433,7 +433,7 @@ namespace CalroFen
                 }
                 else
                 {
-                    LogLine(LogLevel.Warning, "unexpected write reply in state " + _rxstate.ToString() + ". Going to idle state");
+                    LogLine(LogLevel.Warn, "unexpected write reply in state " + _rxstate.ToString() + ". Going to idle state");
                     // A write reply in any other state also puts the handler into Error.
                     _rxstate = RXState.Error;
                 }
@@ -446,7 +446,7 @@ namespace CalroFen
                 {
                     uint device = p.Device;
                     uint port = p.Port;
-                    LogLine(LogLevel.Verbose, "received read reply from " + port + "|" + device + " - fragment " + p.FragmentIndex + "/" + p.NumFragments);
+                    LogLine(LogLevel.Trace, "received read reply from " + port + "|" + device + " - fragment " + p.FragmentIndex + "/" + p.NumFragments);
                     if (p.ErrorCode == RenteTia.ErrorCodes.NoError || p.ErrorCode == RenteTia.ErrorCodes.LastFragment)
                     {
                         //ignore replies from non-existant ports/devices
@@ -454,13 +454,13 @@ namespace CalroFen
                         {
                             //first fragment - create new Fragmented
                             if (_fragmentedReplies[port][device] == null)
-                                _fragmentedReplies[port][device] = new FragmentedReply();
+                                _fragmentedReplies[port][device] = new ReplyAssembly();
                             _fragmentedReplies[port][device].AddFragment(p);
                             // Only the LastFragment error code ends a device's reply. Completeness
                             // is checked afterwards, in CheckReplies.
                             if (p.ErrorCode == RenteTia.ErrorCodes.LastFragment)
                             {
-                                LogLine(LogLevel.Verbose, "received last packet - RX finished");
+                                LogLine(LogLevel.Trace, "received last packet - RX finished");
                                 _rxstate = RXState.Finished;
                                 _areReplyFinished.Set();
                             }
@@ -472,14 +472,14 @@ namespace CalroFen
                     }
                     else
                     {
-                        LogLine(LogLevel.Warning, "node replied with error " + p.ErrorCode.ToString());
+                        LogLine(LogLevel.Warn, "node replied with error " + p.ErrorCode.ToString());
                         _rxstate = RXState.Error;
                         _areReplyFinished.Set();
                     }
                 }
                 else
                 {
-                    LogLine(LogLevel.Warning, "unexpected read reply in state " + _rxstate.ToString());
+                    LogLine(LogLevel.Warn, "unexpected read reply in state " + _rxstate.ToString());
                 }
             }
             else

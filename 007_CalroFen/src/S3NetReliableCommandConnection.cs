@@ -7,6 +7,7 @@ using ZensaTra.Network;
 using ZensaTra.Network.RenteTia.Packets;
 using ZensaTra.Network.RenteTia;
 using ZensaTra.DPB;
+using CalroFen.model;
 
 
 namespace CalroFen
@@ -40,7 +41,7 @@ namespace CalroFen
         //low level udp
         private UdpClient _udp;
         private IPEndPoint _ipeRemote;
-        private CalroFen.model.S3Node _node;
+        private S3Node _node;
 
 
 
@@ -79,7 +80,7 @@ namespace CalroFen
         private AutoResetEvent _areRxWrite;
         private AutoResetEvent _areRxReply;
 
-        private FragmentedReply _fragReply;
+        private ReplyAssembly _fragReply;
 
         /// <summary>
         /// max number of retries for each fragment
@@ -112,7 +113,7 @@ namespace CalroFen
             _currentCommand = new CurrentCommandStruct { device = device, port = port, opCode = command };
             if (_fragReply != null)
                 _fragReply.Dispose();
-            _fragReply = new FragmentedReply();
+            _fragReply = new ReplyAssembly();
             _replyData = null;                
             _lastCommandSuccess = false;
             _areRxReply.Reset();
@@ -185,7 +186,7 @@ namespace CalroFen
                     // The event is reset before each send, so a late ack from an earlier send
                     // cannot be taken as this send's ack.
                     _areRxWrite.Reset();
-                    LogLine(LogLevel.Verbose, "sending s3net packet: " + p.ToString());
+                    LogLine(LogLevel.Trace, "sending s3net packet: " + p.ToString());
                     _udp.Send(p.PacketBytes, p.PacketBytes.Length, _ipeRemote);
                     // A mismatched or failed ack also sets the event. _lastCommandSuccess is what
                     // tells a real acknowledgement apart from those.
@@ -193,18 +194,18 @@ namespace CalroFen
 
                     if (!success)
                     {
-                        LogLine(LogLevel.Warning, "Write Packet " + i + "/" + n + " timed out. Retrying " + attempts + ".");
+                        LogLine(LogLevel.Warn, "Write Packet " + i + "/" + n + " timed out. Retrying " + attempts + ".");
                     }
                     else if (!_lastCommandSuccess)
                     {
-                        LogLine(LogLevel.Warning, "Write Packet " + i + "/" + n + " failed. Retrying " + attempts + ".");
+                        LogLine(LogLevel.Warn, "Write Packet " + i + "/" + n + " failed. Retrying " + attempts + ".");
                     }
                     else //WriteCommandSuccessful => continue sending
                     {
-                        LogLine(LogLevel.Verbose, "Write Packet " + i + "/" + n + " acked by node.");
+                        LogLine(LogLevel.Trace, "Write Packet " + i + "/" + n + " acked by node.");
                         writeOK = true;
                     }
-                } while (!writeOK && (attempts++ < DEFAULT_RETRIES));
+                } while (!writeOK && (attempts++ < _maxRetries));
                 // end of i-th package/attempt to write i-th package
                 
                 // return failure if write for i-th package fails even with retries
@@ -251,7 +252,7 @@ namespace CalroFen
                     // After Close, _udp is null. The resulting NullReferenceException is not one
                     // of the exceptions caught below.
                     buffer = _udp.Receive(ref ipe);
-                    LogLine(LogLevel.Verbose, "RxLoop: Received udp packet with length " + buffer.Length + " from " + ipe.Address.ToString());
+                    LogLine(LogLevel.Trace, "RxLoop: Received udp packet with length " + buffer.Length + " from " + ipe.Address.ToString());
                 }
                 catch (SocketException se)
                 {
@@ -278,7 +279,7 @@ namespace CalroFen
                     S3NetPacket packet = S3NetPacket.Parse(buffer);
                     if (packet == null)
                     {
-                        LogLine(LogLevel.Warning, "RxLoop: could not parse S3Net packet. Ignoring.");
+                        LogLine(LogLevel.Warn, "RxLoop: could not parse S3Net packet. Ignoring.");
                     }
                     else
                     {
@@ -288,7 +289,7 @@ namespace CalroFen
                             // only accept this while waiting for write reply
                             if (_state == ConnStates.WaitForWriteReply)
                             {
-                                LogLine(LogLevel.Verbose, "RxLoop: received WriteReply");
+                                LogLine(LogLevel.Trace, "RxLoop: received WriteReply");
                                 // only accept matching replies
                                 S3NetDPBWriteReplyPacket p = (S3NetDPBWriteReplyPacket)packet;
                                 // Only the low 14 bits are compared, which strips the mode bits
@@ -296,17 +297,17 @@ namespace CalroFen
                                 if (p.Port != _currentCommand.port || p.Device != _currentCommand.device ||
                                     (p.DPBCommand & 0x3FFF) != (uint)_currentCommand.opCode)
                                 {
-                                    LogLine(LogLevel.Warning, "RxLoop: write reply does not match command.");
+                                    LogLine(LogLevel.Warn, "RxLoop: write reply does not match command.");
                                     _lastCommandSuccess = false;
                                 }
                                 else if (p.ErrorCode != RenteTia.ErrorCodes.NoError && p.ErrorCode != RenteTia.ErrorCodes.LastFragment)
                                 {
-                                    LogLine(LogLevel.Warning, "RxLoop: write reply has error " + p.ErrorCode.ToString());
+                                    LogLine(LogLevel.Warn, "RxLoop: write reply has error " + p.ErrorCode.ToString());
                                     _lastCommandSuccess = false;
                                 }
                                 else
                                 {
-                                    LogLine(LogLevel.Verbose, "RxLoop: write reply OK");
+                                    LogLine(LogLevel.Trace, "RxLoop: write reply OK");
                                     _lastCommandSuccess = true;
                                     // Read replies are only accepted after a matching, clean write
                                     // ack. Before that they are logged and dropped.
@@ -316,7 +317,7 @@ namespace CalroFen
                             }
                             else
                             {
-                                LogLine(LogLevel.Warning, "RxLoop: received WriteReply in wrong state = " + _state.ToString());
+                                LogLine(LogLevel.Warn, "RxLoop: received WriteReply in wrong state = " + _state.ToString());
                             }
                         }
                         else if (packet is S3NetDPBReadReplyPacket)
@@ -326,12 +327,12 @@ namespace CalroFen
                             if (_state == ConnStates.WaitForReadReply)
                             {
                                 S3NetDPBReadReplyPacket p = (S3NetDPBReadReplyPacket)packet;
-                                LogLine(LogLevel.Verbose, "RxLoop: received ReadReply " + p.Port + "|" + p.Device + " - fragment " + p.FragmentIndex + "/" + p.NumFragments + " - ErrorCode = " + p.ErrorCode.ToString());
+                                LogLine(LogLevel.Trace, "RxLoop: received ReadReply " + p.Port + "|" + p.Device + " - fragment " + p.FragmentIndex + "/" + p.NumFragments + " - ErrorCode = " + p.ErrorCode.ToString());
                                 // check if command matches
                                 if (p.Port != _currentCommand.port || p.Device != _currentCommand.device ||
                                     (p.DPBCommand & 0x3FFF) != (uint)_currentCommand.opCode)
                                 {
-                                    LogLine(LogLevel.Warning, "RxLoop: read reply does not match command. Ignored.");
+                                    LogLine(LogLevel.Warn, "RxLoop: read reply does not match command. Ignored.");
                                     // A mismatched read reply does not set the event, so
                                     // SendCommand keeps waiting for the right one until its
                                     // timeout.
@@ -339,13 +340,13 @@ namespace CalroFen
                                 }
                                 else if (p.ErrorCode != RenteTia.ErrorCodes.NoError && p.ErrorCode != RenteTia.ErrorCodes.LastFragment)
                                 {
-                                    LogLine(LogLevel.Warning, "RxLoop: read reply has error " + p.ErrorCode.ToString());
+                                    LogLine(LogLevel.Warn, "RxLoop: read reply has error " + p.ErrorCode.ToString());
                                     _lastCommandSuccess = false;
                                     _areRxReply.Set();
                                 }
                                 else
                                 {
-                                    LogLine(LogLevel.Verbose, "RxLoop: read reply OK. Data Length = " + p.Data.Length);
+                                    LogLine(LogLevel.Trace, "RxLoop: read reply OK. Data Length = " + (p.Data?.Length ?? 0));
                                     // we're done if we got all the data in one packet
                                     if (p.NumFragments == 1)
                                     {
@@ -355,7 +356,7 @@ namespace CalroFen
                                     }
                                     else
                                     {
-                                        // add to FragmentedReply - signal if complete
+                                        // add to ReplyAssembly - signal if complete
                                         _fragReply.AddFragment(p);
                                         // The last fragment is recognised by either the
                                         // LastFragment code or the final index. If the set is
@@ -377,7 +378,7 @@ namespace CalroFen
                             }
                             else
                             {
-                                LogLine(LogLevel.Warning, "RxLoop: received ReadReply in wrong state = " + _state.ToString());
+                                LogLine(LogLevel.Warn, "RxLoop: received ReadReply in wrong state = " + _state.ToString());
                             }
                         }
                     }

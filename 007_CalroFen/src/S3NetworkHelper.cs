@@ -33,7 +33,22 @@ namespace CalroFen
                 // Any previous connection is closed before a new one is opened, so only one
                 // receive handler stays subscribed. A null interface throws here.
                 _s3net = new RenteTia(_networkInterface.IP, true, false);
+                if (_broadcastEndpoint != null) _s3net.BroadcastEndpoint = _broadcastEndpoint;
                 _s3net.PacketReceivedEvent += PacketReceivedHandler;
+            }
+        }
+
+        private IPEndPoint _broadcastEndpoint;
+        /// <summary>
+        /// Where node discovery is broadcast; null keeps the S3Net broadcast.
+        /// </summary>
+        public IPEndPoint BroadcastEndpoint
+        {
+            get => _s3net?.BroadcastEndpoint ?? _broadcastEndpoint;
+            set
+            {
+                _broadcastEndpoint = value;
+                if (_s3net != null && value != null) _s3net.BroadcastEndpoint = value;
             }
         }
 

@@ -1,4 +1,5 @@
 using ZensaTra.DPB;
+using ZensaTra.Network.RenteTia;
 
 namespace CalroFen.model
 {
@@ -46,7 +47,7 @@ namespace CalroFen.model
         {
             S3DPBDevice dev = null;
 
-            string productType = InfoByteParser.GetInfoAsString(info, InfoBytes.InfoIDs.ProductString);
+            string productType = DPBInfoByteParser.GetInfoAsString(info, DPBInfoByteParser.InfoIDs.ProductString);
             if (productType != null)
             {
                 dev = new S3DPBDevice(port, ttl, productType, cap, info);

@@ -253,7 +253,7 @@ namespace CalroFen.model
                 // Unlike the names, Opmode and FirmwareVersion have no fallback, so a missing
                 // attribute throws out of Refresh.
                 OpMode = OpMode.GetOpModeFromDescription(node.Attribute("Opmode").Value);
-                FirmwareVersion = CalroFen.FirmwareVersion.Parse(node.Attribute("FirmwareVersion").Value);
+                FirmwareVersion = FirmwareVersion.Parse(node.Attribute("FirmwareVersion").Value);
                 foreach (var nodePort in node.Elements("Port"))
                 {
                     int portNr = (int)nodePort.Attribute("Number");
@@ -276,20 +276,20 @@ namespace CalroFen.model
             {
                 switch (res.ParameterID)
                 {
-                    case NodeParameterIDs.LONGNAME:
+                    case NodeParameterIDs.LongName:
                         if (res.HasValue) LongName = (string)res.Value;
                         break;
-                    case NodeParameterIDs.SHORTNAME:
+                    case NodeParameterIDs.ShortName:
                         if (res.HasValue) ShortName = (string)res.Value;
                         break;
-                    case NodeParameterIDs.FIRMWAREVERSION:
+                    case NodeParameterIDs.DeviceVersion:
                         if (res.HasValue)
                         {
                             NodeFirmwareVersion version = (NodeFirmwareVersion)res.Value;
                             FirmwareVersion = new FirmwareVersion(version.Major, version.Minor, version.Revision);
                         }
                         break;
-                    case NodeParameterIDs.OPMODE:
+                    case NodeParameterIDs.OperationMode:
                         if (res.HasValue)
                         {
                             byte opModeNr = (byte)res.Value;
@@ -298,7 +298,7 @@ namespace CalroFen.model
                             if(OpMode.OpModeNr != opModeNr) OpMode = OpMode.GetOpModeFromNr(opModeNr);
                         }
                         break;
-                    case NodeParameterIDs.IP:
+                    case NodeParameterIDs.IPAddress:
                         if (res.HasValue)
                         {
                             uint ip = (uint)res.Value;
@@ -313,16 +313,16 @@ namespace CalroFen.model
                             IP = new IPAddress(tmpIP);
                         }
                         break;
-                    case NodeParameterIDs.SUBNETMASK:
+                    case NodeParameterIDs.SubnetMask:
                         if (res.HasValue) SubnetMask = (byte)res.Value;
                         break;
-                    case NodeParameterIDs.UPTIME:
+                    case NodeParameterIDs.Uptime:
                         if (res.HasValue) Uptime = (uint)res.Value;
                         break;
-                    case NodeParameterIDs.CPUTEMPERATURE:
+                    case NodeParameterIDs.CPUTemperature:
                         if (res.HasValue) CPUTemperature = (float)res.Value;
                         break;
-                    case NodeParameterIDs.MANUALCOLOR:
+                    case NodeParameterIDs.ManualRGBValues:
                         if (res.HasValue)
                         {
                             uint rgbReading = (uint)res.Value;
@@ -333,7 +333,7 @@ namespace CalroFen.model
                             ManualB = (byte)(rgbReading & 0xFF);
                         }
                         break;
-                    case NodeParameterIDs.SERIALNUMBER:
+                    case NodeParameterIDs.Serial:
                         if (res.HasValue) Serial = (uint)res.Value;
                         break;
                 }
@@ -370,7 +370,7 @@ namespace CalroFen.model
                         Mode = xNode.Attribute("Mode") == null ? "" : xNode.Attribute("Mode").Value,
                         MAC = ParseMAC(xNode),
                         OpMode = OpMode.GetOpModeFromDescription(xNode.Attribute("Opmode").Value),
-                        FirmwareVersion = CalroFen.FirmwareVersion.Parse(xNode.Attribute("FirmwareVersion").Value),
+                        FirmwareVersion = FirmwareVersion.Parse(xNode.Attribute("FirmwareVersion").Value),
                     };
                     foreach(var xmlPort in xNode.Elements("Port"))
                     {
@@ -698,7 +698,7 @@ namespace CalroFen.model
             {
                 switch (res.ParameterAddress.ParameterID)
                 {
-                    case PortParameterIDs.STARTUNIVERSE:
+                    case PortParameterIDs.ArtNetUniverse:
                         if (res.HasValue)
                         {
                             // The start universe reply sets both the Art-Net universe and
@@ -707,17 +707,17 @@ namespace CalroFen.model
                             StartUniverse = ArtNetUniverse;
                         }
                         break;
-                    case PortParameterIDs.SACNUNIVERSE:
+                    case PortParameterIDs.sACNUniverse:
                         if (res.HasValue) SACNUniverse = (ushort)res.Value;
                         break;
-                    case PortParameterIDs.COMBINEMODE:
+                    case PortParameterIDs.CombineMode:
                         if (res.HasValue)
                         {
                             byte combMode = (byte)res.Value;
                             if (CombineMode.CombineModeNr != combMode) CombineMode = CombineMode.GetCombineModeFromNr(combMode);
                         }
                         break;
-                    case PortParameterIDs.STARTCHANNEL:
+                    case PortParameterIDs.StartChannel:
                         if (res.HasValue) StartChannel = (ushort)res.Value;
                         break;
                     default:
@@ -866,37 +866,35 @@ namespace CalroFen.model
 
             switch (setting.ParameterAddress.ParameterID)
             {
-                case PortParameterIDs.DPBUNIVERSECURRENT:
+                case PortParameterIDs.UniverseCurrent:
                     if (setting.HasValue) this.UniverseCurrent = (byte)setting.Value;
                     break;
-                case PortParameterIDs.DPBDEVICEFOUND:
+                case PortParameterIDs.DevicesFound:
                     // Setting the found count here also resets Devices to that many empty entries.
                     if (setting.HasValue) this.DevicesFound = (byte)setting.Value;
                     break;
-                case PortParameterIDs.DPBDEVICEUSED:
+                case PortParameterIDs.DevicesPatched:
                     if (setting.HasValue) this.DevicesPatched = (byte)setting.Value;
                     break;
-                case PortParameterIDs.DPBCURRENTACTUAL:
+                case PortParameterIDs.CurrentActual:
                     if (setting.HasValue) this.CurrentActual = (UInt16)setting.Value;
                     break;
-                case PortParameterIDs.DPBCURRENTMAX:
+                case PortParameterIDs.CurrentMaximum:
                     if (setting.HasValue) this.CurrentMaximum = (UInt16)setting.Value;
                     break;
-                case PortParameterIDs.DPBSPEEDACTUAL:
+                case PortParameterIDs.SpeedCurrent:
                     if (setting.HasValue)
                     {
                         byte speedNr = (byte)setting.Value;
                         this.SpeedCurrent = DPBSpeed.GetFromNr(speedNr);
                     }
                     break;
-                case PortParameterIDs.DPBSPEEDMAX:
+                case PortParameterIDs.SpeedMaximum:
                     if (setting.HasValue)
                     {
                         byte speedNr = (byte)setting.Value;
                         SpeedMaximum = DPBSpeed.GetFromNr(speedNr);
                     }
-                    break;
-                case PortParameterIDs.DPBPRESENCE:
                     break;
             }
         }
@@ -941,14 +939,14 @@ namespace CalroFen.model
         {
             switch (setting.ParameterAddress.ParameterID)
             {
-                case PortParameterIDs.POWERACTIVE:
+                case PortParameterIDs.PowerActive:
                     // Any nonzero byte counts as active.
                     if (setting.HasValue) this.PowerActive = (byte)setting.Value > 0;
                     break;
-                case PortParameterIDs.POWERVOLTAGE:
+                case PortParameterIDs.OutputVoltage:
                     if (setting.HasValue) this.OutputVoltage = (float)setting.Value;
                     break;
-                case PortParameterIDs.POWERCURRENT:
+                case PortParameterIDs.OutputCurrent:
                     if (setting.HasValue) this.OutputCurrent = (float)setting.Value;
                     break;
             }
