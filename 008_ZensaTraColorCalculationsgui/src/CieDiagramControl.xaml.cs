@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -211,8 +212,9 @@ namespace ZensaTra.ColorCalculations.gui
         {
             InitializeComponent();
 
-            // Own model for own instance
+            // Own model for own instance, drawn by the elements layer
             _model = (CieDiagramModel)Resources["MODEL"];
+            _ctrlElements.Model = _model;
 
             // Combine transforms
             _tg = new TransformGroup();
@@ -347,10 +349,11 @@ namespace ZensaTra.ColorCalculations.gui
                 // Captured so move and up events still arrive when the pointer leaves the control
                 // during a drag.
                 Mouse.Capture(this);
-                foreach (Elements.CieElement l in _model.Elements)
+                foreach (Elements.CieElement l in _model.Elements.Where(el => el.IsVisible))
                 {
-                    // IsHit returns the element to move, or null. The first hit in model order
-                    // wins. If nothing is hit, _movingElement ends as null.
+                    // IsHit returns the element to move, or null. The first hit among the visible
+                    // elements, in model order, wins. If nothing is hit, _movingElement ends as
+                    // null.
                     if ((_movingElement = l.IsHit(_ptMouseDownCie)) != null)
                     {
                         _elementHit = true;
@@ -415,8 +418,8 @@ namespace ZensaTra.ColorCalculations.gui
             {
                 // Hit points over elements under mouse-move
                 bool isHit = false;
-                // Hover feedback only. Nothing is selected here.
-                foreach (Elements.CieElement l in _model.Elements)
+                // Hover feedback only, over visible elements. Nothing is selected here.
+                foreach (Elements.CieElement l in _model.Elements.Where(el => el.IsVisible))
                 {
                     if (l.IsHit(ptCieMouse) != null)
                     {
@@ -629,6 +632,9 @@ namespace ZensaTra.ColorCalculations.gui
             // grows.
             _trScale.ScaleX = 0.61 / Scale;
             _trScale.ScaleY = 0.61 / Scale;
+            // The elements layer draws with the same scale and origin.
+            _ctrlElements.Scale = Scale;
+            _ctrlElements.Origin = Origin;
         }
         /// <summary>
         /// Private helper function that coerces the origin_x and origin_y position
