@@ -44,11 +44,11 @@ namespace ZensaTra.GuiComponents
 
         public static readonly DependencyProperty TopRightCornerXProperty = DependencyProperty.Register(
             "TopRightCornerX", typeof(double),
-            typeof(PerspectiveZoomableBitmapControl), new FrameworkPropertyMetadata((double) 30));
+            typeof(PerspectiveZoomableBitmapControl), new FrameworkPropertyMetadata((double) 200));
 
         public static readonly DependencyProperty TopRightCornerYProperty = DependencyProperty.Register(
             "TopRightCornerY", typeof(double),
-            typeof(PerspectiveZoomableBitmapControl), new FrameworkPropertyMetadata((double) 200));
+            typeof(PerspectiveZoomableBitmapControl), new FrameworkPropertyMetadata((double) 30));
 
         public static readonly DependencyProperty BottomRightCornerXProperty = DependencyProperty.Register(
             "BottomRightCornerX", typeof(double),
@@ -154,6 +154,8 @@ namespace ZensaTra.GuiComponents
             PerspectiveZoomableBitmapControl zbCtrl = d as PerspectiveZoomableBitmapControl;
             if (zbCtrl != null)
             {
+                zbCtrl.image.Source = Helper.BitmapSourceHelper.ToBitmapSource(e.NewValue as Bitmap);
+                zbCtrl.ResetTrapezoid(e.NewValue as Bitmap);
                 zbCtrl.ZoomFit();
             }
         }

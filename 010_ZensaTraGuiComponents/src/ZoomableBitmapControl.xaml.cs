@@ -71,6 +71,7 @@ namespace ZensaTra.GuiComponents
             ZoomableBitmapControl zbCtrl = d as ZoomableBitmapControl;
             if (zbCtrl != null)
             {
+                zbCtrl.image.Source = Helper.BitmapSourceHelper.ToBitmapSource(e.NewValue as Bitmap);
                 zbCtrl.ZoomFit();
             }
         }
