@@ -45,8 +45,10 @@ namespace ZensaTra.Scheduler
 
             InitializeComponent();
 
-            // Done after InitializeComponent because timeEditor exists only then.
+            // Done after InitializeComponent because timeEditor and the radio buttons exist only
+            // then.
             timeEditor.Time = tb.Timing;
+            rbTypeRnd.IsChecked = tb.IsRandom;
         }
 
         private void OKClickHandler(object sender, RoutedEventArgs e)

@@ -54,9 +54,10 @@ namespace ZensaTra.Scheduler
             }
 
             List<ScheduledEntry> schedEntryList = _flatList.First.Value.GeneratePlaylist();
-            // The returned filler is the block's first filler entry; First throws if the active
-            // block has none.
-            ITimeBlockEntry first = _flatList.First.Value.TimeBlock.Entries.First(entry => entry.IsFiller);
+            // The returned entry plays until the first hard start: the block's first filler entry,
+            // or its first entry where it has no filler.
+            ITimeBlockEntry first = _flatList.First.Value.TimeBlock.Entries.FirstOrDefault(entry => entry.IsFiller)
+                ?? _flatList.First.Value.TimeBlock.Entries.First();
 
             now = DateTime.Now;
 
@@ -117,7 +118,7 @@ namespace ZensaTra.Scheduler
         /// Builds a timeline of non-overlapping periods, each owned by the highest-priority block
         /// active in it.
         /// </summary>
-        LinkedList<PlayingPeriod> Calculate24hPlayingPeriods(DateTime date)
+        internal LinkedList<PlayingPeriod> Calculate24hPlayingPeriods(DateTime date)
         {
             Debug.WriteLine("Scheduler: calculating 24h period for " + date);
             List<PlayTime> orderedList = new List<PlayTime>();
@@ -130,10 +131,11 @@ namespace ZensaTra.Scheduler
                 current = date.AddDays(day);
                 foreach (TimeBlock tb in _timeBlocks)
                 {
-                    // Only starts up to one day after date are kept, so a 24h window is covered.
+                    // Only starts up to one day after date are kept, so a 24h window is covered. A
+                    // block with no further start or end (MinValue) takes no part.
                     DateTime start = tb.Timing.NextStart(current);
                     DateTime end = tb.Timing.NextEnd(current);
-                    if ((start - date).TotalDays <= 1)
+                    if (start != DateTime.MinValue && end != DateTime.MinValue && (start - date).TotalDays <= 1)
                     {
                         PlayTime pt = new PlayTime();
                         pt.Date = start;

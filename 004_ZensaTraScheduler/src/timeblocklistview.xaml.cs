@@ -57,6 +57,7 @@ namespace ZensaTra.Scheduler
 					{
 						t.Name = tbed.TimeBlockName;
 						t.Priority = tbed.Priority;
+						t.IsRandom = tbed.IsRandomTimeBlock;
 						t.Timing = tbed.Time;
 					}
 				}

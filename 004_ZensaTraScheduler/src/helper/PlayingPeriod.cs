@@ -55,7 +55,7 @@ namespace ZensaTra.Scheduler.helper
                     }
                     else
                     {
-                        playlist.Add(new ScheduledEntry(currentTime, currEntry, 0));
+                        playlist.Add(new ScheduledEntry(currentTime, currEntry));
                         currentTime = currentTime.AddMilliseconds(currEntry.PlayLength);
                     }
                     currIndex = nextIndex;
