@@ -87,14 +87,14 @@ namespace ZensaTra.Ticker
                     int bmppos = pixel.Position.Y * bmpData.Stride + pixel.Position.X * 3;
                     // The guards keep Channel+2 inside a 513-byte universe array.
                     if (pixel.Type == sspatch.LEDType.RGB && pixel.Channel < 511) {   //igrnore faulty values
-                        // Bytes are written as R, G, B. The BGR branch writes the same order.
+                        // Bytes are written as R, G, B; the BGR branch writes B, G, R.
                         bufferuni[pixel.Channel] = bmpData.Data[bmppos + 2];
 		                bufferuni[pixel.Channel + 1] = bmpData.Data[bmppos + 1];
 		                bufferuni[pixel.Channel + 2] = bmpData.Data[bmppos];
 	                } else if(pixel.Type == sspatch.LEDType.BGR && pixel.Channel < 510) {
-                        bufferuni[pixel.Channel] = bmpData.Data[bmppos + 2];
+                        bufferuni[pixel.Channel] = bmpData.Data[bmppos];
 		                bufferuni[pixel.Channel + 1] = bmpData.Data[bmppos + 1];
-		                bufferuni[pixel.Channel + 2] = bmpData.Data[bmppos];
+		                bufferuni[pixel.Channel + 2] = bmpData.Data[bmppos + 2];
 	                } else if(pixel.Channel < 513) {
 		                bufferuni[pixel.Channel] = ConvertRGBToMonochrome(bmpData.Data, bmppos);
 	                }
@@ -121,9 +121,9 @@ namespace ZensaTra.Ticker
 		                buffer[pixel.Universe][pixel.Channel + 1] = bmpData.Data[bmppos + 1];			
 		                buffer[pixel.Universe][pixel.Channel + 2] = bmpData.Data[bmppos];
 	                } else if(pixel.Type == sspatch.LEDType.BGR && pixel.Channel < 510) {
-                        buffer[pixel.Universe][pixel.Channel] = bmpData.Data[bmppos + 2];
+                        buffer[pixel.Universe][pixel.Channel] = bmpData.Data[bmppos];
 		                buffer[pixel.Universe][pixel.Channel + 1] = bmpData.Data[bmppos + 1];			
-		                buffer[pixel.Universe][pixel.Channel + 2] = bmpData.Data[bmppos];
+		                buffer[pixel.Universe][pixel.Channel + 2] = bmpData.Data[bmppos + 2];
 	                } else if(pixel.Channel < 513) {
 		                buffer[pixel.Universe][pixel.Channel] = ConvertRGBToMonochrome(bmpData.Data, bmppos);
 	                }
@@ -175,9 +175,9 @@ namespace ZensaTra.Ticker
                     }
                     else if (pixel.Type == sspatch.LEDType.BGR && pixel.Channel < 510)
                     {
-                        values[pixel.Channel] = bmp.Data[pos + 2];
+                        values[pixel.Channel] = bmp.Data[pos];
                         values[pixel.Channel + 1] = bmp.Data[pos + 1];
-                        values[pixel.Channel + 2] = bmp.Data[pos];
+                        values[pixel.Channel + 2] = bmp.Data[pos + 2];
                         maxChannel = Math.Max(maxChannel, pixel.Channel + 3);
                     }
                     else if (pixel.Channel < 513)

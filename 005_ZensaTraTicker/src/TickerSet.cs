@@ -356,7 +356,7 @@ namespace ZensaTra.Ticker
                 //init the videoFrameSampler
                 try
                 {
-                    vfs = new VideoFrameSampler(_videoPath, _text.Resolution.Width, _text.Resolution.Height, 255, this.ScaleX, this.ScaleY, this.OffsetX, this.OffsetY, this.BackgroundColor);
+                    vfs = new VideoFrameSampler(_videoPath, _text.Resolution.Width, _text.Resolution.Height, this._intensity, this.ScaleX, this.ScaleY, this.OffsetX, this.OffsetY, this.BackgroundColor);
                     vfs.Start();
                 }
                 catch (Exception e)
@@ -602,7 +602,8 @@ namespace ZensaTra.Ticker
             {
                 ZensaTra.Ticker.Effects.AbstractTickerFX.MAX_FRAMERATE = 40;
             }
-
+            // the effects' timing depends on the frame rate
+            ts.UpdateTimes(false);
 
             return ts;
         }
@@ -616,6 +617,7 @@ namespace ZensaTra.Ticker
             TickerSet ts = new TickerSet();
             LoadFromMeta(meta, ts);
             ZensaTra.Ticker.Effects.AbstractTickerFX.MAX_FRAMERATE = maxFrameRate;
+            ts.UpdateTimes(false);
 
             return ts;
         }
@@ -652,10 +654,6 @@ namespace ZensaTra.Ticker
             }
 
             tickerSetInfo = (XmlElement)doc.GetElementsByTagName("Background")[0];
-            ts.OffsetX = XmlConvert.ToInt32(tickerSetInfo.GetAttribute("OffsetX"));
-            ts.OffsetY = XmlConvert.ToInt32(tickerSetInfo.GetAttribute("OffsetY"));
-            ts.ScaleX = XmlConvert.ToDouble(tickerSetInfo.GetAttribute("ScaleX"));
-            ts.ScaleY = XmlConvert.ToDouble(tickerSetInfo.GetAttribute("ScaleY"));
             ts.Intensity = XmlConvert.ToByte(tickerSetInfo.GetAttribute("Intensity"));
             BackgroundSources src = (BackgroundSources)Enum.Parse(typeof(BackgroundSources), tickerSetInfo.GetAttribute("Source"));
             string value = tickerSetInfo.GetAttribute("Value");
@@ -677,6 +675,11 @@ namespace ZensaTra.Ticker
                     ts.VideoPath = value;
                 }
             }
+            // Read after the image, whose setter fits scale and offsets to it.
+            ts.OffsetX = XmlConvert.ToInt32(tickerSetInfo.GetAttribute("OffsetX"));
+            ts.OffsetY = XmlConvert.ToInt32(tickerSetInfo.GetAttribute("OffsetY"));
+            ts.ScaleX = XmlConvert.ToDouble(tickerSetInfo.GetAttribute("ScaleX"));
+            ts.ScaleY = XmlConvert.ToDouble(tickerSetInfo.GetAttribute("ScaleY"));
             ts.BackgroundSource = src;
 
             tickerSetInfo = (XmlElement)doc.GetElementsByTagName("InFX")[0];
@@ -744,7 +747,8 @@ namespace ZensaTra.Ticker
                     XPathSource ls = AbstractLiveSource.CreateFromJson(json) as XPathSource;
                     if (ls != null)
                     {
-                        ts._isRealLive = ls.FixedWidth > 0;
+                        // any field of fixed width makes the ticker real-live
+                        ts._isRealLive |= ls.FixedWidth > 0;
                     }
                 }
             }

@@ -34,10 +34,22 @@ namespace ZensaTra.Ticker
 			set { _resolution = value; FirePropertyChanged("Resolution"); }
 		}
 
+		/// <summary>
+		/// Setting the document also keeps its XML (TextXML), which the ticker definition saves.
+		/// </summary>
 		public FlowDocument TextFlowDocument
 		{
 			get { return _fdText; }
-			set { _fdText = value; }
+			set
+			{
+				_fdText = value;
+				_textXML = null;
+				if (value != null)
+				{
+					_textXML = new XmlDocument();
+					_textXML.LoadXml(System.Windows.Markup.XamlWriter.Save(value));
+				}
+			}
 		}
 
 		public XmlDocument TextXML
@@ -49,7 +61,7 @@ namespace ZensaTra.Ticker
 		public Bitmap TextBitmap
 		{
 			get { return _bmpText; }
-			set { _bmpText = value; }
+			set { _bmpText = value; FirePropertyChanged("TextBitmap"); }
 		}
 
 		public RealLiveTextBitmap RealLiveText

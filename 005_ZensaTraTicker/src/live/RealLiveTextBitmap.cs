@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Xml.Serialization;
 using ZensaTra.Ticker.render;
 using ZensaTra.Ticker.live;
-using ClassicPatch.Tuples;
 
 namespace ZensaTra.Ticker.live
 {

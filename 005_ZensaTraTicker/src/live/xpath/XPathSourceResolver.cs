@@ -4,7 +4,6 @@ using System.Net;
 using System.Xml;
 using ZensaTra.StreamingFile;
 using System.Xml.XPath;
-using ClassicPatch.Tuples;
 using System.Xml.Resolvers;
 using HtmlAgilityPack;
 
