@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -100,6 +102,24 @@ namespace NetworkPlayer
             // can fire.
             _model = new PlayerModel(this);
             InitializeComponent();
+            // The playlist, the schedule and the DMX library bind to the model.
+            DataContext = _model;
+
+            // The machine's interfaces: the output preselected on the Art-Net range (2.x.x.x)
+            // where there is one, the input on the same interface, which NetworkIfIn reads as "no
+            // separate input".
+            List<NetIF> interfaces = NetIF.GetInterfaces();
+            cbNetOut.ItemsSource = interfaces;
+            cbNetIn.ItemsSource = interfaces;
+            cbNetOut.SelectedItem = interfaces.FirstOrDefault(nif => nif.IP.GetAddressBytes()[0] == 0x02) ?? interfaces.FirstOrDefault();
+            cbNetIn.SelectedItem = cbNetOut.SelectedItem;
+
+            // A loaded playlist or schedule switches the mode, and so the tab.
+            _model.PropertyChanged += (sender, eArgs) =>
+            {
+                if (eArgs.PropertyName == "PlayMode")
+                    Dispatcher.BeginInvoke(new Action(() => tabModes.SelectedIndex = (int)_model.PlayMode));
+            };
 
             _timer = new DispatcherTimer();
             // Display refresh every 100 ms; this drives the time text, slider and wait count.
@@ -120,6 +140,15 @@ namespace NetworkPlayer
             ad.Owner = this;
 
             ad.ShowDialog();
+        }
+
+        private void ModeTabChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // Selections inside the tabs bubble up here too; only the tab control's own count.
+            if (e.Source == tabModes)
+            {
+                _model.PlayMode = (PlayModes)tabModes.SelectedIndex;
+            }
         }
 
         private void NewButtonClick(object sender, RoutedEventArgs e)

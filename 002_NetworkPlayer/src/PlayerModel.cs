@@ -327,7 +327,9 @@ namespace NetworkPlayer
 					this._playList.Clear();
 					break;
 				case PlayModes.Schedule:
-					this._scheduler.Init();
+					// back to an empty schedule: only the always-on Background block
+					this._scheduler.TimeBlocks.Clear();
+					ScheduleCreateBackgroundBlock();
 					break;
 				case PlayModes.DMX:
 					break;
@@ -349,6 +351,7 @@ namespace NetworkPlayer
 			bool isList = root.HasAttributes && root.GetAttribute("Type", "").Equals("List");
 			bool isSched = root.HasAttributes && root.GetAttribute("Type", "").Equals("Schedule");
 			if (isList) {
+					PlayMode = PlayModes.List;
 					// The list is cleared before the entries are re-measured; in async mode it
 					// stays partly filled until the worker finishes.
 					this._playList.Clear();
@@ -484,9 +487,6 @@ namespace NetworkPlayer
 						lpm2.Play(entry);
 					}
 				}
-			}
-            if (this._manager is list.ListPlayManager) {
-				((list.ListPlayManager)this._manager).Play(entry);
 			}
 		}
 

@@ -296,8 +296,7 @@ namespace NetworkPlayer
             {
                 uint id = 0;
 
-                // The first MoveNext positions on the first packet; the second skips it.
-                _readerData.MoveNext();
+                // MoveNext positions on the first packet.
                 _readerData.MoveNext();
 
                 long curTime = 0;
@@ -465,11 +464,11 @@ namespace NetworkPlayer
                     {
                         for (int i = 0; i < _sendBufferLastChannels.Length; i++)
                         {
-                            // Universes without channels are skipped; the send length is the last
-                            // channel plus one.
+                            // Universes without channels are skipped; channels 1 to the last one are
+                            // sent, index 0 (the start code) is not.
                             if (_sendBufferLastChannels[i] > 0) //ignore empty universes
                             {
-                                _anet.BroadcastArtDMX((ushort)i, _sendBuffer[i], 0, _sendBufferLastChannels[i] + 1);
+                                _anet.BroadcastArtDMX((ushort)i, _sendBuffer[i], 1, _sendBufferLastChannels[i]);
                             }
                         }
                     }

@@ -27,15 +27,15 @@ namespace NetworkPlayer.dmx
         private object _sync = new object();
 
         /// <summary>
-        /// Matches three digits in the last path segment, e.g. "...\007 Intro" gives folder 7; a
-        /// later three-digit group wins because of \z.
+        /// Matches three digits in the last path segment (after the last \ or /), e.g.
+        /// "...\007 Intro" gives folder 7; a later three-digit group wins because of \z.
         /// </summary>
-        private Regex _rxpNumberedDir = new Regex(@"(\d{3})[^\\]*\z");
+        private Regex _rxpNumberedDir = new Regex(@"(\d{3})[^\\/]*\z");
         /// <summary>
         /// Only .ellator files count; "012 show.ellator" gives file 12. Values 256-999 parse but are
         /// dropped by the range check below.
         /// </summary>
-        private Regex _rxpNumberedELLATOR = new Regex(@"(\d{3})[^\\]*\.ellator\z");
+        private Regex _rxpNumberedELLATOR = new Regex(@"(\d{3})[^\\/]*\.ellator\z");
 
         private delegate void RefreshDelegate(string libPath, RefreshProgressUpdate progressUpd, RefreshFinished finished);
         public delegate void RefreshProgressUpdate(int percentage, string fileName);
@@ -88,10 +88,9 @@ namespace NetworkPlayer.dmx
                                     no_time = _timeCache.GetPlaytime(filePath);
                                     _entries[folder, file] = new DMXLibraryEntry(folder, file, filePath, no_time);
                                     _entryCount++;
-                                    // Integer division cancels the file part: folder 3, file 10
-                                    // gives (778/256)*256 = 768, so progress only steps per
-                                    // folder.
-                                    progressUpd.Invoke(((folder * 256 + file) / 256) * 256, filePath);
+                                    // The position in the 256 x 256 table as a percentage:
+                                    // folder 128, file 0 gives 50.
+                                    progressUpd.Invoke((folder * 256 + file) * 100 / (256 * 256), filePath);
                                 }
                             }
                         }

@@ -122,10 +122,11 @@ namespace NetworkPlayer.list
 
         /// <summary>
         /// Wraps to the first entry after the last one or when nothing is playing; an empty list
-        /// makes the indexer throw.
+        /// does nothing.
         /// </summary>
         public void Next()
         {
+            if (_list.Count == 0) return;
             int nextIdx = 0;
             if (_currentEntry != null)
             {
@@ -143,6 +144,7 @@ namespace NetworkPlayer.list
         /// </summary>
         public void Prev()
         {
+            if (_list.Count == 0) return;
             int nextIdx = _list.Count - 1;
             if (_currentEntry != null)
             {

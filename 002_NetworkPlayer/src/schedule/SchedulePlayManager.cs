@@ -50,16 +50,17 @@ namespace NetworkPlayer.schedule
 
 		private void PlayerReachedEndEvent(object sender, EventArgs e)
 		{
+			// null once the block's list is done; the next hard start goes on from there
 			ScheduledEntry entry = this._scheduler.GetNextEntry();
-			this.PlayFile(entry);
+			if (entry != null)
+				this.PlayFile(entry);
 		}
 
 		private EventHandler<Scheduler.HardStartEventArgs> SchedulerHardStartEventHandler;
 		private void SchedulerHardStartEvent(object sender, Scheduler.HardStartEventArgs e)
 		{
-			_player.PlayLooped = false;
-			ScheduledEntry entry = this._scheduler.GetNextEntry();
-			PlayFile(entry);
+			// the event carries the entry that starts now; GetNextEntry goes on after it
+			PlayFile(e.ScheduledEntry);
 		}
 
 		/// <summary>
@@ -69,14 +70,14 @@ namespace NetworkPlayer.schedule
 		/// <param name="entry"></param>
 		private void PlayFile(ScheduledEntry entry)
 		{
-			if (entry.PlayLength != entry.Entry.OriginalPlayLength) {
-				_player.SetFile(entry.Entry.FileName, entry.PlayLength);
-				this._wnd.StartTimes(entry.Entry.FileName, entry.PlayLength);
-			} else {
-				_player.PlayLooped = false;
-				_player.File = entry.Entry.FileName;
-				this._wnd.StartTimes(entry.Entry.FileName, entry.PlayLength);
-            }
+			// An entry cropped or stretched to another length loops until its play length ends
+			// it; a plain entry plays its file once, with no length left from the entry before.
+			bool cropped = entry.PlayLength != entry.Entry.OriginalPlayLength;
+			_player.PlayLooped = cropped;
+			_player.SetFile(entry.Entry.FileName, cropped ? entry.PlayLength : 0);
+			// A player that stopped at the end of the last file starts only on Play.
+			_player.Play();
+			this._wnd.StartTimes(entry.Entry.FileName, entry.PlayLength);
         }
 
 		#region IPlayManager Members
