@@ -444,6 +444,7 @@ namespace NetworkPlayer
 					case PlayModes.List:
 						var lpm = new list.ListPlayManager(this._playList, this._anet, this._snet, this._window);
 						lpm.LoopFile = this._loop;
+						lpm.SendSync = this._netsync;
 						this._manager = lpm;
 						break;
 					case PlayModes.DMX:

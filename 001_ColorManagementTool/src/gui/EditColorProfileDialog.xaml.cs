@@ -71,18 +71,18 @@ namespace ColorManagementTool.gui
 
 				_curves = new Dictionary<IntensityCurveTypes, DiagramCurve>();
 
-				_curves.Add(IntensityCurveTypes.Identity, new DiagramCurve(DiagramCurve.CURVE_C));
-				_curves.Add(IntensityCurveTypes.Gamma, new DiagramCurve(DiagramCurve.CURVE_B, Colors.Green));
+				_curves.Add(IntensityCurveTypes.VellaRiaC, new DiagramCurve(DiagramCurve.CURVE_C));
+				_curves.Add(IntensityCurveTypes.VellaRiaB, new DiagramCurve(DiagramCurve.CURVE_B, Colors.Green));
 				_curves.Add(IntensityCurveTypes.SRGB, new DiagramCurve(DiagramCurve.CURVE_SRGB, Colors.Cyan));
 				_curves.Add(IntensityCurveTypes.Linear, new DiagramCurve(DiagramCurve.CURVE_LINEAR, Colors.Magenta));
-				_curves.Add(IntensityCurveTypes.Full, new DiagramCurve(DiagramCurve.CURVE_DALI, Colors.Red));
+				_curves.Add(IntensityCurveTypes.Dali, new DiagramCurve(DiagramCurve.CURVE_DALI, Colors.Red));
 
 				foreach (var it in _curves.Values)
 				{
 					_ctrlCurves.AddCurve(it);
 				}
 
-				// This creates the first gamma curve. No OffsetGain entry exists yet, so there is
+				// This creates the first gamma curve. No Gamma entry exists yet, so there is
 				// nothing to remove.
 				UpdateGammaCurve(2.2);
 			}
@@ -130,13 +130,15 @@ namespace ColorManagementTool.gui
 				// The triangle is built from the same point objects as the primaries, so it
 				// follows them when they are moved.
 				_rgbTriangle = new MovableCiePolygon(new MovableCiePoint[] { _redPoint, _greenPoint, _bluePoint });
-				// The triangle starts hidden. It is shown only in CIEXYZ mode, and that is
+				// The triangle starts hidden. It is shown only in FourPoint mode, and that is
 				// evaluated once the profile is known.
 				_rgbTriangle.IsVisible = false;
 				_cieDiagram.Model.AddElement(_rgbTriangle);
 			}
 
 			CMModel.PropertyChanged += ModelPropertyChangedHandler;
+			// The CCT and Duv sliders move the white point of the same profile.
+			_model.WhitePoint.PropertyChanged += ModelPropertyChangedHandler;
 
 			Loaded += delegate (object d, RoutedEventArgs e)
 			{
@@ -169,7 +171,7 @@ namespace ColorManagementTool.gui
 		private void UpdateDiagramAll()
 		{
 			// The gamma curve is rebuilt before the deselect loop. UpdateGammaCurve marks its new
-			// curve selected, and the loop clears that flag again unless OffsetGain is the chosen
+			// curve selected, and the loop clears that flag again unless Gamma is the chosen
 			// type.
 			UpdateGammaCurve(CMModel.IntensityCurveValue);
 
@@ -185,7 +187,7 @@ namespace ColorManagementTool.gui
 			_cieDiagram.Model.MoveElement(_greenPoint, new Point(CMModel.TargetGreenCx, CMModel.TargetGreenCy));
 			_cieDiagram.Model.MoveElement(_bluePoint, new Point(CMModel.TargetBlueCx, CMModel.TargetBlueCy));
 
-			_rgbTriangle.IsVisible = CMModel.CalculationSystem == CalculationSystems.CIEXYZ;
+			_rgbTriangle.IsVisible = CMModel.CalculationSystem == CalculationSystems.FourPoint;
 		}
 
 		private void ModelPropertyChangedHandler(object sender, PropertyChangedEventArgs e)
@@ -195,7 +197,7 @@ namespace ColorManagementTool.gui
 			if (string.IsNullOrEmpty(e.PropertyName))
 			{
 				UpdateDiagramAll();
-				_rgbTriangle.IsVisible = CMModel.CalculationSystem == CalculationSystems.CIEXYZ;
+				_rgbTriangle.IsVisible = CMModel.CalculationSystem == CalculationSystems.FourPoint;
 			}
 			else
 			{
@@ -229,7 +231,7 @@ namespace ColorManagementTool.gui
 						break;
 					case "CalculationSystem":
 							{
-							_rgbTriangle.IsVisible = CMModel.CalculationSystem == CalculationSystems.CIEXYZ;
+							_rgbTriangle.IsVisible = CMModel.CalculationSystem == CalculationSystems.FourPoint;
 							break;
 						}
 				}
@@ -256,14 +258,14 @@ namespace ColorManagementTool.gui
 		}
 
 		/// <summary>
-		/// The gamma curve is stored under the OffsetGain key and replaced on every call, so only
+		/// The gamma curve is stored under the Gamma key and replaced on every call, so only
 		/// one yellow curve is ever shown.
 		/// </summary>
 		private void UpdateGammaCurve(double gamma)
 		{
-			if (_curves.ContainsKey(IntensityCurveTypes.OffsetGain))
+			if (_curves.ContainsKey(IntensityCurveTypes.Gamma))
 			{
-				_ctrlCurves.RemoveCurve(_curves[IntensityCurveTypes.OffsetGain]);
+				_ctrlCurves.RemoveCurve(_curves[IntensityCurveTypes.Gamma]);
 			}
 
 			var p = new Point[256];
@@ -277,7 +279,7 @@ namespace ColorManagementTool.gui
 			var myCurve = new DiagramCurve(p, Colors.Yellow);
 			myCurve.IsSelected = true;
 			_ctrlCurves.AddCurve(myCurve);
-			_curves[IntensityCurveTypes.OffsetGain] = myCurve;
+			_curves[IntensityCurveTypes.Gamma] = myCurve;
 		}
 
 		private void OKClickHandler(object sender, RoutedEventArgs e)
@@ -288,6 +290,23 @@ namespace ColorManagementTool.gui
 
 		private void SaveClickHandler(object sender, RoutedEventArgs e)
 		{
+			SaveFileDialog dlg = new SaveFileDialog();
+			dlg.DefaultExt = ColorManagementToolModel.FILE_PROFILE_EXTENSION;
+			dlg.Filter = ColorManagementToolModel.FILE_PROFILE_FILTER;
+			dlg.AddExtension = true;
+			dlg.InitialDirectory = ColorManagementToolModel.GetUserProfileDirectory();
+
+			if (dlg.ShowDialog() == true)
+			{
+				try
+				{
+					_model.SaveColorProfileToFile(dlg.FileName);
+				}
+				catch (Exception ex)
+				{
+					MessageBox.Show("Could not save profile to file.\n" + ex.Message, "IO Error", MessageBoxButton.OK, MessageBoxImage.Stop);
+				}
+			}
 		}
 
 		private void LoadProfileClickHandler(object sender, RoutedEventArgs e)
@@ -350,7 +369,7 @@ namespace ColorManagementTool.gui
 
 		private void WindowActivatedHandler(object sender, EventArgs e)
 		{
-			_rgbTriangle.IsVisible = CMModel.CalculationSystem == CalculationSystems.CIEXYZ;
+			_rgbTriangle.IsVisible = CMModel.CalculationSystem == CalculationSystems.FourPoint;
 		}
 
 		private void ApplyDevicesClickHandler(object sender, RoutedEventArgs e)
@@ -358,11 +377,14 @@ namespace ColorManagementTool.gui
 			// Work starts asynchronously on the tool model. Completion arrives through
 			// FinishedWorkHandler, which stops the timer again.
 			Model.ApplyColorManagement(ColorManagementParameters);
+			progressOverlayDevices.Visibility = Visibility.Visible;
 			_timerProgress.Start();
 		}
 
 		private void FinishedWorkHandler(object sender, FinishedWorkEventArgs eArgs)
 		{
+			// The progress overlay shows only while the work runs.
+			progressOverlayDevices.Visibility = Visibility.Collapsed;
 			switch (eArgs.WorkName)
 			{
 				case WorkNames.ApplyDevicesSetCM:

@@ -55,22 +55,22 @@ namespace ColorManagementTool.model
 
         public Dictionary<DPBColorManagementParameters.CalculationSystems, string> DisplayCalculationSystems { get; } = new()
         {
-            {DPBColorManagementParameters.CalculationSystems.WhitePoint_Math, "White Point (RGB)" },
-            {DPBColorManagementParameters.CalculationSystems.ColorTriangle_Calculation, "Four Point (RGB)" },
-            {DPBColorManagementParameters.CalculationSystems.ColorTriangle_Vivid_Calculation, "Vivid (RGB)" },
-            {DPBColorManagementParameters.CalculationSystems.RGBW_AutoWhite_Vivid, "AutoWhite-Vivid (RGBW)" },
-            {DPBColorManagementParameters.CalculationSystems.RGBW_AutoWhite_Pastel, "AutoWhite-Pastel (RGBW)" },
-            {DPBColorManagementParameters.CalculationSystems.RGBW_AutoWhite_Metric, "AutoWhite-Metric (RGBW)" }
+            {DPBColorManagementParameters.CalculationSystems.SingleWhite, "White Point (RGB)" },
+            {DPBColorManagementParameters.CalculationSystems.FourPoint, "Four Point (RGB)" },
+            {DPBColorManagementParameters.CalculationSystems.Matrix7x3, "Vivid (RGB)" },
+            {DPBColorManagementParameters.CalculationSystems.Matrix7x4Vivid, "AutoWhite-Vivid (RGBW)" },
+            {DPBColorManagementParameters.CalculationSystems.Matrix7x4Pastel, "AutoWhite-Pastel (RGBW)" },
+            {DPBColorManagementParameters.CalculationSystems.Matrix7x4Metric, "AutoWhite-Metric (RGBW)" }
         };
 
         public bool UsesEdgePoints 
         {
-            get { return CalculationSystem == DPBColorManagementParameters.CalculationSystems.ColorTriangle_Calculation; }
+            get { return CalculationSystem == DPBColorManagementParameters.CalculationSystems.FourPoint; }
         }
 
         public bool UsesControlTarget
         {
-            get { return CalculationSystem == DPBColorManagementParameters.CalculationSystems.WhitePoint_Math; }
+            get { return CalculationSystem == DPBColorManagementParameters.CalculationSystems.SingleWhite; }
         }
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace ColorManagementTool.model
 
         /// <summary>
         /// Display data for one curve type. UsesCurveValue marks the curves whose shape depends on
-        /// IntensityCurveValue, and only Gamma22 sets it.
+        /// IntensityCurveValue, and only Gamma sets it.
         /// </summary>
         public struct CurveProperties
         {
@@ -112,12 +112,12 @@ namespace ColorManagementTool.model
 
         public Dictionary<DPBColorManagementParameters.IntensityCurveTypes, CurveProperties> DisplayIntensityCurves { get; } = new()
         {
-            {DPBColorManagementParameters.IntensityCurveTypes.VellaRiaMk3, new CurveProperties{ Name = "VellaRia C", UsesCurveValue=false} },
-            {DPBColorManagementParameters.IntensityCurveTypes.VellaRiaMk2, new CurveProperties{ Name = "VellaRia B", UsesCurveValue = false} },
-            {DPBColorManagementParameters.IntensityCurveTypes.Linear, new CurveProperties{ Name ="sRGB", UsesCurveValue = false} },
-            {DPBColorManagementParameters.IntensityCurveTypes.Gamma22, new CurveProperties{ Name = "Gamma", UsesCurveValue=true}},
-            {DPBColorManagementParameters.IntensityCurveTypes.Raw, new CurveProperties{ Name= "(Power-)Linear", UsesCurveValue = false} },
-            { DPBColorManagementParameters.IntensityCurveTypes.DALI, new CurveProperties{Name = "DALI", UsesCurveValue = false} }
+            {DPBColorManagementParameters.IntensityCurveTypes.VellaRiaC, new CurveProperties{ Name = "VellaRia C", UsesCurveValue=false} },
+            {DPBColorManagementParameters.IntensityCurveTypes.VellaRiaB, new CurveProperties{ Name = "VellaRia B", UsesCurveValue = false} },
+            {DPBColorManagementParameters.IntensityCurveTypes.SRGB, new CurveProperties{ Name ="sRGB", UsesCurveValue = false} },
+            {DPBColorManagementParameters.IntensityCurveTypes.Gamma, new CurveProperties{ Name = "Gamma", UsesCurveValue=true}},
+            {DPBColorManagementParameters.IntensityCurveTypes.Linear, new CurveProperties{ Name= "(Power-)Linear", UsesCurveValue = false} },
+            { DPBColorManagementParameters.IntensityCurveTypes.Dali, new CurveProperties{Name = "DALI", UsesCurveValue = false} }
         };
 
         /// <summary>

@@ -57,22 +57,22 @@ namespace ColorManagementTool.model
 
         public bool UsesEdgePoints
         {
-            get { return CalculationSystem == DPBColorManagementParameters.CalculationSystems.ColorTriangle_Calculation; }
+            get { return CalculationSystem == DPBColorManagementParameters.CalculationSystems.FourPoint; }
         }
 
         public bool UsesControlTarget
         {
-            get { return CalculationSystem == DPBColorManagementParameters.CalculationSystems.WhitePoint_Math; }
+            get { return CalculationSystem == DPBColorManagementParameters.CalculationSystems.SingleWhite; }
         }
 
         public Dictionary<DPBColorManagementParameters.CalculationSystems, string> DisplayCalculationSystems { get; } = new()
         {
-            {DPBColorManagementParameters.CalculationSystems.WhitePoint_Math, "White Point (RGB)" },
-            {DPBColorManagementParameters.CalculationSystems.ColorTriangle_Calculation, "Four Point (RGB)" },
-            {DPBColorManagementParameters.CalculationSystems.ColorTriangle_Vivid_Calculation, "Vivid (RGB)" },
-            {DPBColorManagementParameters.CalculationSystems.RGBW_AutoWhite_Vivid, "AutoWhite-Vivid (RGBw)" },
-            {DPBColorManagementParameters.CalculationSystems.RGBW_AutoWhite_Pastel, "AutoWhite-Pastel (RGBW)" },
-            {DPBColorManagementParameters.CalculationSystems.RGBW_AutoWhite_Metric, "AutoWhite-Metric (RGBW)" }
+            {DPBColorManagementParameters.CalculationSystems.SingleWhite, "White Point (RGB)" },
+            {DPBColorManagementParameters.CalculationSystems.FourPoint, "Four Point (RGB)" },
+            {DPBColorManagementParameters.CalculationSystems.Matrix7x3, "Vivid (RGB)" },
+            {DPBColorManagementParameters.CalculationSystems.Matrix7x4Vivid, "AutoWhite-Vivid (RGBw)" },
+            {DPBColorManagementParameters.CalculationSystems.Matrix7x4Pastel, "AutoWhite-Pastel (RGBW)" },
+            {DPBColorManagementParameters.CalculationSystems.Matrix7x4Metric, "AutoWhite-Metric (RGBW)" }
         };
 
         public DPBColorManagementParameters.IntensityCurveTypes IntensityCurveType
@@ -243,7 +243,7 @@ namespace ColorManagementTool.model
 
             // Start values are in stored units. Coordinates are ten-thousandths, so 6400 reads
             // back as TargetRedCx 0.64. The control target starts at 255 on each channel.
-            _cmp.CalculationSystem = DPBColorManagementParameters.CalculationSystems.WhitePoint_Math;
+            _cmp.CalculationSystem = DPBColorManagementParameters.CalculationSystems.SingleWhite;
             _cmp.ControlTargetR = 255;
             _cmp.ControlTargetG = 255;
             _cmp.ControlTargetB = 255;
