@@ -15,14 +15,7 @@ namespace ZensaTra.Network.RenteTia.Packets
         public uint Port => ReadUintFromByteArray(_pktData, HEADER_LENGTH);
         public uint Device => ReadUintFromByteArray(_pktData, HEADER_LENGTH + 4);
 
-        public ErrorCodes ErrorCode
-        {
-            get
-            {
-                uint rawCode = ErrorCodeRAW;
-                return Enum.IsDefined(typeof(ErrorCodes), rawCode) ? (ErrorCodes)rawCode : ErrorCodes.Undefined;
-            }
-        }
+        public ErrorCodes ErrorCode => ToErrorCode(ErrorCodeRAW);
 
         public uint ErrorCodeRAW => ReadUintFromByteArray(_pktData, HEADER_LENGTH + 8);
 

@@ -94,6 +94,12 @@ namespace ZensaTra.Network.RenteTia.Packets
             return OpCode + " (" + _pktData.Length + " bytes)";
         }
 
+        /// <summary>A raw result code as ErrorCodes; codes it does not name are Undefined.</summary>
+        protected static RenteTia.ErrorCodes ToErrorCode(uint rawCode)
+        {
+            return Enum.IsDefined(typeof(RenteTia.ErrorCodes), rawCode) ? (RenteTia.ErrorCodes)rawCode : RenteTia.ErrorCodes.Undefined;
+        }
+
         protected static uint ReadUintFromByteArray(byte[] data, int pos)
         {
             return (uint)(data[pos] | data[pos + 1] << 8 | data[pos + 2] << 16 | data[pos + 3] << 24);

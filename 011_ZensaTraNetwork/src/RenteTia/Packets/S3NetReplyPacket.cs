@@ -1,4 +1,3 @@
-using System;
 using static ZensaTra.Network.RenteTia.RenteTia;
 
 namespace ZensaTra.Network.RenteTia.Packets
@@ -9,14 +8,7 @@ namespace ZensaTra.Network.RenteTia.Packets
     /// </summary>
     public class S3NetReplyPacket : S3NetPacket
     {
-        public ErrorCodes ErrorCode
-        {
-            get
-            {
-                uint rawCode = ErrorCodeRAW;
-                return Enum.IsDefined(typeof(ErrorCodes), rawCode) ? (ErrorCodes)rawCode : ErrorCodes.Undefined;
-            }
-        }
+        public ErrorCodes ErrorCode => ToErrorCode(ErrorCodeRAW);
 
         public uint ErrorCodeRAW
         {

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace ZensaTra.Network.RenteTia.Parameters
@@ -31,18 +30,7 @@ namespace ZensaTra.Network.RenteTia.Parameters
         /// </summary>
         public static List<NodeSettingResponse> GetSettingsFromBytes(byte[] data)
         {
-            List<NodeSettingResponse> list = new List<NodeSettingResponse>();
-            if (data == null || data.Length < 2) return list;
-            int count = BitConverter.ToUInt16(data, 0);
-            for (int i = 0, pos = 2; i < count && pos + 4 <= data.Length; i++)
-            {
-                ushort id = BitConverter.ToUInt16(data, pos);
-                int length = BitConverter.ToUInt16(data, pos + 2);
-                object value = length > 0 ? ParameterValue.FromBytes(id, data, pos + 4, length) : null;
-                list.Add(new NodeSettingResponse((NodeParameterIDs)id, value));
-                pos += 4 + length;
-            }
-            return list;
+            return ParameterValue.ReadEntries(data, 0, (pos, id, value) => new NodeSettingResponse((NodeParameterIDs)id, value));
         }
     }
 }

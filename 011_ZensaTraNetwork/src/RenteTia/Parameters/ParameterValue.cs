@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 
 namespace ZensaTra.Network.RenteTia.Parameters
@@ -48,6 +49,26 @@ namespace ZensaTra.Network.RenteTia.Parameters
                     return new[] { v.Major, v.Minor, v.Revision };
                 default: return (byte[])value;
             }
+        }
+
+        /// <summary>
+        /// Reads the entries of a request or reply (count first); each has prefixLength bytes
+        /// before its ID, handed to create with the offset of the entry.
+        /// </summary>
+        internal static List<T> ReadEntries<T>(byte[] data, int prefixLength, Func<int, ushort, object, T> create)
+        {
+            List<T> list = new List<T>();
+            if (data == null || data.Length < 2) return list;
+            int count = BitConverter.ToUInt16(data, 0);
+            for (int i = 0, pos = 2; i < count && pos + prefixLength + 4 <= data.Length; i++)
+            {
+                ushort id = BitConverter.ToUInt16(data, pos + prefixLength);
+                int length = BitConverter.ToUInt16(data, pos + prefixLength + 2);
+                object value = length > 0 ? FromBytes(id, data, pos + prefixLength + 4, length) : null;
+                list.Add(create(pos, id, value));
+                pos += prefixLength + 4 + length;
+            }
+            return list;
         }
 
         /// <summary>Writes the ID, the value's length and the value.</summary>

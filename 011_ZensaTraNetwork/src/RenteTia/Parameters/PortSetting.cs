@@ -61,18 +61,7 @@ namespace ZensaTra.Network.RenteTia.Parameters
         /// </summary>
         public static List<PortSettingResponse> GetSettingsFromBytes(byte[] data)
         {
-            List<PortSettingResponse> list = new List<PortSettingResponse>();
-            if (data == null || data.Length < 2) return list;
-            int count = BitConverter.ToUInt16(data, 0);
-            for (int i = 0, pos = 2; i < count && pos + 5 <= data.Length; i++)
-            {
-                ushort id = BitConverter.ToUInt16(data, pos + 1);
-                int length = BitConverter.ToUInt16(data, pos + 3);
-                object value = length > 0 ? ParameterValue.FromBytes(id, data, pos + 5, length) : null;
-                list.Add(new PortSettingResponse(new PortParameterAddress(data[pos], (PortParameterIDs)id), value));
-                pos += 5 + length;
-            }
-            return list;
+            return ParameterValue.ReadEntries(data, 1, (pos, id, value) => new PortSettingResponse(new PortParameterAddress(data[pos], (PortParameterIDs)id), value));
         }
     }
 }
