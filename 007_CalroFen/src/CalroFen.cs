@@ -343,7 +343,7 @@ namespace CalroFen
         /// <summary>
         /// The nodes known now; replies add nodes on the network thread, under the lock of Nodes.
         /// </summary>
-        private S3Node[] NodesSnapshot()
+        public S3Node[] NodesSnapshot()
         {
             lock (Nodes) return Nodes.Values.ToArray();
         }

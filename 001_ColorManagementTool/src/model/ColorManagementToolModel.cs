@@ -78,7 +78,7 @@ namespace ColorManagementTool.model
                     Thread.Sleep(DISCOVERY_WAIT_MS);
                     _calroFen.DiscoverDevicesAsync(null);
 
-                    S3DPBDevice[] devices = _calroFen.Nodes.Values.ToArray()
+                    S3DPBDevice[] devices = _calroFen.NodesSnapshot()
                         .SelectMany(node => node.Ports.Where(port => port?.DPBProperties != null))
                         .SelectMany(port => port.DPBProperties.Devices.Where(device => device != null))
                         .Where(device => !new S3DPBDeviceViewModel(device).IsFirmwareTooOld)
