@@ -212,6 +212,10 @@ namespace ZensaTra.Scheduler
             // overlap.
             Thread.Sleep(4000); // let the currentplaying entry start otherwise it gets overlappingly scheduled
 
+            // A schedule stopped meanwhile has no periods left to prepare.
+            if (_flatList == null)
+                return;
+
             Debug.WriteLine("Preparing next Playing Period");
             if (_flatList.Count == 0)
             {   // next 24h policies missing! Get now!
