@@ -304,7 +304,10 @@ namespace NetworkPlayer
 		}
 		
 		private void ScheduleAddFilesCompletedCallback(IAsyncResult iar)
-		{ }
+		{
+			// ends the operation started with the worker
+			((AsyncOperation)iar.AsyncState).OperationCompleted();
+		}
 		#endregion
 
 		#region DMX Library Editing

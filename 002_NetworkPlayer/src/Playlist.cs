@@ -98,7 +98,10 @@ namespace NetworkPlayer
 		}
 
 		private void RefreshCompletedCallback(IAsyncResult iar)
-		{ }
+		{
+			// ends the operation started with the worker
+			((AsyncOperation)iar.AsyncState).OperationCompleted();
+		}
 		#endregion
 
         #region Direct Methods

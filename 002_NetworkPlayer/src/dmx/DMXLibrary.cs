@@ -128,6 +128,8 @@ namespace NetworkPlayer.dmx
 
         private void RefreshCompletedCallback(IAsyncResult iar)
         {
+            // ends the operation started with the worker
+            ((AsyncOperation)iar.AsyncState).OperationCompleted();
             FireCollectionChanged();
         }
 
