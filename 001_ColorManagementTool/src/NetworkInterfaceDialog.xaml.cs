@@ -29,7 +29,7 @@ namespace ColorManagementTool
             var model = new ColorManagementToolModel(networkInterface);
             try
             {
-                new EditColorProfileDialog(model, new DPBColorManagementParameters()).ShowDialog();
+                new EditColorProfileDialog(model, DPBColorManagementParameters.PROFILE_SRGB.GetCopy()).ShowDialog();
             }
             finally
             {

@@ -25,11 +25,7 @@ namespace ZensaTra.Tests
             if (autoRefresh)
                 calroFen.AutoRefresh = true;
             else
-            {
                 calroFen.Refresh(new[] { NODE });
-                WaitFor(() => nodes.Count > 0);
-                calroFen.Refresh(new[] { NODE });
-            }
             WaitFor(() => nodes.Count > 0 && nodes[0].Ports[0].DeviceCount > 0);
             found = nodes;
             return calroFen;

@@ -240,7 +240,8 @@ namespace ColorManagementTool.gui
 
 		private void ModeSelectionChangedHandler(object sender, SelectionChangedEventArgs e)
 		{
-			if (CMModel != null)
+			// A loaded profile whose system has no item clears the selection and adds nothing.
+			if (CMModel != null && e.AddedItems.Count > 0)
 			{
 				// Only the first added item is read. The combo items must carry a string Tag that
 				// names a CalculationSystems member.

@@ -102,12 +102,12 @@ namespace ColorManagementTool.model
 
         /// <summary>
         /// Display data for one curve type. UsesCurveValue marks the curves whose shape depends on
-        /// IntensityCurveValue, and only Gamma sets it.
+        /// IntensityCurveValue, and only Gamma sets it. Properties, so the curve box can bind Name.
         /// </summary>
         public struct CurveProperties
         {
-            public string Name;
-            public bool UsesCurveValue;
+            public string Name { get; set; }
+            public bool UsesCurveValue { get; set; }
         }
 
         public Dictionary<DPBColorManagementParameters.IntensityCurveTypes, CurveProperties> DisplayIntensityCurves { get; } = new()

@@ -71,6 +71,10 @@ namespace ColorManagementTool.model
             Task.Run(() =>
             {
                 var statistics = new SetColorManagementStatistics();
+                // Auto refresh pauses for the apply, so no node reply renews the device arrays
+                // between the discovery and the sending; it is put back afterwards.
+                bool autoRefreshOld = _calroFen.AutoRefresh;
+                _calroFen.AutoRefresh = false;
                 try
                 {
                     Report(0, "finding devices");
@@ -112,6 +116,7 @@ namespace ColorManagementTool.model
                     BindableFileLogger.Instance.AddEntry(LogLevel.Error, "applying the colour profile failed: " + e.Message);
                     Report(100, "failed: " + e.Message);
                 }
+                finally { _calroFen.AutoRefresh = autoRefreshOld; }
                 RaiseFinishedWork(new FinishedWorkEventArgs(WorkNames.ApplyDevicesSetCM, statistics));
             });
         }

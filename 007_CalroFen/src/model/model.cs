@@ -677,6 +677,7 @@ namespace CalroFen.model
                 UInt16 startUniverse = (UInt16)((int)xmlPort.Attribute("StartUniverse"));
                 S3PortMode mode = ParseMode(xmlPort);
                 port = new S3Port(node, portNr, mode, startUniverse);
+                port.Refresh(xmlPort);
             }
             catch(Exception ex)
             {
