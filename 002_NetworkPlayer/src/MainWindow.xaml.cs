@@ -319,6 +319,23 @@ namespace NetworkPlayer
                 }
             }
         }
+
+        private void NetOutSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // The first selection is taken by WindowLoadedHandler; a later one moves the output.
+            NetIF cbOut = cbNetOut.SelectedItem as NetIF;
+            if (!IsLoaded || cbOut == null) return;
+            _model.Stop();
+            _model.CloseNetwork();
+            try
+            {
+                _model.StartNetwork(cbOut);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not start networking.\n" + ex.Message, "Network", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
         #endregion
 
         #region update notifiers

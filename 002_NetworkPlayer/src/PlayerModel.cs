@@ -64,6 +64,14 @@ namespace NetworkPlayer
 					this._timeCache = null;
 				}
 			}
+			CloseNetwork();
+		}
+
+		/// <summary>
+		/// Closes Art-Net and S3Net; StartNetwork opens them again.
+		/// </summary>
+		internal void CloseNetwork()
+		{
 			if (this._anet != null) {
 				try {
 					this._anet.Close();
@@ -236,7 +244,12 @@ namespace NetworkPlayer
 
 		public void ListDeleteEntry(PlaylistEntry entry)
 		{
-			this._playList.Remove(entry);
+			// The list manager stops the entry first when it is the one playing.
+			list.ListPlayManager lpm = this._manager as list.ListPlayManager;
+			if (lpm != null)
+				lpm.Delete(entry);
+			else
+				this._playList.Remove(entry);
 		}
 		#endregion
 

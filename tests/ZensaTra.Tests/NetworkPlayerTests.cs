@@ -82,6 +82,13 @@ namespace ZensaTra.Tests
         }
 
         [Fact]
+        public void TheSchedulesFillerIsFoundBesideTheProgramWhateverTheCommandLine()
+        {
+            // started as "mono testhost.exe ...": a command line with no quotes
+            Assert.Equal(65u, new PlaytimeCache().GetPlaytime(NetworkPlayerConstants.FILLER_PATH));
+        }
+
+        [Fact]
         public void DmxLibraryFindsNumberedFoldersAndFiles()
         {
             Directory.CreateDirectory(Path.Combine(_dir, "001 intro"));

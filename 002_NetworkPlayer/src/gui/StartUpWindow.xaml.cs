@@ -47,6 +47,14 @@ namespace NetworkPlayer.gui
             Application.Current.Shutdown();
         }
 
+        private void WindowClosedHandler(object sender, EventArgs e)
+        {
+            // Closed by its title-bar X, neither accepted nor declined: the hidden main window
+            // would keep the program running with no window, so it ends as Decline does.
+            if (Application.Current.MainWindow.Visibility != System.Windows.Visibility.Visible)
+                Application.Current.Shutdown();
+        }
+
         private void WindowLoadedHandler(object sender, RoutedEventArgs e)
         {
             // The UI culture sets the initial language; anything other than German falls back to
