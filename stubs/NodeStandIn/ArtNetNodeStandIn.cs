@@ -50,11 +50,13 @@ namespace NodeStandIn
                 ushort opCode = (ushort)(data[8] | data[9] << 8);
                 if (opCode == OP_POLL)
                 {
-                    for (int i = 0; i < Universes.Length; i += 4)
-                    {
-                        byte[] reply = CreatePollReply(Universes.Skip(i).Take(4).ToArray());
-                        _socket.Send(reply, reply.Length, new IPEndPoint(from.Address, PORT));
-                    }
+                    // one reply holds up to four universes of one net and sub-net
+                    foreach (var subNet in Universes.GroupBy(u => u >> 4))
+                        for (int i = 0; i < subNet.Count(); i += 4)
+                        {
+                            byte[] reply = CreatePollReply(subNet.Skip(i).Take(4).ToArray());
+                            _socket.Send(reply, reply.Length, new IPEndPoint(from.Address, PORT));
+                        }
                     Console.WriteLine("ArtPoll from " + from.Address + ": replied");
                 }
                 else if (opCode == OP_DMX && data.Length >= 18)

@@ -30,7 +30,7 @@ namespace NodeStandIn
                 }
             }
             using (ArtNetNodeStandIn artNet = new ArtNetNodeStandIn(ip, universes))
-            using (S3NetNodeStandIn s3Net = new S3NetNodeStandIn(ip, devices))
+            using (S3NetNodeStandIn s3Net = new S3NetNodeStandIn(ip, devices, universes))
             {
                 Console.WriteLine($"node stand-in on {ip}: Art-Net port {ArtNetNodeStandIn.PORT}, universes {string.Join(",", universes)}");
                 Console.WriteLine($"S3Net port {ZensaTra.Network.RenteTia.RenteTia.UDP_PORT}, DPB devices on port {S3NetNodeStandIn.DPB_PORT}: {string.Join(",", devices)}");

@@ -34,6 +34,8 @@ namespace NodeStandIn
             public DPBCapabilities Capabilities { get; set; }
             public byte[] ColorProfile { get; set; } = new DPBColorManagementParameters().GetBytes();
             public string ProductString => "Stand-in " + Capabilities.LedType + " device";
+            /// <summary>The DPB commands the device has received.</summary>
+            public uint ReceivedCommands { get; set; }
         }
 
         private readonly UdpClient _socket;
@@ -44,6 +46,8 @@ namespace NodeStandIn
         private readonly Dictionary<(byte, PortParameterIDs), object> _portParameters = new Dictionary<(byte, PortParameterIDs), object>();
         private readonly Dictionary<(uint, uint, uint), List<byte[]>> _slices = new Dictionary<(uint, uint, uint), List<byte[]>>();
         private MemoryStream _firmware;
+        /// <summary>How many universes the DPB port outputs, from its start universe on.</summary>
+        private readonly int _dpbUniverseCount;
 
         public IPAddress IP { get; }
         public Device[] Devices { get; }
@@ -52,8 +56,11 @@ namespace NodeStandIn
         public int SyncCount { get; private set; }
 
         /// <param name="deviceTypes">one entry a device, "RGB", "RGBW", ...; "-old" after it: firmware without colour management</param>
-        public S3NetNodeStandIn(IPAddress ip, string[] deviceTypes)
+        /// <param name="universes">the universes the node outputs: the DMX port the last, the DPB port the others (0,1 unless given)</param>
+        public S3NetNodeStandIn(IPAddress ip, string[] deviceTypes, int[] universes = null)
         {
+            universes = universes ?? new[] { 0, 1 };
+            _dpbUniverseCount = Math.Max(1, universes.Length - 1);
             IP = ip;
             Devices = deviceTypes.Select(CreateDevice).ToArray();
             _nodeParameters[NodeParameterIDs.LongName] = "Node stand-in";
@@ -67,7 +74,7 @@ namespace NodeStandIn
             _nodeParameters[NodeParameterIDs.CPUTemperature] = 41f;
             foreach (byte port in new byte[] { DPB_PORT, 1 })
             {
-                _portParameters[(port, PortParameterIDs.ArtNetUniverse)] = (ushort)port;
+                _portParameters[(port, PortParameterIDs.ArtNetUniverse)] = (ushort)(port == DPB_PORT ? universes.First() : universes.Last());
                 _portParameters[(port, PortParameterIDs.sACNUniverse)] = (ushort)(port + 1);
                 _portParameters[(port, PortParameterIDs.StartChannel)] = (ushort)1;
                 _portParameters[(port, PortParameterIDs.CombineMode)] = (byte)0;
@@ -224,6 +231,7 @@ namespace NodeStandIn
         /// <summary>The device's answer to a DPB command, or null where it refuses it.</summary>
         private static byte[] Execute(Device device, ushort command, byte[] data)
         {
+            device.ReceivedCommands++;
             switch (command)
             {
                 case COMMAND_GET_CAPABILITIES:
@@ -231,7 +239,7 @@ namespace NodeStandIn
                 case COMMAND_GET_INFO:
                     return InfoRecord((ushort)DPBInfoByteParser.InfoIDs.ProductString, Encoding.ASCII.GetBytes(device.ProductString))
                         .Concat(InfoRecord((ushort)DPBInfoByteParser.InfoIDs.BuildDateString, Encoding.ASCII.GetBytes("2026-12-13")))
-                        .Concat(InfoRecord((ushort)DPBInfoByteParser.InfoIDs.StatReceivedPackets, BitConverter.GetBytes(1u)))
+                        .Concat(InfoRecord((ushort)DPBInfoByteParser.InfoIDs.StatReceivedPackets, BitConverter.GetBytes(device.ReceivedCommands)))
                         .ToArray();
                 case (ushort)DPBCommand.OpCodes.SetColorManagement:
                     if ((device.Capabilities.SupportedCommands & DPBCapabilities.CommandFlags.ColorManagement) == 0) return null;
@@ -323,8 +331,9 @@ namespace NodeStandIn
             string longName = SecurityElement.Escape((string)_nodeParameters[NodeParameterIDs.LongName]);
             return $"<S3Node Type=\"DPB Pixel-Router\" ShortName=\"{shortName}\" LongName=\"{longName}\"" +
                 $" Mac=\"02:00:{ip[0]:X2}:{ip[1]:X2}:{ip[2]:X2}:{ip[3]:X2}\" Opmode=\"Quickpatch Network\" FirmwareVersion=\"{_nodeParameters[NodeParameterIDs.DeviceVersion]}\">" +
-                $"<Port Number=\"{DPB_PORT}\" Mode=\"DPB\" StartUniverse=\"0\"><DPBInfo DeviceCount=\"{Devices.Length}\" UniverseCount=\"1\" Speed=\"1 MBit\" /></Port>" +
-                "<Port Number=\"1\" Mode=\"DMX512\" StartUniverse=\"1\" />" +
+                $"<Port Number=\"{DPB_PORT}\" Mode=\"DPB\" StartUniverse=\"{_portParameters[(DPB_PORT, PortParameterIDs.ArtNetUniverse)]}\">" +
+                $"<DPBInfo DeviceCount=\"{Devices.Length}\" UniverseCount=\"{_dpbUniverseCount}\" Speed=\"1 MBit\" /></Port>" +
+                $"<Port Number=\"1\" Mode=\"DMX512\" StartUniverse=\"{_portParameters[((byte)1, PortParameterIDs.ArtNetUniverse)]}\" />" +
                 "</S3Node>";
         }
 
