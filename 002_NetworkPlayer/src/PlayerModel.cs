@@ -428,20 +428,7 @@ namespace NetworkPlayer
 				// can bind again.
 				this._snet = new RenteTia(nic.IP, false, false);
 			} catch (Exception e) {
-				if (this._anet != null) {
-					try {
-						this._anet.Close();
-					} finally {
-						this._anet = null;
-					}
-				}
-				if (this._snet != null) {
-					try {
-						this._snet.Close();
-					} finally {
-						this._snet = null;
-					}
-				}
+				CloseNetwork();
 				// "throw e" resets the stack trace to this line.
 				throw e;
 			}
