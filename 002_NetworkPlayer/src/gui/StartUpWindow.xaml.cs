@@ -50,8 +50,9 @@ namespace NetworkPlayer.gui
         private void WindowClosedHandler(object sender, EventArgs e)
         {
             // Closed by its title-bar X, neither accepted nor declined: the hidden main window
-            // would keep the program running with no window, so it ends as Decline does.
-            if (Application.Current.MainWindow.Visibility != System.Windows.Visibility.Visible)
+            // would keep the program running with no window, so it ends as Decline does. After
+            // Decline the main window is already closed (MainWindow is null): it ends too.
+            if (Application.Current.MainWindow?.Visibility != System.Windows.Visibility.Visible)
                 Application.Current.Shutdown();
         }
 
