@@ -427,8 +427,8 @@ namespace ZensaTra.Ticker
 			}
 
 			// A zero fixed width means the bitmap is trimmed to the pen position, which includes
-			// the last spacing pixel.
-			Bitmap pBuf = new Bitmap(fixedWidth > 0 ? fixedWidth : posX, 8);
+			// the last spacing pixel; it is at least 1 so empty text still makes a valid bitmap.
+			Bitmap pBuf = new Bitmap(Math.Max(1, fixedWidth > 0 ? fixedWidth : posX), 8);
 			using (Graphics g = Graphics.FromImage(pBuf))
 			{
 				g.DrawImageUnscaled(buf, 0, 0);
@@ -450,8 +450,10 @@ namespace ZensaTra.Ticker
 					string text = dyn.Source.GetText();
 					// The live text is rendered at the same fixed width that was reserved for it,
 					// so the refreshed field covers exactly its slot.
-					Bitmap part = RenderText(text, dyn.Properties, dyn.FixedWidth);
-					g.DrawImageUnscaled(part, dyn.Position);
+					using (Bitmap part = RenderText(text, dyn.Properties, dyn.FixedWidth))
+					{
+						g.DrawImageUnscaled(part, dyn.Position);
+					}
 				}
 			}
 			return result;

@@ -622,6 +622,13 @@ namespace ZensaTra.Ticker
             return ts;
         }
 
+        private static bool IsTextMarkupType(Type t)
+        {
+            return t != null && ((t.Assembly == typeof(FlowDocument).Assembly && typeof(FrameworkContentElement).IsAssignableFrom(t))
+                || t == typeof(SolidColorBrush) || typeof(GradientBrush).IsAssignableFrom(t) || t == typeof(GradientStop) || t == typeof(GradientStopCollection)
+                || t == typeof(TextDecoration) || t == typeof(TextDecorationCollection) || t == typeof(System.Windows.Media.Pen) || t == typeof(NullExtension));
+        }
+
         public static void LoadFromMeta(StreamingFileXmlMeta meta, TickerSet ts)
         {
             if (!meta.GeneratorName.Equals(TICKER_GENERATOR_NAME))
@@ -713,6 +720,18 @@ namespace ZensaTra.Ticker
             if (tickerSetInfo.HasAttribute("TextAlignment")) { try { align = (TextAlignment)Enum.Parse(typeof(TextAlignment), tickerSetInfo.GetAttribute("TextAlignment")); } catch { } }
 
             FlowDocument tDoc = null;
+            // The file may come from outside: its text markup may only create text elements and
+            // their brushes and decorations, no other type, before it is loaded.
+            using (System.Xaml.XamlXmlReader check = new System.Xaml.XamlXmlReader(new XmlNodeReader(doc.GetElementsByTagName("FlowDocument")[0]), XamlReader.GetWpfSchemaContext()))
+            {
+                while (check.Read())
+                {
+                    if (check.NodeType == System.Xaml.XamlNodeType.StartObject && !IsTextMarkupType(check.Type.UnderlyingType))
+                    {
+                        throw new Exception("The text contains markup that is not text: " + check.Type.Name);
+                    }
+                }
+            }
             using (XmlNodeReader reader = new XmlNodeReader(doc.GetElementsByTagName("FlowDocument")[0]))
             {
                 tDoc = (FlowDocument)XamlReader.Load(reader);

@@ -77,6 +77,8 @@ namespace ZensaTra.Tests
             Assert.Null(AbstractLiveSource.CreateFromJson("not json"));
             Assert.IsType<DateTimeSource>(AbstractLiveSource.CreateFromJson(
                 "{\"$types\":{\"" + typeof(DateTimeSource).AssemblyQualifiedName + "\":\"1\"},\"$type\":\"1\",\"DateTimeFormat\":\"HH\"}"));
+            Assert.Null(AbstractLiveSource.CreateFromJson("{\"$types\":{\"" + typeof(DateTimeSource).AssemblyQualifiedName
+                + "\":\"1\"},\"$type\":\"1\",\"X\":{\"$type\":\"System.Text.StringBuilder, mscorlib\"}}"));
         }
 
         [Fact]

@@ -119,7 +119,7 @@ namespace ZensaTra.Ticker.Effects
                 {
                     return 0;
                 }
-                if (_divider > 0)
+                if (_divider > 1)
                 {
                     return StepCount * _divider;
                 }

@@ -71,8 +71,8 @@ namespace ZensaTra.Ticker.Effects
             // actually they are n times the same.
             if (_copyCount > _divider)
             {
-                // set back to zero
-                _copyCount = 0;
+                // this call is the first copy of the next frame
+                _copyCount = 1;
 
                 // count to ten
                 _frameCount++;

@@ -23,7 +23,7 @@ namespace ZensaTra.Ticker.Effects
 
         public override int StepCount
         {
-            get { return _gradientSize; }
+            get { return _gradientSize + _text.Resolution.Height; }
         }
 
         public override string Name

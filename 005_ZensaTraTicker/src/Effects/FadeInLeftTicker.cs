@@ -67,7 +67,7 @@ namespace ZensaTra.Ticker.Effects
 
         public override int StepCount
         {
-            get { return _gradientWidth; }
+            get { return _gradientWidth + _text.Resolution.Width; }
         }
 
         public override string Name

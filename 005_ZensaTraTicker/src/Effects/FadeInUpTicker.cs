@@ -9,13 +9,13 @@ namespace ZensaTra.Ticker.Effects
 	{
 		private Bitmap _bmpFade;
 		/// <summary>
-		/// One step per gradient row, so the count equals the gradient height.
+		/// One step per row the mask moves: the gradient height and the display height.
 		/// </summary>
 		public override int StepCount
 		{
 			get
 			{
-				return _gradientSize;
+				return _gradientSize + _text.Resolution.Height;
 			}
 		}
 

@@ -16,7 +16,7 @@ namespace ZensaTra.Ticker.Effects
         {
             get
             {
-                return _gradientWidth;
+                return _gradientWidth + _text.Resolution.Width;
             }
         }
 

@@ -15,7 +15,7 @@ namespace ZensaTra.Ticker.Effects
         {
             get
             {
-                return _gradientSize;
+                return _gradientSize + _text.Resolution.Height;
             }
         }
 

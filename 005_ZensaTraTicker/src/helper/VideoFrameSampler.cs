@@ -22,6 +22,7 @@ namespace ZensaTra.Ticker.helper
         /// </summary>
         private double _nextSampleTime = -1;
         private ManualResetEvent _mre;
+        private Thread _eventThread;
         private bool _running = false;
 
         private IFilterGraph2 _filterGraph = null;
@@ -64,11 +65,11 @@ namespace ZensaTra.Ticker.helper
                 hr = _mediaEvent.GetEventHandle(out geh);
                 DsError.ThrowExceptionForHR(hr);
                 // Wraps the graph's event handle so the wait thread can wake on media events; the
-                // handle is owned by this wait handle.
+                // handle stays the graph's, which closes it.
                 _mre = new ManualResetEvent(false);
-                _mre.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(geh, true);
+                _mre.SafeWaitHandle = new Microsoft.Win32.SafeHandles.SafeWaitHandle(geh, false);
                 // create the thread and run it
-                t = new Thread(new ThreadStart(this.EventWait));
+                t = _eventThread = new Thread(new ThreadStart(this.EventWait));
                 t.Name = "Event Thread";
                 _running = true;
                 t.Start();
@@ -104,7 +105,31 @@ namespace ZensaTra.Ticker.helper
 
         public void Dispose()
         {
+            // The event thread ends before the graph it polls is released.
+            _running = false;
+            _evWaitForRequest.Set();
+            if (_mre != null)
+            {
+                _mre.Set();
+            }
+            if (_eventThread != null)
+            {
+                _eventThread.Join();
+            }
             CloseInterfaces();
+            if (_mre != null)
+            {
+                _mre.Close();
+            }
+            _bgBrush.Dispose();
+            if (_imgAtts != null)
+            {
+                _imgAtts.Dispose();
+            }
+            if (_returnBmp != null)
+            {
+                _returnBmp.Dispose();
+            }
         }
 
         ~VideoFrameSampler()
@@ -267,9 +292,9 @@ namespace ZensaTra.Ticker.helper
             VideoInfoHeader videoInfoHeader = (VideoInfoHeader)Marshal.PtrToStructure(media.formatPtr, typeof(VideoInfoHeader));
             _videoWidth = videoInfoHeader.BmiHeader.Width;
             _videoHeight = videoInfoHeader.BmiHeader.Height;
-            // Rows are padded to a width that is a multiple of 8 pixels, e.g. width 100 at 24 bits
-            // gives 104*3 = 312 bytes.
-            _stride = ((_videoWidth % 8 == 0) ? _videoWidth : _videoWidth - (_videoWidth % 8) + 8) * (videoInfoHeader.BmiHeader.BitCount / 8);
+            // DIB rows are padded to a multiple of 4 bytes, e.g. width 101 at 24 bits gives 303
+            // bytes padded to 304.
+            _stride = (_videoWidth * videoInfoHeader.BmiHeader.BitCount + 31) / 32 * 4;
 
             DsUtils.FreeAMMediaType(media);
             media = null;
@@ -348,7 +373,7 @@ namespace ZensaTra.Ticker.helper
             {
                 // HACK: the sign of the stride argument decides which way 
                 // the underlying bitmap is flipped, this is really helpful!
-                Bitmap b = new Bitmap(_videoWidth, _videoHeight, -_stride, PixelFormat.Format24bppRgb, new IntPtr(pBuffer.ToInt32() + BufferLen - _stride));
+                Bitmap b = new Bitmap(_videoWidth, _videoHeight, -_stride, PixelFormat.Format24bppRgb, IntPtr.Add(pBuffer, BufferLen - _stride));
                 using (Graphics g = Graphics.FromImage(_returnBmp))
                 {
                     g.FillRectangle(_bgBrush, _dstRectBG);

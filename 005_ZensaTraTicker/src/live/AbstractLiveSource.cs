@@ -54,7 +54,7 @@ namespace ZensaTra.Ticker.live
                 return false;
             }
             string rootType = root["$type"] as string;
-            bool globalTypes = false;
+            List<string> indices = null;
             object typesObj;
             // When a global "$types" table is used, the root "$type" holds only an index into it.
             // The real type name is the key whose value equals that index.
@@ -65,7 +65,7 @@ namespace ZensaTra.Ticker.live
                 {
                     return false;
                 }
-                globalTypes = true;
+                indices = new List<string>();
                 string rootIndex = rootType;
                 foreach (KeyValuePair<string, object> kv in types)
                 {
@@ -75,6 +75,7 @@ namespace ZensaTra.Ticker.live
                     {
                         return false;
                     }
+                    indices.Add(Convert.ToString(kv.Value));
                     if (Convert.ToString(kv.Value) == rootIndex)
                     {
                         rootType = kv.Key;
@@ -86,27 +87,26 @@ namespace ZensaTra.Ticker.live
             {
                 return false;
             }
-            // With a global table all types were already checked, so a nested walk is needed only
-            // when "$type" tags appear inline.
-            return globalTypes || HasOnlyProgramTypes(root);
+            // With a global table every nested "$type" must be one of its indices, else a type name.
+            return HasOnlyProgramTypes(root, indices);
         }
 
         /// <summary>
         /// Walks dictionaries and lists recursively and requires every inline "$type" to name a
-        /// type from this assembly.
+        /// type from this assembly, or, with a global table, to be one of its indices.
         /// </summary>
-        private static bool HasOnlyProgramTypes(object node)
+        private static bool HasOnlyProgramTypes(object node, List<string> indices)
         {
             Dictionary<string, object> dict = node as Dictionary<string, object>;
             if (dict != null)
             {
                 foreach (KeyValuePair<string, object> kv in dict)
                 {
-                    if (kv.Key == "$type" && !IsProgramType(kv.Value as string))
+                    if (kv.Key == "$type" && !(indices != null ? indices.Contains(kv.Value as string) : IsProgramType(kv.Value as string)))
                     {
                         return false;
                     }
-                    if (!HasOnlyProgramTypes(kv.Value))
+                    if (!HasOnlyProgramTypes(kv.Value, indices))
                     {
                         return false;
                     }
@@ -118,7 +118,7 @@ namespace ZensaTra.Ticker.live
             {
                 foreach (object item in list)
                 {
-                    if (!HasOnlyProgramTypes(item))
+                    if (!HasOnlyProgramTypes(item, indices))
                     {
                         return false;
                     }

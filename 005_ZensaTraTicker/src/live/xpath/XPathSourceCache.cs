@@ -47,8 +47,13 @@ namespace ZensaTra.Ticker.live.xpath
         {
             DateTime now = DateTime.Now;
             // This runs on a timer thread while GetResponse and AddEntry may change the dictionary
-            // from other threads.
-            foreach (XPathSourceCacheEntry entry in _requests.Values)
+            // from other threads, so it walks a copy taken under the lock.
+            List<XPathSourceCacheEntry> entries;
+            lock (_requests)
+            {
+                entries = _requests.Values.ToList();
+            }
+            foreach (XPathSourceCacheEntry entry in entries)
             {
                 if (entry.Expires < now)
                 {
@@ -74,15 +79,23 @@ namespace ZensaTra.Ticker.live.xpath
 
             // Add throws if an equal source is already present, so callers must check ContainsKey
             // first.
-            _requests.Add(xSrc, entry);
+            lock (_requests)
+            {
+                _requests.Add(xSrc, entry);
+            }
             return ret;
         }
 
         public String GetResponse(XPathSource xSrc)
         {
-            if (_requests.ContainsKey(xSrc))
+            XPathSourceCacheEntry entry;
+            lock (_requests)
             {
-                return _requests[xSrc].Result;
+                _requests.TryGetValue(xSrc, out entry);
+            }
+            if (entry != null)
+            {
+                return entry.Result;
             }
             else
             {
@@ -92,9 +105,14 @@ namespace ZensaTra.Ticker.live.xpath
 
         public DateTime GetExpire(XPathSource xSrc)
         {
-            if (_requests.ContainsKey(xSrc))
+            XPathSourceCacheEntry entry;
+            lock (_requests)
             {
-                return _requests[xSrc].Expires;
+                _requests.TryGetValue(xSrc, out entry);
+            }
+            if (entry != null)
+            {
+                return entry.Expires;
             }
             else
             {
