@@ -287,17 +287,20 @@ namespace NetworkPlayer
 
 		private void ScheduleAddFilesWorker(string[] files, TimeBlock tb, ScheduleAddFilesProgressUpdate progressUpdCB, ScheduleAddFilesFinished finishedCB)
 		{
-			for (int i = 0; i < files.Length; i++) {
-				uint playTime = this._timeCache.GetPlaytime(files[i]);
-				// Unlike the playlist worker, this adds files even when their play time is zero.
-				Application.Current.Dispatcher.Invoke(new Action(delegate
-				{
-					tb.Entries.Add(new NetworkPlayer.schedule.ELLATORTimeBlockEntry(files[i], playTime));
-				}));
-				progressUpdCB((i + 1) * 100 / files.Length, files[i]);
+			try {
+				for (int i = 0; i < files.Length; i++) {
+					uint playTime = this._timeCache.GetPlaytime(files[i]);
+					// Unlike the playlist worker, this adds files even when their play time is zero.
+					Application.Current.Dispatcher.Invoke(new Action(delegate
+					{
+						tb.Entries.Add(new NetworkPlayer.schedule.ELLATORTimeBlockEntry(files[i], playTime));
+					}));
+					progressUpdCB((i + 1) * 100 / files.Length, files[i]);
+				}
+			} finally {
+				// done adding them, or failed: the completed callback shows the failure
+				finishedCB();
 			}
-			// done adding them
-			finishedCB();
         }
 
 		internal void ScheduleAddFilesAsync(string[] files, TimeBlock tb, ScheduleAddFilesProgressUpdate progressUpd, ScheduleAddFilesFinished finished)
@@ -320,6 +323,11 @@ namespace NetworkPlayer
 		{
 			// ends the operation started with the worker
 			((AsyncOperation)iar.AsyncState).OperationCompleted();
+			try {
+				((ScheduleAddFilesDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)iar).AsyncDelegate).EndInvoke(iar);
+			} catch (Exception e) {
+				Application.Current.Dispatcher.BeginInvoke(new Action(() => MessageBox.Show("Could not add the files: " + e.Message)));
+			}
 		}
 		#endregion
 

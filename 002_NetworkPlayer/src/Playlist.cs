@@ -60,25 +60,28 @@ namespace NetworkPlayer
 		/// </summary>
 		private void AddFilesWorker(string[] files, AddFilesProgressUpdate progressUpdCB, AddFilesFinished finishedCB)
 		{
-			for (int i = 0; i < files.Length; i++) {
-				Action f = null;
-				uint playTime = _cache.GetPlaytime(files[i]);
-				// Files with a play time of zero are skipped, but they still advance the progress
-				// count.
-				if (playTime != 0) {
-					// Invoke is synchronous, so the loop variable i cannot move on before the
-					// delegate has read it.
-					Application.Current.Dispatcher.Invoke(f ?? (f = delegate
-					{
-						this.Add(new PlaylistEntry(files[i], playTime));
-					}));
+			try {
+				for (int i = 0; i < files.Length; i++) {
+					Action f = null;
+					uint playTime = _cache.GetPlaytime(files[i]);
+					// Files with a play time of zero are skipped, but they still advance the progress
+					// count.
+					if (playTime != 0) {
+						// Invoke is synchronous, so the loop variable i cannot move on before the
+						// delegate has read it.
+						Application.Current.Dispatcher.Invoke(f ?? (f = delegate
+						{
+							this.Add(new PlaylistEntry(files[i], playTime));
+						}));
+					}
+					// Percentage uses integer division; with 3 files it reports 33, 66, 100. The last
+					// call always reports 100.
+					progressUpdCB((i+1) * 100 / files.Length, files[i]);
 				}
-				// Percentage uses integer division; with 3 files it reports 33, 66, 100. The last
-				// call always reports 100.
-				progressUpdCB((i+1) * 100 / files.Length, files[i]);
+			} finally {
+				// done adding them, or failed: the completed callback shows the failure
+				finishedCB();
 			}
-			// done adding them
-			finishedCB();
         }
 
 		internal void AddFilesAsync(string[] files,AddFilesProgressUpdate progressUpd, AddFilesFinished finished)
@@ -101,6 +104,11 @@ namespace NetworkPlayer
 		{
 			// ends the operation started with the worker
 			((AsyncOperation)iar.AsyncState).OperationCompleted();
+			try {
+				((AddFilesDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)iar).AsyncDelegate).EndInvoke(iar);
+			} catch (Exception e) {
+				Application.Current.Dispatcher.BeginInvoke(new Action(() => MessageBox.Show("Could not add the files: " + e.Message)));
+			}
 		}
 		#endregion
 

@@ -92,6 +92,14 @@ namespace NetworkPlayer
             }
         }
 
+        public bool IsStopped
+        {
+            get
+            {
+                return _state == PlayStates.Stopped;
+            }
+        }
+
         [DllImport("Kernel32.dll")]
         private static extern bool QueryPerformanceCounter(out long lpPerformanceCount);
 
@@ -176,7 +184,11 @@ namespace NetworkPlayer
 
         public void Pause()
         {
-            _state = PlayStates.Paused;
+            // Only a playing sender thread can pause; a stopped player stays stopped.
+            if (_state == PlayStates.Playing)
+            {
+                _state = PlayStates.Paused;
+            }
         }
 
         public void TogglePause()
@@ -223,21 +235,26 @@ namespace NetworkPlayer
 
         /// <summary>
         /// Waits until the sender thread has really parked, then moves the shared enumerator under
-        /// the lock so both never touch it at once.
+        /// the lock so both never touch it at once. A live ticker has no stream to seek in.
         /// </summary>
         public void SeekTo(uint timestamp)
         {
-            if (_state == PlayStates.Playing)
+            if (_state == PlayStates.Playing && _readerData != null)
             {
                 _state = PlayStates.Paused;
 
-                while (!_threadPaused)
+                // The thread may instead end on its own (stream end, socket error) and stop.
+                while (!_threadPaused && _state != PlayStates.Stopped)
                 {
                     Thread.Sleep(10);
                 }
 
                 lock (Sync)
                 {
+                    if (_state == PlayStates.Stopped)
+                    {
+                        return;
+                    }
                     // Seeking backwards restarts from the beginning, since the stream enumerator
                     // only moves forward.
                     if (_readerData.Current.TimeStamp > timestamp)
@@ -245,9 +262,9 @@ namespace NetworkPlayer
                         _readerData.Reset();
                         _readerData.MoveNext();
                     }
-                    while (_readerData.Current.TimeStamp < timestamp)
+                    // A time past the last packet stops at the last packet.
+                    while (_readerData.Current.TimeStamp < timestamp && _readerData.MoveNext())
                     {
-                        _readerData.MoveNext();
                     }
                 }
 

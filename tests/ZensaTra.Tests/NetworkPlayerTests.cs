@@ -96,6 +96,9 @@ namespace ZensaTra.Tests
             Directory.CreateDirectory(Path.Combine(_dir, "misc"));
             string intro = StreamingFileTests.WriteStream(Path.Combine(_dir, "001 intro", "002 a.ellator"), 0, 0, 250);
             StreamingFileTests.WriteStream(Path.Combine(_dir, "200 finale", "255 b.ellator"), 0, 0, 10);
+            // a second folder numbered 200 holds file 255 again: one entry
+            Directory.CreateDirectory(Path.Combine(_dir, "200 encore"));
+            StreamingFileTests.WriteStream(Path.Combine(_dir, "200 encore", "255 c.ellator"), 0, 0, 10);
             StreamingFileTests.WriteStream(Path.Combine(_dir, "misc", "003 c.ellator"), 0, 0, 10);
             File.WriteAllText(Path.Combine(_dir, "001 intro", "004 notes.txt"), "");
 
@@ -110,7 +113,8 @@ namespace ZensaTra.Tests
             Assert.Equal(250u, entry.Playtime);
             Assert.NotNull(library.GetEntry(200, 255));
             Assert.Equal(2, library.EntryCount);
-            Assert.Equal(2, progress.Count);
+            Assert.DoesNotContain(null, library.GetFiles());
+            Assert.Equal(3, progress.Count);
             Assert.All(progress, p => Assert.InRange(p, 0, 100));
         }
     }

@@ -25,6 +25,7 @@ namespace NetworkPlayer.dmx
         private bool _isRunning;
 
         private object _sync = new object();
+        private object _refreshSync = new object();
 
         /// <summary>
         /// Matches three digits in the last path segment (after the last \ or /), e.g.
@@ -59,47 +60,60 @@ namespace NetworkPlayer.dmx
         //this improves speed
         private void RefreshWorker(string libPath, RefreshProgressUpdate progressUpd, RefreshFinished finishedCB)
         {
-            // Replaces the whole table rather than clearing it, so a missing library directory
-            // leaves the library empty with count zero.
-            _entries = new DMXLibraryEntry[256, 256];
-            _entryCount = 0;
-            if (Directory.Exists(libPath))
+            // One refresh at a time: a second one waits, so two never fill the table together.
+            lock (_refreshSync)
             {
-                int folder = -1;
-                int file = -1;
-                uint no_time;
-                foreach (string folderPath in Directory.EnumerateDirectories(libPath))
+                try
                 {
-                    Match mDir = _rxpNumberedDir.Match(folderPath);
-                    if (mDir.Success)
+                    // Replaces the whole table rather than clearing it, so a missing library
+                    // directory leaves the library empty with count zero.
+                    _entries = new DMXLibraryEntry[256, 256];
+                    _entryCount = 0;
+                    if (Directory.Exists(libPath))
                     {
-                        folder = int.Parse(mDir.Groups[1].Value);
-                        foreach (string filePath in Directory.EnumerateFiles(folderPath))
+                        int folder = -1;
+                        int file = -1;
+                        uint no_time;
+                        foreach (string folderPath in Directory.EnumerateDirectories(libPath))
                         {
-                            Match mELLATOR = _rxpNumberedELLATOR.Match(filePath);
-                            if (mELLATOR.Success)
+                            Match mDir = _rxpNumberedDir.Match(folderPath);
+                            if (mDir.Success)
                             {
-                                file = int.Parse(mELLATOR.Groups[1].Value);
-                                // Keeps indices inside the 256x256 table; a duplicate folder:file
-                                // pair overwrites the earlier entry but still increments the
-                                // count.
-                                if (folder < 256 && file < 256)
+                                folder = int.Parse(mDir.Groups[1].Value);
+                                foreach (string filePath in Directory.EnumerateFiles(folderPath))
                                 {
-                                    no_time = _timeCache.GetPlaytime(filePath);
-                                    _entries[folder, file] = new DMXLibraryEntry(folder, file, filePath, no_time);
-                                    _entryCount++;
-                                    // The position in the 256 x 256 table as a percentage:
-                                    // folder 128, file 0 gives 50.
-                                    progressUpd.Invoke((folder * 256 + file) * 100 / (256 * 256), filePath);
+                                    Match mELLATOR = _rxpNumberedELLATOR.Match(filePath);
+                                    if (mELLATOR.Success)
+                                    {
+                                        file = int.Parse(mELLATOR.Groups[1].Value);
+                                        // Keeps indices inside the 256x256 table; a duplicate
+                                        // folder:file pair overwrites the earlier entry and is
+                                        // counted once.
+                                        if (folder < 256 && file < 256)
+                                        {
+                                            no_time = _timeCache.GetPlaytime(filePath);
+                                            if (_entries[folder, file] == null)
+                                            {
+                                                _entryCount++;
+                                            }
+                                            _entries[folder, file] = new DMXLibraryEntry(folder, file, filePath, no_time);
+                                            // The position in the 256 x 256 table as a percentage:
+                                            // folder 128, file 0 gives 50.
+                                            progressUpd.Invoke((folder * 256 + file) * 100 / (256 * 256), filePath);
+                                        }
+                                    }
                                 }
                             }
                         }
                     }
                 }
+                finally
+                {
+                    // Called even when the directory does not exist or reading fails, so callers
+                    // always get a finish notification.
+                    finishedCB.Invoke();
+                }
             }
-            // Called even when the directory does not exist, so callers always get a finish
-            // notification.
-            finishedCB.Invoke();
         }
 
         /// <summary>
@@ -130,6 +144,14 @@ namespace NetworkPlayer.dmx
         {
             // ends the operation started with the worker
             ((AsyncOperation)iar.AsyncState).OperationCompleted();
+            try
+            {
+                ((RefreshDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)iar).AsyncDelegate).EndInvoke(iar);
+            }
+            catch (Exception e)
+            {
+                System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => System.Windows.MessageBox.Show("Could not refresh the library: " + e.Message)));
+            }
             FireCollectionChanged();
         }
 
@@ -144,8 +166,7 @@ namespace NetworkPlayer.dmx
 
         public string[] GetFiles()
         {
-            // Sized from _entryCount; if duplicates raised the count above the filled slots, the
-            // trailing elements stay null.
+            // Sized from _entryCount, the number of filled slots.
             string[] files = new string[_entryCount];
             int headPos = 0;
             for (int f = 0; f < 256; f++)

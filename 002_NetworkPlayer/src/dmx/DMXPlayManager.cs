@@ -25,9 +25,10 @@ namespace NetworkPlayer.dmx
         private StreamArtNetPlayer _player;
         private MainWindow _wnd;
 
-        private int _plyCtrl;
-        private byte _folder;
-        private byte _file;
+        // -1 until the first DMX frame, so its values, zeros too, are taken as a change.
+        private int _plyCtrl = -1;
+        private int _folder = -1;
+        private int _file = -1;
 
         public bool Looped
         {

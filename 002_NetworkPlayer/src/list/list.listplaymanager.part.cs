@@ -18,6 +18,8 @@ namespace NetworkPlayer.list
         StreamArtNetPlayer _player;
         ArtNet _anet;
         MainWindow _wnd;
+        // Guards the current entry between the UI thread and the sender thread's end handler.
+        readonly object _sync = new object();
 
         internal Playlist PlayList { get {
             return _list;
@@ -88,31 +90,34 @@ namespace NetworkPlayer.list
         /// </summary>
         internal void Play(PlaylistEntry entry)
         {
-            PlaylistEntry tmp = entry;
-            if (entry == null || _list.IndexOf(entry) < 0)
+            lock (_sync)
             {
-                if (_list.Count > 0)
+                PlaylistEntry tmp = entry;
+                if (entry == null || _list.IndexOf(entry) < 0)
                 {
-                    tmp = _list[0];
+                    if (_list.Count > 0)
+                    {
+                        tmp = _list[0];
+                    }
+                    else
+                    {
+                        return;
+                    }
                 }
-                else
+                // The previous entry is cleared before switching so two entries never show as playing.
+                if (_currentEntry != null)
                 {
-                    return;
+                    _currentEntry.IsPlaying = false;
                 }
-            }
-            // The previous entry is cleared before switching so two entries never show as playing.
-            if (_currentEntry != null)
-            {
-                _currentEntry.IsPlaying = false;
-            }
-            _currentEntry = tmp;
-            // Setting File while playing restarts the sender thread on the new file, so Play below
-            // only acts when the player was stopped.
-            _player.File = _currentEntry.FilePath;
-            _player.Play();
-            _currentEntry.IsPlaying = true;
+                _currentEntry = tmp;
+                // Setting File while playing restarts the sender thread on the new file, so Play below
+                // only acts when the player was stopped.
+                _player.File = _currentEntry.FilePath;
+                _player.Play();
+                _currentEntry.IsPlaying = true;
 
-            _wnd.StartTimes(tmp.FileName, tmp.Playtime);
+                _wnd.StartTimes(tmp.FileName, tmp.Playtime);
+            }
         }
 
         internal void TogglePause()
@@ -126,17 +131,20 @@ namespace NetworkPlayer.list
         /// </summary>
         public void Next()
         {
-            if (_list.Count == 0) return;
-            int nextIdx = 0;
-            if (_currentEntry != null)
+            lock (_sync)
             {
-                int idx = _list.IndexOf(_currentEntry);
-                if (idx > -1 && idx < _list.Count - 1)
+                if (_list.Count == 0) return;
+                int nextIdx = 0;
+                if (_currentEntry != null)
                 {
-                    nextIdx = idx + 1;
+                    int idx = _list.IndexOf(_currentEntry);
+                    if (idx > -1 && idx < _list.Count - 1)
+                    {
+                        nextIdx = idx + 1;
+                    }
                 }
+                this.Play(_list[nextIdx]);
             }
-            this.Play(_list[nextIdx]);
         }
 
         /// <summary>
@@ -144,28 +152,34 @@ namespace NetworkPlayer.list
         /// </summary>
         public void Prev()
         {
-            if (_list.Count == 0) return;
-            int nextIdx = _list.Count - 1;
-            if (_currentEntry != null)
+            lock (_sync)
             {
-                int idx = _list.IndexOf(_currentEntry);
-                if (idx > 0)
+                if (_list.Count == 0) return;
+                int nextIdx = _list.Count - 1;
+                if (_currentEntry != null)
                 {
-                    nextIdx = idx - 1;
+                    int idx = _list.IndexOf(_currentEntry);
+                    if (idx > 0)
+                    {
+                        nextIdx = idx - 1;
+                    }
                 }
+                this.Play(_list[nextIdx]);
             }
-            this.Play(_list[nextIdx]);
         }
 
         public void Stop()
         {
-            if (_currentEntry != null)
+            lock (_sync)
             {
-                _currentEntry.IsPlaying = false;
-                _currentEntry = null;
+                if (_currentEntry != null)
+                {
+                    _currentEntry.IsPlaying = false;
+                    _currentEntry = null;
+                }
+                _player.Stop();
+                _wnd.StopTimes();
             }
-            _player.Stop();
-            _wnd.StopTimes();
         }
 
         public void SeekTo(uint time)
@@ -175,11 +189,25 @@ namespace NetworkPlayer.list
 
         /// <summary>
         /// Raised on the sender thread, so playlist advance runs there rather than on the UI
-        /// thread.
+        /// thread. A Stop or another entry chosen on the UI thread meanwhile wins. The UI thread
+        /// may be joining this thread while it holds the lock, so the wait for it is bounded.
         /// </summary>
         void ReachedEndHandler(object sender, EventArgs e)
         {
-            this.Next();
+            if (System.Threading.Monitor.TryEnter(_sync, 500))
+            {
+                try
+                {
+                    if (_currentEntry != null && _player.IsStopped)
+                    {
+                        this.Next();
+                    }
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(_sync);
+                }
+            }
         }
 
         /// <summary>
@@ -187,9 +215,12 @@ namespace NetworkPlayer.list
         /// </summary>
         internal void Delete(PlaylistEntry entry)
         {
-            if (entry == _currentEntry)
+            lock (_sync)
             {
-                Stop();
+                if (entry == _currentEntry)
+                {
+                    Stop();
+                }
             }
             _list.Remove(entry);
         }
