@@ -92,6 +92,11 @@ namespace ZensaTra.Scheduler
         /// </summary>
         static Time ReadTiming(XmlTextReader reader)
         {
+            // An empty Timing element has no end tag, and reading on would consume the following
+            // elements.
+            if (reader.IsEmptyElement)
+                return null;
+
             while (reader.Read() && !(reader.NodeType == XmlNodeType.EndElement && reader.LocalName.Equals("Timing")))
             {
                 if (reader.NodeType == XmlNodeType.Element && reader.LocalName.EndsWith("Time"))

@@ -13,9 +13,9 @@ namespace ZensaTra.Scheduler
 		{
 			get
 			{
-				// Throws if no date is selected; the constructor preselects today so a value is
-				// present at first.
-				return new OneShotTime( datePicker.SelectedDate.Value, timeStart.Time, timeEnd.Time );
+				// Null once the user has cleared the date; the constructor preselects today so a
+				// value is present at first.
+				return datePicker.SelectedDate.HasValue ? new OneShotTime( datePicker.SelectedDate.Value, timeStart.Time, timeEnd.Time ) : null;
 			}
 			set
 			{

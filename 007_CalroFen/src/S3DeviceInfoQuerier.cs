@@ -33,6 +33,7 @@ namespace CalroFen
 
 		private ReplyAssembly[][] _fragmentedReplies;
 		private byte[][][] _capabilitiesBuffer;
+		private readonly object _sync = new object();
 
 		private uint[] _s3dpbPortNumbers;
 
@@ -153,17 +154,28 @@ namespace CalroFen
 			// If no packet arrives within COMM_TIMEOUT, the query is abandoned. Next stops the
 			// timer, and StartQuery starts it again for the following query.
 			_tTimeout.AutoReset = true;
+			// The timeout and the reply handler run on different threads, so both move on under one
+			// lock; a timeout that fires after Next has stopped the timer is stale and ignored.
 			_tTimeout.Elapsed += (s, e) =>
 			{
-				LogLine(LogLevel.Info, "-- Communication Timeout after " + COMM_TIMEOUT + "ms");
-				Next ();
+				lock (_sync)
+				{
+					if (_tTimeout.Enabled)
+					{
+						LogLine(LogLevel.Info, "-- Communication Timeout after " + COMM_TIMEOUT + "ms");
+						Next ();
+					}
+				}
 			};
 		}
 
 		public void Start()
 		{
 			LogLine(LogLevel.Trace, "Starting StateQuery of " + _node.IP.ToString());
-			Next();
+			lock (_sync)
+			{
+				Next();
+			}
 		}
 
 		private void Next()
@@ -426,72 +438,75 @@ namespace CalroFen
 
 		private void PacketReceivedHandler(object sender, S3NetPacketReceivedEventArgs eArgs)
 		{
-			// Setting Interval on a running System.Timers.Timer restarts its countdown, so each
-			// packet received gives the query another COMM_TIMEOUT.
-			_tTimeout.Interval = COMM_TIMEOUT;
-
-			S3NetPacket packet = eArgs.S3NetPacket;
-			S3NetDPBWriteReplyPacket wr = packet as S3NetDPBWriteReplyPacket;
-			if (wr != null)
+			lock (_sync)
 			{
-				// The first write reply only acknowledges the request. Data comes in read replies.
-				// A nonzero error abandons the query and moves on.
-				if (_firstAnswer)
+				// Setting Interval on a running System.Timers.Timer restarts its countdown, so each
+				// packet received gives the query another COMM_TIMEOUT.
+				_tTimeout.Interval = COMM_TIMEOUT;
+
+				S3NetPacket packet = eArgs.S3NetPacket;
+				S3NetDPBWriteReplyPacket wr = packet as S3NetDPBWriteReplyPacket;
+				if (wr != null)
 				{
-					_firstAnswer = false;
-					if (wr.ErrorCode != 0)
+					// The first write reply only acknowledges the request. Data comes in read replies.
+					// A nonzero error abandons the query and moves on.
+					if (_firstAnswer)
 					{
-						LogLine(LogLevel.Error, "start of query failed. ErrorCode = " + wr.ErrorCode);
+						_firstAnswer = false;
+						if (wr.ErrorCode != 0)
+						{
+							LogLine(LogLevel.Error, "start of query failed. ErrorCode = " + wr.ErrorCode);
+							Next();
+						}
+					}
+					else
+					{ 
+						LogLine(LogLevel.Error, "unexpected write reply -> cancelling Query " + 
+	                        _currentQuery.Port);
 						Next();
 					}
+					return;
 				}
-				else
-				{ 
-					LogLine(LogLevel.Error, "unexpected write reply -> cancelling Query " + 
-                        _currentQuery.Port);
-					Next();
-				}
-				return;
-			}
 
-			S3NetDPBReadReplyPacket rd = packet as S3NetDPBReadReplyPacket;
-			if (rd != null)
-			{
-                LogLine(LogLevel.Trace, "rcvd replypacket from device "
-					+ rd.Device + " - fragment " + rd.FragmentIndex + "/"
-					+ rd.NumFragments);
-
-				if ((rd.ErrorCode == RenteTia.ErrorCodes.NoError || 
-					rd.ErrorCode == RenteTia.ErrorCodes.MoreNotSet)
-					&& rd.Port < _fragmentedReplies.Length && _fragmentedReplies[rd.Port] != null
-					&& rd.Device < _fragmentedReplies[rd.Port].Length)
+				S3NetDPBReadReplyPacket rd = packet as S3NetDPBReadReplyPacket;
+				if (rd != null)
 				{
-					byte[] data = rd.Data;
+	                LogLine(LogLevel.Trace, "rcvd replypacket from device "
+						+ rd.Device + " - fragment " + rd.FragmentIndex + "/"
+						+ rd.NumFragments);
 
-					// Fragments are stored by the port and the device number in the packet. The
-					// checks above keep a port or device outside the node's range from indexing
-					// past the arrays.
-					if (_fragmentedReplies[rd.Port][rd.Device] == null)
+					if ((rd.ErrorCode == RenteTia.ErrorCodes.NoError || 
+						rd.ErrorCode == RenteTia.ErrorCodes.MoreNotSet)
+						&& rd.Port < _fragmentedReplies.Length && _fragmentedReplies[rd.Port] != null
+						&& rd.Device < _fragmentedReplies[rd.Port].Length)
 					{
-						_fragmentedReplies[rd.Port][rd.Device] = new ReplyAssembly();
-					}
-					_fragmentedReplies[rd.Port][rd.Device].AddFragment(rd);
+						byte[] data = rd.Data;
 
-                    // MoreNotSet marks the last fragment. A NoError fragment means more will
-                    // follow, so the timer keeps running and the same query stays active.
-                    if (rd.ErrorCode == RenteTia.ErrorCodes.MoreNotSet)
-                    {
-                        LogLine(LogLevel.Trace, " --> received last packet: triggering next query");
-                        Next();
-                    }
-                }
-				else
-				{
-					LogLine(LogLevel.Error, " --> packet has error " + rd.ErrorCode);
-					LogLine(LogLevel.Error, " --> cancelling this query");
-					Next ();
+						// Fragments are stored by the port and the device number in the packet. The
+						// checks above keep a port or device outside the node's range from indexing
+						// past the arrays.
+						if (_fragmentedReplies[rd.Port][rd.Device] == null)
+						{
+							_fragmentedReplies[rd.Port][rd.Device] = new ReplyAssembly();
+						}
+						_fragmentedReplies[rd.Port][rd.Device].AddFragment(rd);
+
+	                    // MoreNotSet marks the last fragment. A NoError fragment means more will
+	                    // follow, so the timer keeps running and the same query stays active.
+	                    if (rd.ErrorCode == RenteTia.ErrorCodes.MoreNotSet)
+	                    {
+	                        LogLine(LogLevel.Trace, " --> received last packet: triggering next query");
+	                        Next();
+	                    }
+	                }
+					else
+					{
+						LogLine(LogLevel.Error, " --> packet has error " + rd.ErrorCode);
+						LogLine(LogLevel.Error, " --> cancelling this query");
+						Next ();
+					}
+					return;
 				}
-				return;
 			}
 		}
 

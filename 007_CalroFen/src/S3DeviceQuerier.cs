@@ -130,9 +130,6 @@ namespace CalroFen
             // gather DPBCapabilities
             int attempts = 0;
             _state = QueryState.Capabilities;
-            // The attempt counter is not reset for each chunk. Retries used by one chunk reduce
-            // the retries left for later chunks and ports; once it reaches 4, each later chunk
-            // gets only one send.
             attempts = 0;
             //query capabilities for each dpb port
             foreach (var port in _dpbPorts)
@@ -143,6 +140,8 @@ namespace CalroFen
                 while (c > 0)
                 {
                     bool success = false;
+                    // each chunk gets the full number of attempts
+                    attempts = 0;
                     int numDev = c > CAPABILITIES_PER_QUERY ? CAPABILITIES_PER_QUERY : c;
                     // The packet is built once and the same bytes are resent on every retry.
                     S3NetDPBCapabilitiesPacket packet = new S3NetDPBCapabilitiesPacket((uint)port.PortNumber, (uint)o, (uint)numDev);

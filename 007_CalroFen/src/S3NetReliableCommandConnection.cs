@@ -232,10 +232,11 @@ namespace CalroFen
         public void Close()
         {
             _running = false;
-            try { _udp?.Close(); } finally { _udp = null; }
+            _udp?.Close();
             // Join returns once closing the socket makes Receive throw and the loop sees _running
-            // as false.
+            // as false. The client is dropped only then, so the loop never reads a null client.
             _thReceiver.Join();
+            _udp = null;
         }
 
         private void ReceiverLoop()
@@ -249,8 +250,8 @@ namespace CalroFen
                 //receive
                 try
                 {
-                    // After Close, _udp is null. The resulting NullReferenceException is not one
-                    // of the exceptions caught below.
+                    // After Close, _udp is closed, so Receive throws one of the exceptions caught
+                    // below.
                     buffer = _udp.Receive(ref ipe);
                     LogLine(LogLevel.Trace, "RxLoop: Received udp packet with length " + buffer.Length + " from " + ipe.Address.ToString());
                 }

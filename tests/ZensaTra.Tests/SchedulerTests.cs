@@ -110,6 +110,16 @@ namespace ZensaTra.Tests
                 Assert.Equal(new[] { "a.ellator", "b.ellator" }, loaded.TimeBlocks[0].Entries.Select(e => e.FileName));
                 Assert.Equal(new uint[] { 1000, 2500 }, loaded.TimeBlocks[0].Entries.Select(e => e.PlayLength));
                 Assert.True(loaded.TimeBlocks[0].Entries[1].IsFiller);
+
+                // a block saved without a time takes nothing from the elements after its Timing
+                var doc = new XmlDocument();
+                doc.Load(file);
+                doc.GetElementsByTagName("Timing")[0].RemoveAll();
+                doc.Save(file);
+                var untimed = new Scheduler.Scheduler();
+                untimed.LoadList(file, Entry.Load);
+                Assert.Null(untimed.TimeBlocks[0].Timing);
+                Assert.Equal(2, untimed.TimeBlocks[0].Entries.Count);
             }
             finally { File.Delete(file); }
         }
@@ -169,6 +179,9 @@ namespace ZensaTra.Tests
             Assert.Equal(3, filled.Count(e => e.IsFiller));
             Assert.All(filled.Where(e => e.IsFiller), e => Assert.Equal(1666u, e.PlayLength));
             Assert.Equal(64998, filled.Sum(e => (long)e.PlayLength));
+            var sequentialFilled = Playlist(false, 65000, a, filler);
+            Assert.Equal(3, sequentialFilled.Count(e => e.IsFiller));
+            Assert.Equal(64998, sequentialFilled.Sum(e => (long)e.PlayLength));
         }
 
         [Fact]

@@ -150,9 +150,14 @@ namespace NetworkPlayer.dmx
             }
             catch (Exception e)
             {
-                System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => System.Windows.MessageBox.Show("Could not refresh the library: " + e.Message)));
+                ShowRefreshFailure(e);
             }
             FireCollectionChanged();
+        }
+
+        private static void ShowRefreshFailure(Exception e)
+        {
+            System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => System.Windows.MessageBox.Show("Could not refresh the library: " + e.Message)));
         }
 
         //returns an object containing the path to an ellator file and the precalculated total playtime.

@@ -179,7 +179,6 @@ namespace ZensaTra.Scheduler.helper
                 if (remainingTimeMS > 0)
                 {
                     // fill rest with filler, but only if it fits
-                    uint currentShortest = tb.Entries.Where(o => !o.IsFiller).Min(o => o.PlayLength);
 
                     // now fill in fillers distributed with equal distance
                     var fillers = new List<ScheduledEntry>();
@@ -191,9 +190,9 @@ namespace ZensaTra.Scheduler.helper
                     }
                     int currentFillerIndex = fillers.Count / 2;
                     int fillersDone = 0;
-                    // Unlike the random branch, filler allocation stops as soon as the remaining
-                    // time is shorter than the shortest non-filler entry.
-                    while (fillers.Count > 0 && remainingTimeMS >= currentShortest)
+                    // As in the random branch, each filler is tried while time remains; the gap left
+                    // here is always shorter than the shortest non-filler entry.
+                    while (fillers.Count > 0 && remainingTimeMS > 0)
                     {
                         var currentFiller = fillers[currentFillerIndex];
                         if (currentFiller.Entry.PlayLength <= remainingTimeMS)
