@@ -315,11 +315,11 @@ namespace ZensaTra.DPB {
             InsertUShort(TargetBlueCx, data, 32);
             InsertUShort(TargetBlueCy, data, 34);
 
-            // TargetIntensity muss ggf. vorbeibearbeitet werden,
+            // TargetIntensity muss ggf. vorbeibearbeitet werden: Prozent, skaliert auf 65000
             if (MaximumIntensity) {
                 InsertUShort(MAXIMUM_INTENSITY, data, 36);
             } else {
-                InsertUShort(TargetIntensity, data, 36);
+                InsertUShort((ushort)(TargetIntensity * MAXIMUM_INTENSITY / 100), data, 36);
             }
 
             InsertUShort(IntensityCurveValue, data, 38);
@@ -367,10 +367,10 @@ namespace ZensaTra.DPB {
             parameter.TargetGreenCy = GetUShort(binaryData, 30);
             parameter.TargetBlueCx = GetUShort(binaryData, 32);
             parameter.TargetBlueCy = GetUShort(binaryData, 34);
-            // TargetIntensity keeps the raw value even when it is 65000 or more. In that case
-            // MaximumIntensity is set in addition to it.
-            parameter.TargetIntensity = GetUShort(binaryData, 36);
-            if ((parameter.TargetIntensity >= MAXIMUM_INTENSITY)) parameter.MaximumIntensity = true;
+            // The value is scaled back from 65000 to percent. 65000 or more, full output, also
+            // sets MaximumIntensity.
+            parameter.TargetIntensity = (ushort)(GetUShort(binaryData, 36) * 100 / MAXIMUM_INTENSITY);
+            if ((GetUShort(binaryData, 36) >= MAXIMUM_INTENSITY)) parameter.MaximumIntensity = true;
 
             parameter.IntensityCurveValue = GetUShort(binaryData, 38);
 

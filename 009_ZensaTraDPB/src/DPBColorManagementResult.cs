@@ -197,9 +197,9 @@ namespace ZensaTra.DPB {
         /// Das hier ist Version 0x200, d.h. es gibt ein Versionsnummer-Feld vor dem Rest
         /// </summary>
         protected override int VersionLength {
-            // A 4-byte prefix holding the version comes before the payload, so every base offset
-            // moves by 4, e.g. Result is read from bytes 4 and 5.
-            get => 4;
+            // A 2-byte prefix holding the version comes before the payload, so every base offset
+            // moves by 2, e.g. Result is read from bytes 2 and 3.
+            get => 2;
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace ZensaTra.DPB {
         /// Wert der Control Target LED nicht angenommen haben.
         ///  </summary>
         public ushort ColorTargetNotReachedCount {
-            // Field after the 24-byte payload, read from bytes 28 and 29 of the packet.
+            // Field after the 24-byte payload, read from bytes 26 and 27 of the packet.
             get => DPBHelper.GetUShort(_resultData[VersionLength+24], _resultData[VersionLength+25]);
         }
 

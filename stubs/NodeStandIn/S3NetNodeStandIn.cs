@@ -265,14 +265,14 @@ namespace NodeStandIn
         /// </summary>
         private static byte[] ColorManagementResult(Device device, DPBColorManagementParameters profile, byte[] profileBytes)
         {
-            byte[] result = new byte[4 + 24 + 2];
+            byte[] result = new byte[2 + 24 + 2];
             BitConverter.GetBytes(DPBColorManagementResultV2.VERSION).CopyTo(result, 0);
-            BitConverter.GetBytes((short)0).CopyTo(result, 4);
-            BitConverter.GetBytes(DPBCRC.GetCRC(profileBytes)).CopyTo(result, 6);
+            BitConverter.GetBytes((short)0).CopyTo(result, 2);
+            BitConverter.GetBytes(DPBCRC.GetCRC(profileBytes)).CopyTo(result, 4);
             ushort scale = profile.MaximumIntensity ? (ushort)100 : Math.Min(profile.TargetIntensity, (ushort)100);
+            BitConverter.GetBytes(scale).CopyTo(result, 8);
             BitConverter.GetBytes(scale).CopyTo(result, 10);
-            BitConverter.GetBytes(scale).CopyTo(result, 12);
-            BitConverter.GetBytes(device.Capabilities.NumberOfLeds).CopyTo(result, 14);
+            BitConverter.GetBytes(device.Capabilities.NumberOfLeds).CopyTo(result, 12);
             return result;
         }
 

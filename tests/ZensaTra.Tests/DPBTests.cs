@@ -10,7 +10,10 @@ namespace ZensaTra.Tests
         [Fact]
         public void ProfileSurvivesBytesAndProfileFile()
         {
-            var profile = DPBColorManagementParameters.PROFILE_SRGB;
+            var profile = DPBColorManagementParameters.PROFILE_SRGB.GetCopy();
+            profile.TargetIntensity = 50;
+            // the percentage goes out on the device's scale, where 100 % is 65000
+            Assert.Equal(32500, BitConverter.ToUInt16(profile.GetBytes(), 36));
             Assert.Equal(profile, DPBColorManagementParameters.CreateFromBytes(profile.GetBytes()));
 
             string file = Path.GetTempFileName();
@@ -58,13 +61,13 @@ namespace ZensaTra.Tests
             Assert.Equal(5, r1.Result);
             Assert.Equal(0x1234, r1.CRC);
 
-            byte[] v2 = new byte[28 + 2];
-            v2[1] = 0x02; v2[4] = 7; v2[28] = 9;
+            byte[] v2 = new byte[DPBColorManagementResult.RESULT_BYTE_LENGTH_V1 + 4];
+            v2[1] = 0x02; v2[2] = 7; v2[26] = 9;
             var r2 = Assert.IsType<DPBColorManagementResultV2>(DPBColorManagementResult.Create(v2));
             Assert.Equal(7, r2.Result);
             Assert.Equal(9, r2.ColorTargetNotReachedCount);
 
-            byte[] v3 = new byte[30];
+            byte[] v3 = new byte[28];
             v3[1] = 0x03;
             Assert.Null(DPBColorManagementResult.Create(v3));
         }

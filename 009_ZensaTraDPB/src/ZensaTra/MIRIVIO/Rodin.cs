@@ -108,6 +108,13 @@ namespace ZensaTra.MIRIVIO {
         /// </summary>
         private static IntPtr _rodinHandle;
 
+        /// <summary>
+        /// instances sharing the handle, and whether this one counts among them
+        /// </summary>
+        private static int _openCount;
+        private static readonly object HANDLE_SYNC = new object();
+        private bool _opened;
+
 
 
         #region API Calls to usbdmx.dll
@@ -160,18 +167,27 @@ namespace ZensaTra.MIRIVIO {
         /// constructor for rodin
         /// </summary>
         public Rodin() {
-            // Opens device index 0 and stores its handle in a static field, so every Rodin
-            // instance in the process shares that one handle.
-            usbdmx_open( /* first device*/ 0, ref _rodinHandle);
+            // Opens device index 0 once and stores its handle in a static field, so every Rodin
+            // instance in the process shares that one handle; the last instance closes it.
+            lock (HANDLE_SYNC) {
+                if (_openCount == 0 && !usbdmx_open( /* first device*/ 0, ref _rodinHandle)) {
+                    throw new System.IO.IOException("Could not open the Rodin DMX interface");
+                }
+                _openCount++;
+                _opened = true;
+            }
         }
 
         /// <summary>
         /// destructor. closes handle to rodin
         /// </summary>
         ~Rodin() {
-            // The finalizer closes the shared static handle. Other instances that still hold the
-            // same handle lose it once any one instance is collected.
-            usbdmx_close(_rodinHandle);
+            // The shared static handle is closed only with the last instance that opened it.
+            lock (HANDLE_SYNC) {
+                if (_opened && --_openCount == 0) {
+                    usbdmx_close(_rodinHandle);
+                }
+            }
         }
 
         #endregion
@@ -192,9 +208,12 @@ namespace ZensaTra.MIRIVIO {
             // Universe 0 is always used. Only the low 16 bits of the length are sent, so an array
             // of 65536 bytes gives a slot count of 0 while the whole array is still passed. The
             // flags are Block, NoReTX and TXIRQ without RX, so no receive cycle starts.
-            usbdmx_tx(_rodinHandle, 0, (ushort)(data.Length & 0xffff),
+            // A failed call leaves status unwritten, so it is reported as a failed start.
+            if (!usbdmx_tx(_rodinHandle, 0, (ushort)(data.Length & 0xffff),
                 data, (byte)CONFIG_FLAGS.Block | (byte)CONFIG_FLAGS.NoReTX | (byte)CONFIG_FLAGS.TXIRQ, DEFAULT_TRANSMIT_TIME,
-                DEFAULT_BREAK_LENGTH, DEFAULT_MAB_LENGTH, ref timestamp, ref status);
+                DEFAULT_BREAK_LENGTH, DEFAULT_MAB_LENGTH, ref timestamp, ref status)) {
+                return (byte)STATUS_FLAGS.TxStartFailed;
+            }
 
             return status;
         }
@@ -209,9 +228,11 @@ namespace ZensaTra.MIRIVIO {
             ushort timestamp = 0;
             // Same transmit as Transmit, with RX added to the flags so the device starts receiving
             // right after the frame. Read the answer afterwards with Receive.
-            usbdmx_tx(_rodinHandle, 0, (ushort)(data.Length & 0xffff),
+            if (!usbdmx_tx(_rodinHandle, 0, (ushort)(data.Length & 0xffff),
                 data, (byte)CONFIG_FLAGS.Block | (byte)CONFIG_FLAGS.NoReTX | (byte)CONFIG_FLAGS.TXIRQ | (byte)CONFIG_FLAGS.RX, DEFAULT_TRANSMIT_TIME,
-                DEFAULT_BREAK_LENGTH, DEFAULT_MAB_LENGTH, ref timestamp, ref status);
+                DEFAULT_BREAK_LENGTH, DEFAULT_MAB_LENGTH, ref timestamp, ref status)) {
+                return (byte)STATUS_FLAGS.TxStartFailed;
+            }
             return status;
         }
 
