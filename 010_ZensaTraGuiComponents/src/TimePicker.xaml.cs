@@ -53,7 +53,8 @@ namespace ZensaTra.GuiComponents
 
         void Increase(TextBox tb)
         {
-            int val = int.Parse(tb.Text);
+            // An emptied or pasted box counts as 00, as on leaving it.
+            int.TryParse(tb.Text, out int val);
             if (tb == tbHour)
             {
                 val++;
@@ -67,7 +68,7 @@ namespace ZensaTra.GuiComponents
                 if (val > 59)
                 {
                     val = 0;
-                    int valHour = int.Parse(tbHour.Text);
+                    int.TryParse(tbHour.Text, out int valHour);
                     valHour++;
                     if (valHour > 23) valHour = 0;
                     tbHour.Text = $"{valHour:00}";
@@ -78,7 +79,8 @@ namespace ZensaTra.GuiComponents
 
         private void Decrease(TextBox tb)
         {
-            int val = int.Parse(tb.Text);
+            // An emptied or pasted box counts as 00, as on leaving it.
+            int.TryParse(tb.Text, out int val);
             if (tb == tbHour)
             {
                 val--;
@@ -92,7 +94,7 @@ namespace ZensaTra.GuiComponents
                 if (val < 0)
                 {
                     val = 59;
-                    int valHour = int.Parse(tbHour.Text);
+                    int.TryParse(tbHour.Text, out int valHour);
                     valHour--;
                     if (valHour < 0) valHour = 23;
                     tbHour.Text = $"{valHour:00}";

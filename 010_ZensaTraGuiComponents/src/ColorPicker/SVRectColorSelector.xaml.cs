@@ -30,9 +30,10 @@ namespace ZensaTra.GuiComponents.ColorPicker
         }
 
         // Member variables
+        // Saturation and value start at 1, where the marker starts.
         private double _lastVal = 1;
         private double _lastHue;
-        private double _lastSat;
+        private double _lastSat = 1;
         private SolidColorBrush _hueBrush;
         private bool _hueMouseDown, _SVMouseDown;
 

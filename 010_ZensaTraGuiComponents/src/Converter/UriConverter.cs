@@ -13,12 +13,13 @@ namespace ZensaTra.GuiComponents.Converter
             String stringValue = value as string;
             if(stringValue != null && targetType == typeof(Uri))
             {
-                return new Uri("http://" + stringValue + "/");
+                // an IPv6 address goes in square brackets
+                return new Uri("http://" + (IPAddress.TryParse(stringValue, out IPAddress address) && address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? "[" + stringValue + "]" : stringValue) + "/");
             }
             IPAddress ipValue = value as IPAddress;
             if(ipValue != null && targetType == typeof(Uri))
             {
-                return new Uri("http://" + ipValue.ToString() + "/");
+                return new Uri("http://" + (ipValue.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? "[" + ipValue.ToString() + "]" : ipValue.ToString()) + "/");
             }
             // Other input types or target types yield UnsetValue.
             return DependencyProperty.UnsetValue;

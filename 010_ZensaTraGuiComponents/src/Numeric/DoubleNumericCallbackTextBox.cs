@@ -78,6 +78,11 @@ namespace ZensaTra.GuiComponents.Numeric
         /// The step for increase and decrease operations.
         /// </summary>
         private double _step = 0.01;
+
+        /// <summary>
+        /// True while typed text sets Value, so the callback leaves the text being typed alone.
+        /// </summary>
+        private bool _typing;
         #endregion
 
         #region Construction/Destruction
@@ -263,11 +268,13 @@ namespace ZensaTra.GuiComponents.Numeric
             // or "-", leaves Value unchanged.
             double value = 0;
 
-            // If the input text's valid.
-            if (Double.TryParse(Text, out value))
+            // If the input text's valid. A point is a decimal separator in every culture.
+            if (Double.TryParse(Text.Replace(NumberFormatInfo.InvariantInfo.NumberDecimalSeparator, NumberFormatInfo.CurrentInfo.NumberDecimalSeparator), out value))
             {
                 // Round and cache the new value.
+                _typing = true;
                 Value = Math.Round(value / _step) * _step;
+                _typing = false;
             }
 
             base.OnTextChanged(e);
@@ -313,7 +320,7 @@ namespace ZensaTra.GuiComponents.Numeric
             double value = 0;
             
             // If the input text's valid.
-            if (Double.TryParse(Text, out value))
+            if (Double.TryParse(Text.Replace(NumberFormatInfo.InvariantInfo.NumberDecimalSeparator, NumberFormatInfo.CurrentInfo.NumberDecimalSeparator), out value))
             {
                 // Round and cache the new value.
                 Value = Math.Round(value / _step) * _step;
@@ -352,8 +359,9 @@ namespace ZensaTra.GuiComponents.Numeric
 
                 // Now check to see if this is a change to the original string as required.
                 var valueFormatted = ((double)eArgs.NewValue).ToString("F2");
-                // Writing identical text would raise TextChanged and round the value again.
-                if (valueFormatted != doubleNumericCallbackTextBox.Text)
+                // Writing identical text would raise TextChanged and round the value again. Text
+                // being typed is formatted only when the box loses focus.
+                if (!doubleNumericCallbackTextBox._typing && valueFormatted != doubleNumericCallbackTextBox.Text)
                 {
                     doubleNumericCallbackTextBox.Text = valueFormatted;
                 }

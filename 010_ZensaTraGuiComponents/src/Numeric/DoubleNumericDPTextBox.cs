@@ -267,8 +267,8 @@ namespace ZensaTra.GuiComponents.Numeric
             // even. The text itself is not rewritten here.
             double value = 0;
 
-            // If the input text's valid.
-            if (Double.TryParse(Text, out value))
+            // If the input text's valid. A point is a decimal separator in every culture.
+            if (Double.TryParse(Text.Replace(NumberFormatInfo.InvariantInfo.NumberDecimalSeparator, NumberFormatInfo.CurrentInfo.NumberDecimalSeparator), out value))
             { 
                 // Round and cache the new value.
                 Value = Math.Round(value, DecimalPlaces);
@@ -316,7 +316,7 @@ namespace ZensaTra.GuiComponents.Numeric
             double value = 0;
             
             // If the input text's valid.
-            if (Double.TryParse(Text, out value))
+            if (Double.TryParse(Text.Replace(NumberFormatInfo.InvariantInfo.NumberDecimalSeparator, NumberFormatInfo.CurrentInfo.NumberDecimalSeparator), out value))
             { 
                 // Round and cache the new value.
                 Value = Math.Round(value, DecimalPlaces);
