@@ -24,9 +24,13 @@ namespace ZensaTra.Tests
         [Fact]
         public void QueryReadsTheDeviceInfo()
         {
+            // asked while no node answers, the query times out; asked again, it forgets that error
+            var query = new RenteTiaQuery(LOCAL, NODE, new S3NetDPBWritePacket(S3NetNodeStandIn.DPB_PORT, 1, GET_INFO, 200)) { Timeout = 300 };
+            Assert.Null(query.QueryBlocking());
+            Assert.True(query.HasError);
+            query.Timeout = 2000;
             using (StartNode())
             {
-                var query = new RenteTiaQuery(LOCAL, NODE, new S3NetDPBWritePacket(S3NetNodeStandIn.DPB_PORT, 1, GET_INFO, 200)) { Timeout = 2000 };
                 byte[] info = query.QueryBlocking();
                 query.Close();
                 Assert.False(query.HasError, query.ErrorString);
@@ -111,11 +115,19 @@ namespace ZensaTra.Tests
         [Fact]
         public void AsyncParameterConnectionReadsPortParameters()
         {
+            // a request that a silent node never answers fails instead of waiting for ever
+            using (var silentNode = new System.Net.Sockets.UdpClient(new IPEndPoint(NODE, 17740)))
+            {
+                var unanswered = new S3NetParameterAsyncConnection(LOCAL, NODE);
+                Assert.Throws<AggregateException>(() => unanswered.GetNodeParametersAllAsync().Wait(5000));
+                unanswered.Close();
+            }
             using (StartNode())
             {
                 var conn = new S3NetParameterAsyncConnection(LOCAL, NODE);
                 try
                 {
+
                     List<PortSettingResponse> ports = conn.GetPortParametersAsync(new List<PortParameterAddress> { new PortParameterAddress(0, PortParameterIDs.DevicesFound) }).Result;
                     Assert.Equal((byte)3, ports.Single().Value);
                     Assert.Contains(conn.GetNodeParametersAllAsync().Result, s => s.ParameterID == NodeParameterIDs.ShortName && (string)s.Value == "StandIn");

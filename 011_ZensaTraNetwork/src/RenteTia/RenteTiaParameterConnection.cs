@@ -225,15 +225,20 @@ namespace ZensaTra.Network.RenteTia
         {
             byte[] data;
             IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
-            // The loop ends after the first socket error, so no further replies are seen and every
-            // later request times out.
+            // A connection reset, reported when the controller is briefly unreachable, is skipped;
+            // any other socket error, or the socket closed by Close, ends the loop.
             while (_running && !_error)
             {
                 try
                 {
                     data = _udpClient.Receive(ref remoteEP);
                 }
-                catch (SocketException)
+                catch (SocketException se)
+                {
+                    data = null;
+                    _error = se.SocketErrorCode != SocketError.ConnectionReset || !_running;
+                }
+                catch (ObjectDisposedException)
                 {
                     data = null;
                     _error = true;

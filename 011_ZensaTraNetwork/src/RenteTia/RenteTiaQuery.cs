@@ -25,6 +25,11 @@ namespace ZensaTra.Network.RenteTia
 
         private string _errString = null;
 
+        /// <summary>
+        /// The receive thread and the timer thread change the state under this lock.
+        /// </summary>
+        private readonly object _sync = new object();
+
         public bool HasError
         {
             get { return !String.IsNullOrEmpty(_errString); }
@@ -111,14 +116,22 @@ namespace ZensaTra.Network.RenteTia
         public void QueryAsync()
         {
             // A fresh assembly per query, since NotifyFinished disposes and nulls the previous
-            // one.
+            // one; the result of an earlier run is forgotten.
             _assembly = new ReplyAssembly();
+            _errString = null;
+            _bReply = null;
 
             _state = ConnectionState.SendingQuery;
             _timeoutTimer = new System.Timers.Timer(_timeout);
-            // Timer callbacks run on a thread-pool thread; the Finished check keeps a late tick
-            // from turning a completed query into an error.
-            _timeoutTimer.Elapsed += (object f, ElapsedEventArgs i) => { if (_state != ConnectionState.Finished) { Error("timeout occured in state=" + _state.ToString()); } };
+            // Timer callbacks run on a thread-pool thread; the state check keeps a late tick from
+            // finishing a query that has already finished or failed.
+            _timeoutTimer.Elapsed += (object f, ElapsedEventArgs i) =>
+            {
+                lock (_sync)
+                {
+                    if (_state == ConnectionState.SendingQuery || _state == ConnectionState.ReceivingReplies) { Error("timeout occured in state=" + _state.ToString()); }
+                }
+            };
             _timeoutTimer.Start();
 
             // The timer starts before sending so a write that never gets acknowledged still ends
@@ -155,79 +168,82 @@ namespace ZensaTra.Network.RenteTia
 
         private void PacketReceivedHandler(object sender, S3NetPacketReceivedEventArgs eArgs)
         {
-            // We are waiting to receive the packet answer and expecting the S3NetDPBWriteReplyPacket
-            if (_state == ConnectionState.SendingQuery)
+            lock (_sync)
             {
-                S3NetDPBWriteReplyPacket reply = eArgs.S3NetPacket as S3NetDPBWriteReplyPacket;
-                if(reply != null)
+                // We are waiting to receive the packet answer and expecting the S3NetDPBWriteReplyPacket
+                if (_state == ConnectionState.SendingQuery)
                 {
-                    // The acknowledgement must echo the same port, device and command as the write
-                    // that was sent.
-                    if(reply.Port != _pktWrite.Port || reply.Device != _pktWrite.Device || reply.DPBCommand != _pktWrite.DPBCommand)
+                    S3NetDPBWriteReplyPacket reply = eArgs.S3NetPacket as S3NetDPBWriteReplyPacket;
+                    if(reply != null)
                     {
-                        _state = ConnectionState.Error;
-                        Error("Mismatched write reply received");
-                        return;
-                    }
-
-                    if (reply.ErrorCode != RenteTia.ErrorCodes.ReplyOK)
-                    {
-                        _state = ConnectionState.Error;
-                        Error("Write error: " + reply.ErrorCode.ToString() + " (" + reply.ErrorCodeRAW.ToString() + ")");
-                        return;
-                    }
-
-                    // Change state to recevieing reply                    
-                    _state = ConnectionState.ReceivingReplies;                    
-                }
-                else
-                {
-                    Error("Unexpected Reply in state=" + _state.ToString());
-                }
-            }
-            else if(_state == ConnectionState.ReceivingReplies)
-            {
-
-                S3NetDPBReadReplyPacket reply = eArgs.S3NetPacket as S3NetDPBReadReplyPacket;
-                if (reply != null && _state == ConnectionState.ReceivingReplies)
-                {
-                    // A read reply carries the write command with bit 0x4000 set, e.g. command
-                    // 0x0012 is answered by 0x4012.
-                    if(reply.Port != _pktWrite.Port || reply.Device != _pktWrite.Device || reply.DPBCommand != (_pktWrite.DPBCommand | 0x4000u))
-                    {
-                        Error("mismatched read reply received");                        
-                        return;
-                    }
-                    // ReplyOK marks a middle fragment and ReplyOKLast the final one; any other
-                    // code ends the query.
-                    if (reply.ErrorCode != RenteTia.ErrorCodes.ReplyOK && reply.ErrorCode != RenteTia.ErrorCodes.ReplyOKLast)
-                    {
-                        Error("read error: " + reply.ErrorCode.ToString() + " (" + reply.ErrorCodeRAW.ToString() + ")");
-                        return;
-                    }
-
-                    _assembly.AddFragment(reply);
-
-                    // Completion is decided only on the last-flagged fragment; if earlier
-                    // fragments are missing, the query ends as an error.
-                    if(reply.ErrorCode == RenteTia.ErrorCodes.ReplyOKLast)
-                    {                        
-                        if (_assembly.State == ReplyAssembly.ReplyState.Complete)
+                        // The acknowledgement must echo the same port, device and command as the write
+                        // that was sent.
+                        if(reply.Port != _pktWrite.Port || reply.Device != _pktWrite.Device || reply.DPBCommand != _pktWrite.DPBCommand)
                         {
-                            // change state to finished
-                            _state = ConnectionState.Finished;
-                            _bReply = _assembly.Reply;
-                            NotifyFinished();
+                            _state = ConnectionState.Error;
+                            Error("Mismatched write reply received");
+                            return;
                         }
-                        else
+
+                        if (reply.ErrorCode != RenteTia.ErrorCodes.ReplyOK)
                         {
-                            Error("last reply received but reply not complete");
+                            _state = ConnectionState.Error;
+                            Error("Write error: " + reply.ErrorCode.ToString() + " (" + reply.ErrorCodeRAW.ToString() + ")");
+                            return;
                         }
+
+                        // Change state to recevieing reply                    
+                        _state = ConnectionState.ReceivingReplies;                    
+                    }
+                    else
+                    {
+                        Error("Unexpected Reply in state=" + _state.ToString());
                     }
                 }
-                else
+                else if(_state == ConnectionState.ReceivingReplies)
                 {
-                    Error("Unexpected Reply in state=" + _state.ToString());
+
+                    S3NetDPBReadReplyPacket reply = eArgs.S3NetPacket as S3NetDPBReadReplyPacket;
+                    if (reply != null && _state == ConnectionState.ReceivingReplies)
+                    {
+                        // A read reply carries the write command with bit 0x4000 set, e.g. command
+                        // 0x0012 is answered by 0x4012.
+                        if(reply.Port != _pktWrite.Port || reply.Device != _pktWrite.Device || reply.DPBCommand != (_pktWrite.DPBCommand | 0x4000u))
+                        {
+                            Error("mismatched read reply received");                        
+                            return;
+                        }
+                        // ReplyOK marks a middle fragment and ReplyOKLast the final one; any other
+                        // code ends the query.
+                        if (reply.ErrorCode != RenteTia.ErrorCodes.ReplyOK && reply.ErrorCode != RenteTia.ErrorCodes.ReplyOKLast)
+                        {
+                            Error("read error: " + reply.ErrorCode.ToString() + " (" + reply.ErrorCodeRAW.ToString() + ")");
+                            return;
+                        }
+
+                        _assembly.AddFragment(reply);
+
+                        // Completion is decided only on the last-flagged fragment; if earlier
+                        // fragments are missing, the query ends as an error.
+                        if(reply.ErrorCode == RenteTia.ErrorCodes.ReplyOKLast)
+                        {                        
+                            if (_assembly.State == ReplyAssembly.ReplyState.Complete)
+                            {
+                                // change state to finished
+                                _state = ConnectionState.Finished;
+                                _bReply = _assembly.Reply;
+                                NotifyFinished();
+                            }
+                            else
+                            {
+                                Error("last reply received but reply not complete");
+                            }
+                        }
+                    }
+                    else
+                    {
+                        Error("Unexpected Reply in state=" + _state.ToString());
+                    }
                 }
             }
         }

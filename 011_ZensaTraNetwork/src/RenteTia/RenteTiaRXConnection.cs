@@ -63,10 +63,16 @@ namespace ZensaTra.Network.RenteTia
                 try
                 {
                     // Blocks until a datagram arrives; closing the socket makes this throw a
-                    // SocketException, which ends the loop.
-                    bData = _udpSender.Receive(ref receiveE);
+                    // SocketException, which ends the loop. A socket that Close has already
+                    // disposed or cleared ends it too.
+                    bData = _udpSender?.Receive(ref receiveE);
                 }
                 catch(SocketException)
+                {
+                    bData = null;
+                    closeConnection = true;
+                }
+                catch(ObjectDisposedException)
                 {
                     bData = null;
                     closeConnection = true;

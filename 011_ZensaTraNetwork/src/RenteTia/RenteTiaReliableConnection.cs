@@ -107,8 +107,10 @@ namespace ZensaTra.Network.RenteTia
                 byte[] sendData = new byte[sendLength];
                 Array.Copy(data, slicePos, sendData, 0, sendLength);
 
-                // send the slice
+                // send the slice; a reply that came after an earlier wait timed out is dropped
                 pktWrite = new S3NetDPBWriteExPacket(port, device, dpbCommand, sliceCtr, nSlices, timeout, sendData);
+                _evWriteReply.Reset();
+                _evDeviceReply.Reset();
                 _udpSender.Send(pktWrite.PacketBytes, pktWrite.PacketBytes.Length, _remoteIPE);
 
                 // Waits for the bridge's acknowledgement; 200 ms more than the device timeout
@@ -178,6 +180,9 @@ namespace ZensaTra.Network.RenteTia
             for (int cRetries = 0; cRetries < _maxRetries;)
             {
                 pktWrite = new S3NetDPBWritePacket(port, device, dpbCommand, timeout);
+                // a reply that came after an earlier wait timed out is dropped
+                _evWriteReply.Reset();
+                _evDeviceReply.Reset();
                 _udpSender.Send(pktWrite.PacketBytes, pktWrite.PacketBytes.Length, _remoteIPE);
 
                 receiveOK = _evWriteReply.WaitOne((int)timeout + 200);
@@ -229,14 +234,19 @@ namespace ZensaTra.Network.RenteTia
             var remoteEP = new IPEndPoint (IPAddress.Any, 0);
 
             // A socket error, including the one raised when Close disposes the socket, ends the
-            // loop.
+            // loop; so does a socket that Close has already disposed or cleared.
             while (_running && !cancel)
             {
                 try
                 {
-                    data = _udpSender.Receive(ref remoteEP);
+                    data = _udpSender?.Receive(ref remoteEP);
                 }
                 catch (SocketException)
+                {
+                    data = null;
+                    cancel = true;
+                }
+                catch (ObjectDisposedException)
                 {
                     data = null;
                     cancel = true;

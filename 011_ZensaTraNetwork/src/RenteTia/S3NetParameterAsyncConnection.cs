@@ -15,6 +15,8 @@ namespace ZensaTra.Network.RenteTia
 	/// </summary>
 	public class S3NetParameterAsyncConnection
 	{
+		const int RECEIVE_TIMEOUT = 1000;
+
 		UdpClient _udpClient;
 		IPEndPoint _remoteIPE;
 
@@ -27,11 +29,26 @@ namespace ZensaTra.Network.RenteTia
 			// Connect fixes the peer, so Send needs no endpoint, and datagrams from other sources
 			// are filtered out.
 			_udpClient.Connect(_remoteIPE);
+			_udpClient.Client.ReceiveTimeout = RECEIVE_TIMEOUT;
+		}
+
+		/// <summary>
+		/// Sends the request and waits for its reply. A reply that came too late for an earlier
+		/// request is dropped first, and a lost one ends the call with a SocketException after
+		/// RECEIVE_TIMEOUT ms.
+		/// </summary>
+		UdpReceiveResult Exchange(S3NetPacket pkt)
+		{
+			IPEndPoint from = null;
+			while (_udpClient.Available > 0) _udpClient.Receive(ref from);
+			_udpClient.Send(pkt.PacketBytes, pkt.PacketBytes.Length);
+			byte[] reply = _udpClient.Receive(ref from);
+			return new UdpReceiveResult(reply, from);
 		}
 
 		public void Close() => _udpClient.Close();
 
-		public Task<List<NodeSettingResponse>> GetNodeParametersAsync(List<NodeParameterIDs> lIDs) => Task.Run(async () =>
+		public Task<List<NodeSettingResponse>> GetNodeParametersAsync(List<NodeParameterIDs> lIDs) => Task.Run(() =>
 		{
 			// prepare
 			S3NetPacket pkt;
@@ -54,14 +71,8 @@ namespace ZensaTra.Network.RenteTia
 				pkt = new S3NetPacket(OpCodes.NodeParameters, data);
 			}
 
-			// listen for response first
-			var tRecv = _udpClient.ReceiveAsync();
-
-			// send packet
-			_udpClient.Send(pkt.PacketBytes, pkt.PacketBytes.Length);
-
-			// wait for reply
-			var response = await tRecv;
+			// send packet and wait for reply
+			var response = Exchange(pkt);
 
 			// parse
 			return TryParseNodeSettingResponse(response);
@@ -72,7 +83,7 @@ namespace ZensaTra.Network.RenteTia
 		/// </summary>
 		public Task<List<NodeSettingResponse>> GetNodeParametersAllAsync() => GetNodeParametersAsync(null);
 
-		public Task<List<NodeSettingResponse>> SetNodeParametersAsync(List<NodeSetting> lSettings) => Task.Run(async () =>
+		public Task<List<NodeSettingResponse>> SetNodeParametersAsync(List<NodeSetting> lSettings) => Task.Run(() =>
 		{
 			// prepare
 			if (lSettings.Count > 65535)
@@ -91,20 +102,14 @@ namespace ZensaTra.Network.RenteTia
 			}
 			var pkt = new S3NetPacket(OpCodes.NodeParameters, nsData);
 
-			// listen for response first
-			var tRecv = _udpClient.ReceiveAsync();
-
-			// send packet
-			_udpClient.Send(pkt.PacketBytes, pkt.PacketBytes.Length);
-
-			// wait for reply
-			var response = await tRecv;
+			// send packet and wait for reply
+			var response = Exchange(pkt);
 
 			// parse
 			return TryParseNodeSettingResponse(response);
 		});
 
-		public Task<List<PortSettingResponse>> GetPortParametersAsync(List<PortParameterAddress> lPPA) => Task.Run(async () =>
+		public Task<List<PortSettingResponse>> GetPortParametersAsync(List<PortParameterAddress> lPPA) => Task.Run(() =>
 		{
 			// Layout is a 2-byte count plus 5 bytes per address. For example, 2 addresses give 12
 			// bytes.
@@ -117,20 +122,14 @@ namespace ZensaTra.Network.RenteTia
 			// prepare
 			var pkt = new S3NetPacket(OpCodes.PortParameters, data);
 
-			// Receive is started before sending so a fast reply cannot arrive before anyone is
-			// listening.
-			var tRecv = _udpClient.ReceiveAsync();
-
-			_udpClient.Send(pkt.PacketBytes, pkt.PacketBytes.Length);
-
-			// wait for reply
-			var response = await tRecv;
+			// send packet and wait for reply
+			var response = Exchange(pkt);
 
 			// parse
 			return TryParsePortSettingResponse(response);
 		});
 
-		public Task<List<PortSettingResponse>> SetPortParametersAsync(List<PortSetting> lSettings) => Task.Run(async () =>
+		public Task<List<PortSettingResponse>> SetPortParametersAsync(List<PortSetting> lSettings) => Task.Run(() =>
 		{
 			// prepare
 			if (lSettings.Count > 65535)
@@ -148,12 +147,8 @@ namespace ZensaTra.Network.RenteTia
 			}
 			var pkt = new S3NetPacket(OpCodes.PortParameters, psData);
 
-			var tRecv = _udpClient.ReceiveAsync();
-
-			_udpClient.Send(pkt.PacketBytes, pkt.PacketBytes.Length);
-
-			// wait for reply
-			var response = await tRecv;
+			// send packet and wait for reply
+			var response = Exchange(pkt);
 
 			// parse
 			return TryParsePortSettingResponse(response);
