@@ -44,7 +44,9 @@ namespace ZensaTra.ColorCalculations.gui
     {
       ScaleProperty = DependencyProperty.Register("Scale", typeof(double), typeof(CieGridControl));
       OriginProperty = DependencyProperty.Register("Origin", typeof(Point), typeof(CieGridControl));
-      IsGridVisibleProperty = DependencyProperty.Register("IsGridVisible", typeof(bool), typeof(CieGridControl));
+      // showing or hiding the grid draws the control again
+      IsGridVisibleProperty = DependencyProperty.Register("IsGridVisible", typeof(bool), typeof(CieGridControl),
+        new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.AffectsRender));
 
       FrameworkPropertyMetadata fpmScale = new FrameworkPropertyMetadata(10.0, VisualPropertyChangedCB);
       fpmScale.AffectsRender = true;

@@ -427,9 +427,10 @@ namespace ColorManagementTool.gui
 			uint? seconds = value as uint?;
 			if (seconds.HasValue)
 			{
-				// For example, 3725 seconds gives "01h02:05". The hh specifier shows only the hour
-				// component, so whole days are dropped and 90000 seconds gives "01h00:00".
-				return TimeSpan.FromSeconds(seconds.Value).ToString(@"hh\hmm\:ss");
+				// For example, 3725 seconds gives "01h02:05". The hours count on past a day, so
+				// 90000 seconds gives "25h00:00".
+				TimeSpan uptime = TimeSpan.FromSeconds(seconds.Value);
+				return string.Format(@"{0:00}h{1:mm\:ss}", (int)uptime.TotalHours, uptime);
 			}
 			else
 			{
@@ -452,7 +453,8 @@ namespace ColorManagementTool.gui
 			{
 				// This uses the same format as the seconds converter, so 3725000 ms gives
 				// "01h02:05". Milliseconds below a second are not shown.
-				return TimeSpan.FromMilliseconds(milliseconds.Value).ToString(@"hh\hmm\:ss");
+				TimeSpan uptime = TimeSpan.FromMilliseconds(milliseconds.Value);
+				return string.Format(@"{0:00}h{1:mm\:ss}", (int)uptime.TotalHours, uptime);
 			}
 			else
 			{
