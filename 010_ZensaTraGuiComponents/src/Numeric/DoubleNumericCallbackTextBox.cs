@@ -269,7 +269,7 @@ namespace ZensaTra.GuiComponents.Numeric
             double value = 0;
 
             // If the input text's valid. A point is a decimal separator in every culture.
-            if (Double.TryParse(Text.Replace(NumberFormatInfo.InvariantInfo.NumberDecimalSeparator, NumberFormatInfo.CurrentInfo.NumberDecimalSeparator), out value))
+            if (Double.TryParse(NumericText.ForCurrentCulture(Text), out value))
             {
                 // Round and cache the new value.
                 _typing = true;
@@ -320,7 +320,7 @@ namespace ZensaTra.GuiComponents.Numeric
             double value = 0;
             
             // If the input text's valid.
-            if (Double.TryParse(Text.Replace(NumberFormatInfo.InvariantInfo.NumberDecimalSeparator, NumberFormatInfo.CurrentInfo.NumberDecimalSeparator), out value))
+            if (Double.TryParse(NumericText.ForCurrentCulture(Text), out value))
             {
                 // Round and cache the new value.
                 Value = Math.Round(value / _step) * _step;

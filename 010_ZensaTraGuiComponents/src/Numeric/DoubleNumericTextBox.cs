@@ -151,7 +151,7 @@ namespace ZensaTra.GuiComponents.Numeric
             try
             {
                 // a point is a decimal separator in every culture
-                double newVal = double.Parse(Text.Replace(System.Globalization.NumberFormatInfo.InvariantInfo.NumberDecimalSeparator, System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator));
+                double newVal = double.Parse(NumericText.ForCurrentCulture(Text));
                 if (newVal != Value)
                 {
                     // Rounds to the nearest step multiple, e.g. 1.234 with step 0.01 becomes 1.23;
@@ -192,7 +192,7 @@ namespace ZensaTra.GuiComponents.Numeric
             try
             {
                 // get value of text and apply rounding to step size
-                double v = double.Parse(this.Text.Replace(System.Globalization.NumberFormatInfo.InvariantInfo.NumberDecimalSeparator, System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator));
+                double v = double.Parse(NumericText.ForCurrentCulture(this.Text));
                 // Parses with the current culture while text is shown as F2, e.g. 3.14159 is
                 // stored as 3.14 and shown "3.14".
                 double vr = Math.Round(v / this._step) * this._step;
