@@ -19,7 +19,7 @@ namespace ZensaTra.GuiComponents.Converter
             IPAddress ipValue = value as IPAddress;
             if(ipValue != null && targetType == typeof(Uri))
             {
-                return new Uri("http://" + (ipValue.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? "[" + ipValue.ToString() + "]" : ipValue.ToString()) + "/");
+                return Convert(ipValue.ToString(), targetType, parameter, culture);
             }
             // Other input types or target types yield UnsetValue.
             return DependencyProperty.UnsetValue;
