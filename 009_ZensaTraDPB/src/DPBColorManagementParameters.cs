@@ -369,8 +369,9 @@ namespace ZensaTra.DPB {
             parameter.TargetBlueCy = GetUShort(binaryData, 34);
             // The value is scaled back from 65000 to percent. 65000 or more, full output, also
             // sets MaximumIntensity.
-            parameter.TargetIntensity = (ushort)(GetUShort(binaryData, 36) * 100 / MAXIMUM_INTENSITY);
-            if ((GetUShort(binaryData, 36) >= MAXIMUM_INTENSITY)) parameter.MaximumIntensity = true;
+            ushort intensity = GetUShort(binaryData, 36);
+            parameter.TargetIntensity = (ushort)(intensity * 100 / MAXIMUM_INTENSITY);
+            if ((intensity >= MAXIMUM_INTENSITY)) parameter.MaximumIntensity = true;
 
             parameter.IntensityCurveValue = GetUShort(binaryData, 38);
 
