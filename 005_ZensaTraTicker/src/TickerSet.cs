@@ -720,9 +720,10 @@ namespace ZensaTra.Ticker
             if (tickerSetInfo.HasAttribute("TextAlignment")) { try { align = (TextAlignment)Enum.Parse(typeof(TextAlignment), tickerSetInfo.GetAttribute("TextAlignment")); } catch { } }
 
             FlowDocument tDoc = null;
+            XmlNode flowNode = doc.GetElementsByTagName("FlowDocument")[0];
             // The file may come from outside: its text markup may only create text elements and
             // their brushes and decorations, no other type, before it is loaded.
-            using (System.Xaml.XamlXmlReader check = new System.Xaml.XamlXmlReader(new XmlNodeReader(doc.GetElementsByTagName("FlowDocument")[0]), XamlReader.GetWpfSchemaContext()))
+            using (System.Xaml.XamlXmlReader check = new System.Xaml.XamlXmlReader(new XmlNodeReader(flowNode), XamlReader.GetWpfSchemaContext()))
             {
                 while (check.Read())
                 {
@@ -732,7 +733,7 @@ namespace ZensaTra.Ticker
                     }
                 }
             }
-            using (XmlNodeReader reader = new XmlNodeReader(doc.GetElementsByTagName("FlowDocument")[0]))
+            using (XmlNodeReader reader = new XmlNodeReader(flowNode))
             {
                 tDoc = (FlowDocument)XamlReader.Load(reader);
             }
